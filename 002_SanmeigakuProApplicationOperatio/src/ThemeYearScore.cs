@@ -1,0 +1,13 @@
+/*
+ * Positional record: scores with identical field values compare equal, and fields are init-only.
+ */
+using SanmeigakuPro.Core.Theme;
+
+namespace SanmeigakuPro.Application.Operations;
+
+public sealed record ThemeYearScore(
+    ThemeKind Theme,
+    int Year,
+    int Level,
+    string ReasonCode,
+    string ReasonText);

@@ -1,0 +1,23 @@
+namespace SanmeigakuPro.Presentation.Models;
+
+/// <summary>顧客アラートの 1 行。</summary>
+public sealed record CustomerAlert(string DisplayName, string When, string Detail);
+
+/// <summary>長期推命の年表の 1 行。</summary>
+public sealed record LongTermAnnualRow(
+    string Year,
+    string Age,
+    string Kanji,
+    string Shusei,
+    string Jusei,
+    string Note,
+    bool IsCurrent);
+
+/// <summary>占断履歴の 1 行。</summary>
+public sealed record ReadingHistoryRow(
+    string SessionId,
+    string When,
+    string Theme,
+    string RuleSet,
+    string ReadingText,
+    string ChartSnapshotJson);

@@ -1,0 +1,15 @@
+/*
+ * Loads the intake form's layout; the code-behind holds no other logic.
+ */
+using System.Windows.Controls;
+using SanmeigakuPro.Desktop.ViewModels;
+
+namespace SanmeigakuPro.Desktop.Views;
+
+public partial class IntakeView : UserControl
+{
+  public IntakeView()
+  {
+    this.InitializeComponent();
+  }
+}
