@@ -31,13 +31,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
     public DefaultRuleSetCatalog(IUserRuleSetStore? userStore = null)
     {
         // Every profile equals TAKAO_STANDARD except in the fields named here. SOKE_KEI uses
-        // IntegerYearsFixed luck start. NAKAMORI_KEI uses the NakamoriA layout with
-        // DecimalRoundedToNearest. SHU_GAKUIN uses NakamoriA. NIJUHACHIGEN_SEIOU uses
-        // NijuhachigenSeiouHonki hidden stems, and HONKI_SIMPLE uses HonkiOnly. TOUJI_SETSU uses
-        // TouziSetsu year boundaries. STRICT_RESEARCH uses SetsuiriTimeExactExperimental months
-        // with IntegerYearsFixed. ISOU_EXTENDED widens the isou scope. LIGHT_KANTEI uses HonkiOnly
+        // DaysDiv3Floor luck start. NAKAMORI_KEI uses the AltReference layout with
+        // DaysDiv3Ceil. SHU_GAKUIN uses AltReference. NIJUHACHIGEN_SEIOU uses
+        // NijuhachigenSeiou hidden stems, and HONKI_SIMPLE uses HonkiOnly. TOUJI_SETSU uses
+        // Touji year boundaries. STRICT_RESEARCH uses SetsuNoonStrict months
+        // with DaysDiv3Floor. ISOU_EXTENDED widens the isou scope. LIGHT_KANTEI uses HonkiOnly
         // and hides shugojin and energy. USER_DEFINED starts identical to the standard, and
-        // LuckDirectionMode and VoidLabelMode are the same everywhere.
+        // LuckDirection and VoidDisplay are the same everywhere.
         _ruleSets =
         [
             new RuleSetDescriptor(
@@ -49,16 +49,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "TAKAO_STANDARD",
                     DisplayName: "高尾系標準",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "SOKE_KEI",
@@ -69,16 +69,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "SOKE_KEI",
                     DisplayName: "宗家系",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.IntegerYearsFixed,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Floor,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "NAKAMORI_KEI",
@@ -89,16 +89,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "NAKAMORI_KEI",
                     DisplayName: "中森系参考",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.NakamoriA,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundedToNearest,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.AltReference,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Ceil,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "SHU_GAKUIN",
@@ -109,16 +109,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "SHU_GAKUIN",
                     DisplayName: "朱学院系",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.NakamoriA,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.AltReference,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "NIJUHACHIGEN_SEIOU",
@@ -129,16 +129,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "NIJUHACHIGEN_SEIOU",
                     DisplayName: "二十八元・四正専旺",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenSeiouHonki,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.NijuhachigenSeiou,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "HONKI_SIMPLE",
@@ -149,16 +149,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "HONKI_SIMPLE",
                     DisplayName: "本気のみ簡明",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.HonkiOnly,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.HonkiOnly,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "TOUJI_SETSU",
@@ -169,16 +169,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "TOUJI_SETSU",
                     DisplayName: "冬至説",
-                    YearBoundaryMode: YearBoundaryMode.TouziSetsu,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Touji,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "STRICT_RESEARCH",
@@ -189,16 +189,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "STRICT_RESEARCH",
                     DisplayName: "厳密節入り研究",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriTimeExactExperimental,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.IntegerYearsFixed,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuNoonStrict,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Floor,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "ISOU_EXTENDED",
@@ -209,16 +209,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "ISOU_EXTENDED",
                     DisplayName: "位相法拡張",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.ExtendedIncludingInternalNatalRelations,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.WithLuck,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "LIGHT_KANTEI",
@@ -229,16 +229,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "LIGHT_KANTEI",
                     DisplayName: "簡易鑑定",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.HonkiOnly,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.Hidden,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Hide,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.HonkiOnly,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.None,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Hide,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
 
             new RuleSetDescriptor(
                 "USER_DEFINED",
@@ -249,16 +249,16 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 new CalculationProfile(
                     RuleSetId: "USER_DEFINED",
                     DisplayName: "ユーザー定義",
-                    YearBoundaryMode: YearBoundaryMode.IccharistuAsDateBoundary,
-                    MonthBoundaryMode: MonthBoundaryMode.SetsuiriNotCountedInMonthBranch,
-                    HiddenStemMode: HiddenStemMode.NijuhachigenNissuuRatio,
-                    JintaiLayoutMode: JintaiLayoutMode.Takao,
-                    LuckDirectionMode: LuckDirectionMode.YangYinDayPillarGrouped,
-                    LuckStartMode: LuckStartMode.DecimalRoundUpIsCountedAsOneYear,
-                    ShugojinMode: ShugojinMode.ShowExpected,
-                    IsouScopeMode: IsouScopeMode.DaiunMonthYearToIdentityBranch,
-                    EnergyDisplayMode: EnergyDisplayMode.Show,
-                    VoidLabelMode: VoidLabelMode.KuuboSeijouSeiji)),
+                    YearBoundary: YearBoundaryMode.Risshun,
+                    MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+                    HiddenStem: HiddenStemMode.Nijuhachigen,
+                    JintaiLayout: JintaiLayoutMode.TakaoStandard,
+                    LuckDirection: LuckDirectionMode.YangMaleForward,
+                    LuckStart: LuckStartMode.DaysDiv3Round,
+                    Shugojin: ShugojinMode.ChokoReference,
+                    IsouScope: IsouScopeMode.NatalOnly,
+                    EnergyDisplay: EnergyDisplayMode.Show,
+                    VoidDisplay: VoidLabelMode.Tenchusatsu)),
         ];
 
         // The null-conditional skips Load when no store was supplied, leaving user null. With

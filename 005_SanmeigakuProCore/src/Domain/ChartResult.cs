@@ -33,7 +33,7 @@ public sealed record ChartResult(
     // 補助判定結果と五行バランス
     IReadOnlyList<IsouHit> IsouHits,
     IReadOnlyList<NayinRichinHit> NayinRichin,
-    ShugojinResult Shugojin,
+    ShugojinResult? Shugojin,
     IReadOnlyDictionary<string, double> ElementScores,
 
     // 大運と年運

@@ -2,7 +2,6 @@
  * Immutable result records for chart analysis; as records they compare by value, though their list
  * fields compare by reference.
  */
-using FortuneKit.Application;
 
 namespace SanmeigakuPro.Core.Domain;
 

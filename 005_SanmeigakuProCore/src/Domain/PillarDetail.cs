@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FortuneKit.Zodiac.Domain;
 
 namespace SanmeigakuPro.Core.Domain;
 

@@ -19,18 +19,18 @@ public static class FollowUpDetector
 {
     /// <summary>既定の算出プロファイル（calcProfile 未指定時に使う）。</summary>
     public static readonly CalculationProfile DefaultProfile = new(
-        ProfileId: "TAKAO_STANDARD",
-        Name: "高尾系標準",
-        YearBoundaryMode: YearBoundaryMode.Risshun,
-        MonthBoundaryMode: MonthBoundaryMode.SetsuDayNew,
-        HiddenStemMode: HiddenStemMode.Nijuhachigen,
-        JintaiLayoutMode: JintaiLayoutMode.TakaoStandard,
-        LuckDirectionMode: LuckDirectionMode.YangMaleForward,
-        LuckStartMode: LuckStartMode.DaysDiv3Round,
-        ShugojinMode: ShugojinMode.ChokoReference,
-        IsouScopeMode: IsouScopeMode.NatalOnly,
-        EnergyDisplayMode: EnergyDisplayMode.Show,
-        VoidLabelMode: VoidLabelMode.Tenchusatsu);
+        RuleSetId: "TAKAO_STANDARD",
+        DisplayName: "高尾系標準",
+        YearBoundary: YearBoundaryMode.Risshun,
+        MonthBoundary: MonthBoundaryMode.SetsuDayNew,
+        HiddenStem: HiddenStemMode.Nijuhachigen,
+        JintaiLayout: JintaiLayoutMode.TakaoStandard,
+        LuckDirection: LuckDirectionMode.YangMaleForward,
+        LuckStart: LuckStartMode.DaysDiv3Round,
+        Shugojin: ShugojinMode.ChokoReference,
+        IsouScope: IsouScopeMode.NatalOnly,
+        EnergyDisplay: EnergyDisplayMode.Show,
+        VoidDisplay: VoidLabelMode.Tenchusatsu);
 
     /// <summary>
     /// 今日から months か月先までの転機イベントを並べて返す。

@@ -6,7 +6,6 @@
  * period. Monthly switches come from each solar-term start, with the month pillar found through
  * SetsuMonthPillarResolver. Results are sorted by date, then by a fixed category rank.
  */
-using FortuneKit.Domain;
 using SanmeigakuPro.Core.Domain;
 
 namespace SanmeigakuPro.Core.Services;
@@ -153,7 +152,7 @@ public static class FortuneChangeTimelineBuilder
             // for.
             var tenMonth = Sexagenary.IsTenchusatsuBranch(chart.Tenchusatsu.GroupBranches, term.MonthBranch);
             var shusei = ShuseiCatalog.Star(chart.DayStem, monthP.Stem);
-            var jusei = JuseiCatalog.Star(chart.DayStem, term.MonthBranch).Jusei;
+            var jusei = JuseiCatalog.Star(chart.DayStem, term.MonthBranch).Star;
             events.Add(new ChangeEvent(date, "月運",
                 $"月運が{term.TermName}（{monthP.Kanji}）へ切り替わり",
                 $"{shusei}・{jusei}" + (tenMonth ? $"・{voidLabel}の月" : "")));

@@ -41,7 +41,7 @@ public static class LiveCockpitSnapshotBuilder
         // star, the stem for the main star.
         var isTen = Sexagenary.IsTenchusatsuBranch(chart.Tenchusatsu.GroupBranches, monthPillar.Branch);
         var shusei = ShuseiCatalog.Star(chart.DayStem, monthPillar.Stem);
-        var jusei = JuseiCatalog.Star(chart.DayStem, monthPillar.Branch).star;
+        var jusei = JuseiCatalog.Star(chart.DayStem, monthPillar.Branch).Star;
         var today = DateFortuneAnalyzer.Analyze(chart, asOf);
 
         return new CockpitSnapshot(currentLuck, thisYear, monthPillar, term.TermName, shusei, jusei, isTen, today);

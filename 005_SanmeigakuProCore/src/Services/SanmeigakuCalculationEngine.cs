@@ -30,7 +30,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
         var birth = profile.BirthDate;
         // The birth date is compared at 23:59:59 or at noon, by mode, so a term that begins on the
         // birth day counts as started only if it starts before that time.
-        var boundary = calc.MonthBoundary == MonthBoundaryMode.Midnight23
+        var boundary = calc.MonthBoundary == MonthBoundaryMode.SetsuDayNew
             ? birth.ToDateTime(new TimeOnly(23, 59, 59))
             : birth.ToDateTime(new TimeOnly(12, 0, 0));
 
@@ -41,7 +41,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
         if (boundary < risshun.StartJst) calcYear = birth.Year - 1;
 
         int yearForPillar;
-        if (calc.YearBoundary == YearBoundaryMode.SetsuIri)
+        if (calc.YearBoundary == YearBoundaryMode.Risshun)
         {
             yearForPillar = calcYear;
             if (birth == DateOnly.FromDateTime(risshun.StartJst))
@@ -126,7 +126,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
         };
         // The layout mode only swaps which hand gets the year hidden stem and which gets the day
         // hidden stem; head, chest and belly are fixed.
-        if (calc.JintaiLayout == JintaiLayoutMode.StandardLeftYear)
+        if (calc.JintaiLayout == JintaiLayoutMode.TakaoStandard)
         {
             jintai.Add(new("左手", ShuseiCatalog.Star(dayStem, leftHidden), $"年支蔵干（{leftHidden}）", Sexagenary.StemElement(leftHidden)));
             jintai.Add(new("右手", ShuseiCatalog.Star(dayStem, rightHidden), $"日支蔵干（{rightHidden}）", Sexagenary.StemElement(rightHidden)));
@@ -182,7 +182,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
             element[Sexagenary.StemElement(hidden)] += 0.5;
 
         // The protective stem assessment is null when the mode is off.
-        var shugojin = calc.Shugojin == ShugojinMode.On ? ShugojinAnalyzer.Assess(dayStem, monthPillar.Branch, element) : null;
+        var shugojin = calc.Shugojin == ShugojinMode.ChokoReference ? ShugojinAnalyzer.Assess(dayStem, monthPillar.Branch, element) : null;
 
         // 大運
         var (luckCycles, luckStartDescription) = BuildLuckCycles(profile, calc, yearPillar, monthPillar, dayPillar, previousTerm, nextTerm, birth, tenchusatsuBranches, warnings);
@@ -191,28 +191,28 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
         var annualFortunes = BuildAnnualFortunes(profile, dayStem, tenchusatsuBranches, currentYear);
 
         // BuildLuckCycles counts any gender other than Female as male, and this warning says so.
-        if (profile.Gender == FortuneKit.Domain.Gender.Unspecified)
+        if (profile.Gender == FortuneKit.Domain.Gender.Unknown)
             warnings.Add("性別が未指定のため、大運の順逆は男性（陽男順行）の規約で計算しています。");
 
-        // Fields left empty here are filled by the two with-expressions below; KokusenStar comes
+        // Fields left empty here are filled by the two with-expressions below; Kokusen comes
         // straight from the body stars.
         var result = new ChartResult(
             profile, calc, year, month, day,
-            ShukumeiStar: chestStarName,
-            ShukumeiHidden: chestHidden,
-            Jintai: jintai,
-            Jusei: jusei,
-            JuseiEnergySum: juseiEnergySum,
+            Genmei: chestStarName,
+            GenmeiStem: chestHidden,
+            JintaiStars: jintai,
+            JuseiEntries: jusei,
+            EnergyTotal: juseiEnergySum,
             Tenchusatsu: tenchusatsu,
-            Isou: isou,
-            Nayin: nayin,
+            IsouHits: isou,
+            NayinRichin: nayin,
             Shugojin: shugojin,
             ElementScores: element,
             LuckCycles: luckCycles,
             AnnualFortunes: annualFortunes,
-            LuckStartDescription: luckStartDescription,
+            LuckStartNote: luckStartDescription,
             Warnings: warnings,
-            CalculationProfileVersion: _solarTerms.MasterVersion,
+            MasterVersion: _solarTerms.MasterVersion,
             AbnormalKanshi: Array.Empty<AbnormalKanshiHit>(),
             ShukumeiChusatsu: new ShukumeiChusatsuInfo(
                 Array.Empty<string>(), "", Array.Empty<ShukumeiChusatsuEntry>(),
@@ -226,7 +226,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
             ShenStrength: new ShenStrength("", 0, 0, 0, 0, Array.Empty<JuseiStrengthRow>(), ""),
             DestinyScale: new DestinyScale(0, "", "", "", "", Array.Empty<int>()),
             SpecialPattern: new SpecialPattern(Array.Empty<SpecialPatternHit>(), false, ""),
-            KokusenStar: KokusenAnalyzer.Analyze(jintai));
+            Kokusen: KokusenAnalyzer.Analyze(jintai));
 
         // The first pass reads only the base chart, so the second pass must run after it and get
         // the advanced record.

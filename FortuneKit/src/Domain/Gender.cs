@@ -1,0 +1,3 @@
+namespace FortuneKit.Domain;
+
+public enum Gender { Unknown, Male, Female }
