@@ -181,13 +181,13 @@ public sealed class CsvSolarTermProvider : ISolarTermProvider
         {
             for (var i = 0; i < 12; i++)
             {
-                // 小寒 falls in January, so it is dated in the next calendar year while keeping the
-                // loop year in its Year field. Every generated term starts at 12:00.
+                // 小寒 falls in January, so it is dated and tagged with the next calendar year, as
+                // in the CSV. Every generated term starts at 12:00.
                 var calendarYear = months[i] == 1 ? year + 1 : year;
                 if (calendarYear <= 2101)
                 {
                     yield return new(
-                        year,
+                        calendarYear,
                         names[i],
                         new DateTime(calendarYear, months[i], days[i], 12, 0, 0),
                         i,

@@ -45,11 +45,21 @@ public static class SetsuMonthPillarResolver
         }
         catch (ArgumentOutOfRangeException)
         {
-            // A date outside the provider's range falls back to its first term instead of
-            // throwing.
-            term = solarTerms.Terms[0];
+            // A date before the provider's range falls in the month before its first term
+            // instead of throwing.
+            term = MonthBeforeFirstTerm(solarTerms, moment);
         }
         return (Resolve(solarTerms, term), term);
+    }
+
+    /// <summary>
+    /// 提供範囲の最初の節より前の日時は、最初の節の前月の節に属するとみなす。その節の実際の開始は範囲外なので、
+    /// 開始日時は指定日時に置く（立春前なら前年の年干で月干が出る）。
+    /// </summary>
+    internal static SetsuTerm MonthBeforeFirstTerm(ISolarTermProvider solarTerms, DateTime moment)
+    {
+        var first = solarTerms.Terms[0];
+        return solarTerms.Terms.First(t => t.SolarMonthIndex == (first.SolarMonthIndex + 11) % 12) with { Year = moment.Year, StartJst = moment };
     }
 }
 

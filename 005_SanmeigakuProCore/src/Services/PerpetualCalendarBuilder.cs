@@ -84,9 +84,8 @@ public static class PerpetualCalendarBuilder
         }
         catch (ArgumentOutOfRangeException)
         {
-            // When the lookup throws this exception, the first entry in Terms is used as the
-            // anchor.
-            anchor = solarTerms.Terms[0];
+            // A date before the first entry in Terms takes the month before that entry.
+            anchor = SetsuMonthPillarResolver.MonthBeforeFirstTerm(solarTerms, instant);
         }
 
         var monthBranch = anchor.MonthBranch;
