@@ -79,7 +79,7 @@ public static class AdvancedAnalysis
         var max = rows.Max(r => r.Count);
         var strongest = rows.Where(r => r.Count == max).Select(r => r.Group).ToArray();
         var missing = rows.Where(r => r.Count == 0).Select(r => r.Group).ToArray();
-        var summary = $"最も強い本能は{string.Join("・", strongest)}（{max}個）です。"
+        var summary = $"最も強い本能は{string.Join("・", strongest)}で、星が{max}個あります。"
             + (missing.Length == 0
                 ? "五本能がすべて揃い、場面に応じて手段を使い分けられるバランス型です。"
                 : $"{string.Join("・", missing)}の星を持たないため、その本能は意識して補うか、得意な人の力を借りると運が回りやすくなります。");
