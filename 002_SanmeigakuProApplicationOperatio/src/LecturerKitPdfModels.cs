@@ -19,7 +19,7 @@ public sealed record LecturerKitPdfRequest(
     IReadOnlyList<LecturerKitFieldDto> PillarFields,
     IReadOnlyList<LecturerKitFieldDto> JintaiFields,
     IReadOnlyList<LecturerKitFieldDto> JuseiFields,
-    LecturerKitFieldDto TenchusatsuField,
+    LecturerKitFieldDto? TenchusatsuField,
     IReadOnlyList<LecturerKitHintDto> HintSteps,
     IReadOnlyList<LecturerKitQuizDto> Quiz,
     string OutputDirectory,

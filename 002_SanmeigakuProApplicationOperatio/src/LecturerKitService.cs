@@ -1,7 +1,6 @@
 using System.Text.Json;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Practice;
-using FortuneKit.Application.Security;
 using FortuneKit.Domain;
 using SanmeigakuPro.Core.Domain;
 using SanmeigakuPro.Core.Services;

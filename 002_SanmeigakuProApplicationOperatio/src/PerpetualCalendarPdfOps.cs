@@ -8,7 +8,7 @@ namespace SanmeigakuPro.Application.Operations;
 public sealed record PerpetualCalendarPdfRequest(
     int Year,
     string OutputDirectory,
-    ChartResult PersonChart,
+    ChartResult? PersonChart,
     PractitionerProfile? Profile = null,
     bool IsTrial = false,
     string? DesignThemeId = null);

@@ -82,5 +82,5 @@ public sealed record PremiumBatchResultItem(
     string CustomerName,
     PremiumBatchKind Kind,
     bool Success,
-    string OutputPath,
+    string? OutputPath,
     string? Error);

@@ -13,8 +13,8 @@ public sealed record PrepSheetAppointmentInput(
     string Theme,
     string Status,
     string Memo,
-    ChartResult Chart,
-    CockpitSnapshot Snapshot,
-    string LastReadingSummary,
-    string LastCockpitNoteSummary,
+    ChartResult? Chart,
+    CockpitSnapshot? Snapshot,
+    string? LastReadingSummary,
+    string? LastCockpitNoteSummary,
     IReadOnlyList<ChangeEvent> RecentChanges);

@@ -25,7 +25,7 @@ public static class SnsCardFileNaming
         // Any template value without its own arm falls back to "kyo-kanshi".
         var t = template switch
         {
-            SnsCardTemplateKind.TodayBorn => "kyo-umare",
+            SnsCardTemplateKind.BornToday => "kyo-umare",
             SnsCardTemplateKind.WeekCalendar => "konshu-koyomi",
             _ => "kyo-kanshi",
         };

@@ -1,8 +1,6 @@
 /*
  * Positional record: scores with identical field values compare equal, and fields are init-only.
  */
-using SanmeigakuPro.Core.Theme;
-
 namespace SanmeigakuPro.Application.Operations;
 
 public sealed record ThemeYearScore(
