@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace FortuneKit.Wpf.Views;
+
+public partial class AiAssistantView : UserControl
+{
+    public AiAssistantView()
+    {
+        InitializeComponent();
+    }
+}
