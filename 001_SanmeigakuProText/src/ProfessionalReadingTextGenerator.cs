@@ -119,9 +119,9 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             sb.AppendLine($"・{j.Period}＝{j.Star}（{j.Energy}点）：{ReadingMaster.JuseiInPeriod(j.Period, j.Star)}そのエネルギー（{j.Energy}点）が土台になります。");
         }
 
-        // Points are shown only in the Points display mode. In any other mode the total and the
+        // Points are shown only in the Show display mode. In any other mode the total and the
         // three-period shape sentence are omitted entirely.
-        if (chart.Profile.EnergyDisplay == EnergyDisplayMode.Points)
+        if (chart.Profile.EnergyDisplay == EnergyDisplayMode.Show)
         {
             sb.AppendLine($"三期合計のエネルギーは{chart.EnergyTotal}点（{EnergyBand(chart.ShenStrength.Verdict)}）。{EnergyAdvice(chart.ShenStrength.Verdict)}");
             // EnergyShape gets the three period energies in chronological order, early, middle and
@@ -523,9 +523,9 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         LuckCycle? currentLuck = chart.LuckCycles.FirstOrDefault(l => currentAge >= l.StartAge && currentAge <= l.EndAge);
         foreach (var l in chart.LuckCycles.Take(6))
         {
-            // Energy points are appended only in Points mode, and the void marker only for cycles
+            // Energy points are appended only in Show mode, and the void marker only for cycles
             // flagged IsTenchusatsu.
-            sb.AppendLine($"・{l.StartAge}〜{l.EndAge}歳 {l.Pillar.Kanji}（{l.Shusei}・{l.Jusei}{(chart.Profile.EnergyDisplay == EnergyDisplayMode.Points ? $"{l.JuseiEnergy}点" : "")}）" +
+            sb.AppendLine($"・{l.StartAge}〜{l.EndAge}歳 {l.Pillar.Kanji}（{l.Shusei}・{l.Jusei}{(chart.Profile.EnergyDisplay == EnergyDisplayMode.Show ? $"{l.JuseiEnergy}点" : "")}）" +
                           $"{(l.IsTenchusatsu ? $"＝{chart.Profile.VoidLabel}の大運" : "")}");
         }
         // Peak and rest are chosen from all cycles, not just the six listed above. Ties go to the

@@ -49,9 +49,9 @@ public static class ReadingMaster
     };
 
     /// <summary>
-    /// Picks one of four life-shape texts by comparing the three period energies. The comparisons
-    /// are strict, so ties decide the outcome: (3,5,5) reaches the middle-peak text, and (5,3,5)
-    /// reaches the balanced text.
+    /// Picks one of five life-shape texts by comparing the three period energies, with the same
+    /// tests as MeishikiStructureAnalysis.BuildDestinyScale so both lines of a report agree:
+    /// (3,5,5) reaches the middle-peak text, (5,3,5) the two-peak text and (4,4,4) the balanced one.
     /// </summary>
     public static string EnergyShape(int early, int middle, int late)
     {
@@ -63,10 +63,12 @@ public static class ReadingMaster
         // reaches the balanced text at the end.
         if (early > middle && early > late)
             return "若い頃にエネルギーが高い早咲きの型です。初年期の勢いを活かして種をまき、中年以降は質と継続で守りに入ると安定します";
-        // Middle wins every tie it shares, including all three being equal, such as (4,4,4). The
-        // balanced text is therefore reached only when early and late tie above middle.
-        return middle >= early && middle >= late
+        // Middle wins every tie it shares above one of the others. Early and late tied above
+        // middle give the two-peak text; all three equal give the balanced text.
+        return middle >= early && middle >= late && middle > Math.Min(early, late)
             ? "働き盛りの中年期にエネルギーが集まる充実型です。30〜50代の働き盛りに勝負所を置くと、力を出し切れます"
+            : middle < Math.Max(early, late)
+            ? "初年期と晩年期にエネルギーの山がある両翼型です。中年期は内に力をためる充電の時期と捉えると、晩年の山が高くなります"
             : "三期のエネルギーが比較的均等で、生涯を通じて安定して力を出せる型です。波が穏やかな分、長距離走の強みがあります";
     }
 
@@ -108,13 +110,13 @@ public static class ReadingMaster
         "天貴星" => "品よく学びながら役割を背負って成長",
         "天恍星" => "夢や憧れに引かれて居場所を探",
         "天南星" => "勢いよく前へ出て批判も恐れず挑戦",
-        "天禄星" => "地に足をつけて着実に積み上げ",
-        "天将星" => "重い責任を引き受けて中心に立",
+        "天禄星" => "地に足をつけて着実に努力",
+        "天将星" => "重い責任を引き受けて中心で活躍",
         "天堂星" => "一歩引いた落ち着きで物事を見渡",
-        "天胡星" => "感性が研ぎ澄まされて美や直感に親しむ",
+        "天胡星" => "感性を研ぎ澄ませて美や直感を大切に",
         "天極星" => "流れに身をゆだねて静かに充電",
-        "天庫星" => "ひとつの道を深く掘り下げ",
-        "天馳星" => "目まぐるしく動いて駆け抜け",
+        "天庫星" => "ひとつの道を深く探究",
+        "天馳星" => "目まぐるしく動き回って多忙に過ご",
         _ => "過ご"
     };
 

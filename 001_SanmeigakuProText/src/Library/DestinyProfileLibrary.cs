@@ -7,7 +7,6 @@
  * method, which yields null on an unknown key, or read a whole table through the matching Entries
  * property. No shown code changes a table after it is built.
  */
-using SanmeigakuPro.Application.UseCases;
 
 namespace SanmeigakuPro.Text.Library;
 
