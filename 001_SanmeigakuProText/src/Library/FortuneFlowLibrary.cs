@@ -17,22 +17,22 @@ public static class FortuneFlowLibrary
         .Select(star => new PremiumLibraryEntry(
             "年運×十大主星", star + "|年運", $"年運：{star}の年",
             $"{star}が巡る年は、{ReadingMaster.StarEssence(star)}が表に出やすい一年です。" +
-            $"{ShuseiCatalog.StarGroup(star)}の気が動くため、{ShuseiCatalog.Meaning(star)}という面を意識すると流れに乗れます。" +
-            $"{ReadingMaster.StarAdvice(star)}。"))
+            $"{ReadingMaster.StarAdvice(star)}。" +
+            $"{ShuseiCatalog.StarGroup(star)}の気が動く年でもあり、「{ShuseiCatalog.Meaning(star)}」という面を意識すると流れに乗れます。"))
         .ToDictionary(e => e.Key, StringComparer.Ordinal);
 
     private static readonly Dictionary<string, PremiumLibraryEntry> AnnualJuseiTable = JuseiPhaseLibrary.Stars
         .Select(s => new PremiumLibraryEntry(
             "年運×十二大従星", s.Star + "|年運", $"年運：{s.Star}のエネルギー",
-            $"{s.Star}（{s.Score}点）が巡る年は、その気が一年の過ごし方を彩ります。" +
-            $"{s.Star}は{JuseiCatalog.Meaning(s.Star)}。{JuseiPhaseLibrary.EnergyTone(s.Star)}"))
+            $"{s.Star}（{s.Score}点）のエネルギーが巡る年です。{JuseiPhaseLibrary.EnergyTone(s.Star)}" +
+            $"{s.Star}は{JuseiCatalog.Meaning(s.Star)}。その気が一年の過ごし方を彩ります。"))
         .ToDictionary(e => e.Key, StringComparer.Ordinal);
 
     private static readonly Dictionary<string, PremiumLibraryEntry> ShuseiDecadeTable = ShuseiCatalog.AllStars
         .Select(star => new PremiumLibraryEntry(
             "十大主星×大運10年テーマ", star + "|大運", "大運10年テーマ：" + star,
             $"{star}の大運は、{ReadingMaster.StarEssence(star)}が試される10年です。" +
-            $"{ShuseiCatalog.Meaning(star)}。{ReadingMaster.StarAdvice(star)}。"))
+            $"その核にあるのは「{ShuseiCatalog.Meaning(star)}」です。{ReadingMaster.StarAdvice(star)}。"))
         .ToDictionary(e => e.Key, StringComparer.Ordinal);
 
     private static readonly Dictionary<string, PremiumLibraryEntry> ShugojinStemTable = Sexagenary.Stems

@@ -23,7 +23,7 @@ public static class JuseiPhaseLibrary
     private static readonly Dictionary<string, PremiumLibraryEntry> PhaseTable = Stars
         .SelectMany(s => Periods.Select(period => new PremiumLibraryEntry(
             "十二大従星×人生三期", s.Star + "|" + period, $"{period}の{s.Star}",
-            $"{period}に{s.Star}を持つ方は、{ReadingMaster.JuseiInPeriod(period, s.Star)}そのエネルギー（{s.Score}点）が次の時期への土台になります。" +
+            $"{period}に{s.Star}を持つ方は、{ReadingMaster.JuseiInPeriod(period, s.Star)}そのエネルギー（{s.Score}点）がこの時期の土台になります。" +
             $"{s.Star}は{JuseiCatalog.Meaning(s.Star)}。{EnergyTone(s.Star)}")))
         .ToDictionary(e => e.Key, StringComparer.Ordinal);
 

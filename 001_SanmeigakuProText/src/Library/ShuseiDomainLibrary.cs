@@ -26,10 +26,10 @@ public static class ShuseiDomainLibrary
     private static string Body(string star, string domain) => domain switch
     {
         "恋愛・結婚" => $"{star}を持つ方の恋愛・結婚は、{ReadingMaster.StarForTheme(star, "恋愛")}。パートナーとの関係でも、{ReadingMaster.StarEssence(star)}が持ち味になります。",
-        "仕事・適職" => $"{ReadingMaster.StarForTheme(star, "仕事")}。{ShuseiCatalog.Meaning(star)}が、働き方の土台になります。",
+        "仕事・適職" => $"{ReadingMaster.StarForTheme(star, "仕事")}。「{ShuseiCatalog.Meaning(star)}」という持ち味が、働き方の土台になります。",
         "健康・体調管理" => $"{star}は{ShuseiCatalog.StarElement(star)}の気の星で、五行の対応では{ReadingMaster.ElementBody(ShuseiCatalog.StarElement(star))}に疲れが出やすいとされます（体質の目安であり医療診断ではありません）。{ReadingMaster.StarForTheme(star, "健康")}。",
         "金運" => $"{ReadingMaster.StarForTheme(star, "金運")}。{star}の{ReadingMaster.StarEssence(star)}が、お金との付き合い方にも表れます。",
-        "対人関係" => $"人との関わりでは、{ReadingMaster.StarEssence(star)}が表に出ます。{ShuseiCatalog.StarGroup(star)}の星として、{ShuseiCatalog.Meaning(star)}という面が、相手によって長所にも摩擦の種にもなります。",
+        "対人関係" => $"人との関わりでは、{ReadingMaster.StarEssence(star)}が表に出ます。{ShuseiCatalog.StarGroup(star)}の星として、「{ShuseiCatalog.Meaning(star)}」という面が、相手によって長所にも摩擦の種にもなります。",
         _ => $"{star}は{ShuseiCatalog.StarGroup(star)}の星です。{ReadingMaster.StarAdvice(star)}。",
     };
 }

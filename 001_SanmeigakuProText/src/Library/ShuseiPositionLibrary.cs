@@ -26,6 +26,6 @@ public static class ShuseiPositionLibrary
         "十大主星×人体星図", star + "|" + position, $"{position}の{star}",
         $"{position}は{ReadingMaster.PositionMeaning(position)}を表す場所です。" +
         $"ここに{star}を持つ方は、この場面で{ReadingMaster.StarEssence(star)}が表に出ます。" +
-        $"{star}は{ShuseiCatalog.StarGroup(star)}の星で、{ShuseiCatalog.Meaning(star)}が本質です。" +
+        $"{star}は{ShuseiCatalog.StarGroup(star)}の星で、その本質は「{ShuseiCatalog.Meaning(star)}」です。" +
         $"{ReadingMaster.StarAdvice(star)}。");
 }
