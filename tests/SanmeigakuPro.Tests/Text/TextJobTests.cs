@@ -87,9 +87,9 @@ public sealed class TextJobTests : IDisposable
         var pillars = Enumerable.Range(1, 60).Select(Sexagenary.PillarFromIndex).ToList();
         var hits = pillars.SelectMany(p => IsouAnalyzer.AnalyzeAgainstFull(y, m, d, "年運", p).Select(h => (h.Kind, h.Note)))
             .Concat(pillars.SelectMany(p => NayinRichinAnalyzer.AnalyzeAgainst(y, m, d, "年運", p).Select(h => (h.Kind, h.Note))))
-            .Concat(pillars.SelectMany(p => IsouAnalyzer.Analyze(p, p, y).Select(h => (h.Kind, h.Note))))
+            .Concat(pillars.SelectMany(p => pillars.SelectMany(q => IsouAnalyzer.Analyze(p, q, y))).Select(h => (h.Kind, h.Note)))
             .ToList();
-        Assert.Contains(hits, h => h.Kind == "刑");
+        Assert.Contains(hits, h => h.Note.StartsWith("子卯の刑"));
         foreach (var (kind, note) in hits)
         {
             var technique = IsouComboLibrary.ResolveTechnique(kind, note);
