@@ -491,10 +491,10 @@ namespace SanmeigakuPro.Desktop {
             string presentationTheme = TryGetArgValue(Environment.GetCommandLineArgs(), "--present-theme");
             if (presentationTheme != null) {
                 shell.Presentation.SelectedTheme = presentationTheme.Trim().ToLowerInvariant() switch {
-                    "year" or "this-year" or "thisyear" => PresentationTheme.ThisYear,
+                    "year" or "this-year" or "thisyear" => PresentationTheme.ThisYearFortune,
                     "luck" or "luck-flow" or "luckflow" => PresentationTheme.LuckFlow,
                     "calendar" or "tenchusatsu" => PresentationTheme.TenchusatsuCalendar,
-                    _ => PresentationTheme.Overview,
+                    _ => PresentationTheme.JintaiChart,
                 };
             }
             string cosmicMode = TryGetArgValue(Environment.GetCommandLineArgs(), "--cosmic-mode");
@@ -513,7 +513,7 @@ namespace SanmeigakuPro.Desktop {
 
             ReportExportKind kind = (kindText ?? "").Trim().ToLowerInvariant() switch {
                 "summary" or "digest" or "要約" or "要約版" => ReportExportKind.Summary,
-                "annual" or "年運" => ReportExportKind.Annual,
+                "annual" or "年運" => ReportExportKind.AnnualFortune,
                 "相性" or "compatibility" => ReportExportKind.Compatibility,
                 "一生" or "lifetime" or "lifelong" => ReportExportKind.Lifetime,
                 _ => ReportExportKind.Standard,
@@ -598,6 +598,7 @@ namespace SanmeigakuPro.Desktop {
 
             string resultFileName = kind switch {
                 ReportExportKind.Summary => "sample-summary-pdf-result.json",
+                ReportExportKind.AnnualFortune => "sample-annual-pdf-result.json",
                 ReportExportKind.Lifetime => "sample-lifetime-pdf-result.json",
                 ReportExportKind.Compatibility => "sample-compatibility-pdf-result.json",
                 _ => "sample-standard-pdf-result.json",
@@ -1105,7 +1106,7 @@ namespace SanmeigakuPro.Desktop {
                     try {
                         string outputFile;
                         switch (kind) {
-                            case PremiumBatchKind.KaiunTecho: {
+                            case PremiumBatchKind.Techo: {
                                 List<MonthlyFortuneRow> monthlyRows = engine.BuildMonthlyFortunes(chart, year - 1).Concat(engine.BuildMonthlyFortunes(chart, year)).ToList();
                                 AnnualFortune annual = engine.BuildAnnualFortuneRange(chart, year, 1)[0];
                                 var calendarSvgs = new List<string>(12);
@@ -1116,7 +1117,7 @@ namespace SanmeigakuPro.Desktop {
                                 outputFile = techoExporter.Export(new KaiunTechoPdfRequest(customer.DisplayName, year, chart, monthlyRows, annual, calendarSvgs, outputPath, null, false, null)).OutputPath;
                                 break;
                             }
-                            case PremiumBatchKind.DiffReport: {
+                            case PremiumBatchKind.Diff: {
                                 ReadingSessionDto lastSession = listReadingSessions.ExecuteAsync(customer.CustomerId, 1, CancellationToken.None).GetAwaiter().GetResult().FirstOrDefault();
                                 bool hasPreviousSession = lastSession != null;
                                 DateOnly from = hasPreviousSession ? DateOnly.FromDateTime(lastSession.CreatedAt.LocalDateTime) : today.AddMonths(-6);
@@ -1125,7 +1126,7 @@ namespace SanmeigakuPro.Desktop {
                                 outputFile = diffExporter.Export(new DiffReportPdfRequest(customer.DisplayName, from, today, hasPreviousSession, pastEvents, upcomingEvents, outputPath, null, false, null)).OutputPath;
                                 break;
                             }
-                            case PremiumBatchKind.MonthlyDeepReport: {
+                            case PremiumBatchKind.Monthly: {
                                 List<MonthlyFortuneRow> monthlyRows = engine.BuildMonthlyFortunes(chart, year - 1).Concat(engine.BuildMonthlyFortunes(chart, year)).ToList();
                                 outputFile = monthlyExporter.Export(new MonthlyDeepReportPdfRequest(customer.DisplayName, year, chart, monthlyRows, outputPath, null, false, null)).OutputPath;
                                 break;
@@ -1188,9 +1189,9 @@ namespace SanmeigakuPro.Desktop {
             DateOnly date = DateOnly.TryParse(dateText, out DateOnly parsedDate) ? parsedDate : DateOnly.FromDateTime(DateTime.Now);
 
             SnsCardTemplateKind template = (templateText ?? "1").Trim() switch {
-                "2" => SnsCardTemplateKind.Template2,
-                "3" => SnsCardTemplateKind.Template3,
-                _ => SnsCardTemplateKind.Template1,
+                "2" => SnsCardTemplateKind.BornToday,
+                "3" => SnsCardTemplateKind.WeekCalendar,
+                _ => SnsCardTemplateKind.TodayKanji,
             };
             string sizeKey = (sizeText ?? "square").Trim().ToLowerInvariant();
             SnsCardSizeKind size = sizeKey is "portrait" or "tate" or "縦長" ? SnsCardSizeKind.Portrait : SnsCardSizeKind.Square;
@@ -1221,7 +1222,7 @@ namespace SanmeigakuPro.Desktop {
             Gender gender = (genderText ?? "").Trim().ToLowerInvariant() switch {
                 "female" or "女" => Gender.Female,
                 "male" or "男" => Gender.Male,
-                _ => Gender.Unspecified,
+                _ => Gender.Unknown,
             };
             provider.GetRequiredService<InitializeCustomerStoreUseCase>().ExecuteAsync(CancellationToken.None).GetAwaiter().GetResult();
             CustomerDetailDto customer = provider.GetRequiredService<CreateCustomerUseCase>()
@@ -1262,33 +1263,33 @@ namespace SanmeigakuPro.Desktop {
         private static void ApplyScreen(ShellViewModel shell, string screen) {
             string key = screen.ToLowerInvariant();
             shell.SelectedScreen = key switch {
-                "diagnostics" or "first-run" => AppScreen.Diagnostics,
-                "activation" or "manual-activation" => AppScreen.Activation,
+                "diagnostics" or "first-run" => AppScreen.FirstRunDiagnostics,
+                "activation" or "manual-activation" => AppScreen.ManualActivation,
                 "dashboard" => AppScreen.Dashboard,
-                "customers" or "customer" => AppScreen.Customers,
-                "intake" => AppScreen.Intake,
-                "workbench" or "meishiki" or "jintai" or "chart" => AppScreen.Workbench,
+                "customers" or "customer" => AppScreen.CustomerManagement,
+                "intake" => AppScreen.IntakeExecution,
+                "workbench" or "meishiki" or "jintai" or "chart" => AppScreen.ChartWorkbench,
                 "learning" or "study" or "gakushu" => AppScreen.Learning,
-                "tenchusatsu" or "details" or "isou" => AppScreen.Details,
-                "techniques" or "advanced" or "kaiun" => AppScreen.Techniques,
-                "rokushin" or "aptitude" or "kanmei" or "life" => AppScreen.Aptitude,
-                "structure" or "shukumei" or "strength" or "destiny" => AppScreen.Structure,
+                "tenchusatsu" or "details" or "isou" => AppScreen.ChartDetails,
+                "techniques" or "advanced" or "kaiun" => AppScreen.AdvancedTechniques,
+                "rokushin" or "aptitude" or "kanmei" or "life" => AppScreen.LifeReading,
+                "structure" or "shukumei" or "strength" or "destiny" => AppScreen.DestinyAnalysis,
                 "cosmic" or "wheel" or "uchuban" or "cosmic-wheel" => AppScreen.CosmicWheel,
-                "cycles" or "fortune" => AppScreen.Cycles,
-                "comparison" or "ruleset" => AppScreen.Comparison,
+                "cycles" or "fortune" => AppScreen.FortuneCycles,
+                "comparison" or "ruleset" => AppScreen.RuleSetComparison,
                 "compatibility" => AppScreen.Compatibility,
-                "editor" or "reading-editor" => AppScreen.ReadingEditor,
-                "pdf" => AppScreen.Pdf,
+                "editor" or "reading-editor" => AppScreen.ReadingTextEditor,
+                "pdf" => AppScreen.PdfReport,
                 "ruleset-settings" => AppScreen.RuleSetSettings,
-                "master-data" or "master" => AppScreen.MasterData,
+                "master-data" or "master" => AppScreen.MasterDataManagement,
                 "practice" or "appointments" => AppScreen.Practice,
-                "assistant" or "chat" or "ai-assistant" or "ai" => AppScreen.Assistant,
+                "assistant" or "chat" or "ai-assistant" or "ai" => AppScreen.AiAssistant,
                 "settings" => AppScreen.Settings,
                 "studio" or "report-studio" => AppScreen.ReportStudio,
                 "perpetual" or "calendar" or "manreki" or "perpetual-calendar" => AppScreen.PerpetualCalendar,
                 "cockpit" or "live" or "live-cockpit" => AppScreen.LiveCockpit,
                 "bunko" or "library" or "library-viewer" => AppScreen.LibraryViewer,
-                "mail-pack" or "mailpack" or "mail" => AppScreen.MailPack,
+                "mail-pack" or "mailpack" or "mail" => AppScreen.MailReadingPack,
                 "lecturer" or "lecturer-kit" or "kit" => AppScreen.LecturerKit,
                 "follow-up" or "followup" or "follow" or "followup-center" => AppScreen.FollowUpCenter,
                 "studio-sns" or "sns-studio" or "sns" => AppScreen.SnsStudio,
@@ -1299,7 +1300,7 @@ namespace SanmeigakuPro.Desktop {
                 "relationship" or "theme-relationship" => AppScreen.ThemeRelationship,
                 "career" or "theme-career" => AppScreen.ThemeCareer,
                 "moving" or "theme-moving" => AppScreen.ThemeMoving,
-                _ => AppScreen.Workbench,
+                _ => AppScreen.ChartWorkbench,
             };
             if (shell.SelectedScreen == AppScreen.FollowUpCenter) {
                 shell.RefreshFollowUpCenterCommand.Execute(null);

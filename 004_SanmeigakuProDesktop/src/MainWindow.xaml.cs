@@ -68,7 +68,7 @@ public partial class MainWindow : FluentWindow
         PageHost.Content = view;
         if (view is ChartView chart)
         {
-            // Uses the original screen rather than the mapped one, so, for example, Timeline opens
+            // Uses the original screen rather than the mapped one, so, for example, ChartDetails opens
             // tab 1 of the shared ChartView.
             chart.SelectTabFor(screen);
             // 開いた時点の資料（宇宙盤）モードを反映する
@@ -147,11 +147,12 @@ public partial class MainWindow : FluentWindow
 
     private FrameworkElement ResolveView(AppScreen screen)
     {
-        // タイムライン〜宇宙盤は ChartView のタブとして表示する。
+        // 位相法・天中殺〜宇宙盤は ChartView のタブとして表示する。
         var viewScreen = screen switch
         {
-            >= AppScreen.Timeline and <= AppScreen.CosmicWheel => AppScreen.Detail,
-            AppScreen.Glossary => AppScreen.RuleSet,
+            AppScreen.ChartDetails or AppScreen.AdvancedTechniques or AppScreen.LifeReading
+                or AppScreen.DestinyAnalysis or AppScreen.CosmicWheel => AppScreen.ChartWorkbench,
+            AppScreen.MasterDataManagement => AppScreen.RuleSetSettings,
             _ => screen
         };
         if (_views.TryGetValue(viewScreen, out var view))
@@ -164,39 +165,39 @@ public partial class MainWindow : FluentWindow
         // visits reuse it without checking the edition again.
         view = viewScreen switch
         {
-            AppScreen.FirstRun => new FirstRunView(),
-            AppScreen.Activation => new ActivationView(),
+            AppScreen.FirstRunDiagnostics => new FirstRunView(),
+            AppScreen.ManualActivation => new ActivationView(),
             AppScreen.Dashboard => new DashboardView(),
-            AppScreen.Customers => new CustomersView(),
-            AppScreen.Intake => new IntakeView(),
-            AppScreen.Detail => new ChartView(),
+            AppScreen.CustomerManagement => new CustomersView(),
+            AppScreen.IntakeExecution => new IntakeView(),
+            AppScreen.ChartWorkbench => new ChartView(),
             AppScreen.Learning => new LearningView(),
-            AppScreen.Fortune => new FortuneView(),
-            AppScreen.Comparison => new ComparisonView(),
+            AppScreen.FortuneCycles => new FortuneView(),
+            AppScreen.RuleSetComparison => new ComparisonView(),
             AppScreen.Compatibility => new CompatibilityView(),
-            AppScreen.Editor => new EditorView(),
-            AppScreen.Pdf => new PdfView(),
-            AppScreen.RuleSet => new RuleSetView(),
+            AppScreen.ReadingTextEditor => new EditorView(),
+            AppScreen.PdfReport => new PdfView(),
+            AppScreen.RuleSetSettings => new RuleSetView(),
             AppScreen.Practice => new PracticeView(),
             // 顧問は既定有効（Premium ゲートは使わない）。
-            AppScreen.Consultant => new AiAssistantView(),
+            AppScreen.AiAssistant => new AiAssistantView(),
             AppScreen.SocialPost => new SocialPostView(),
             AppScreen.Settings => new SettingsView(),
-            AppScreen.PremiumReportStudio when AppEdition.IsPremium => new ReportStudioView(),
-            AppScreen.PremiumCalendarDiary when AppEdition.IsPremium => new PerpetualCalendarView(),
-            AppScreen.PremiumLiveCockpit when AppEdition.IsPremium => new LiveCockpitView(),
-            AppScreen.PremiumLibraryViewer when AppEdition.IsPremium => new LibraryViewerView(),
-            AppScreen.PremiumMailPack when AppEdition.IsPremium => new MailReadingPackView(),
-            AppScreen.PremiumLecturerKit when AppEdition.IsPremium => new LecturerKitView(),
-            AppScreen.PremiumFollowUpCenter when AppEdition.IsPremium => new FollowUpCenterView(),
-            AppScreen.PremiumSnsStudio when AppEdition.IsPremium => new SnsStudioView(),
-            AppScreen.PremiumPresentationMode when AppEdition.IsPremium => new PresentationModeView(),
-            AppScreen.PremiumThemeLifeMap when AppEdition.IsPremium => new ThemeLifeMapView(),
-            AppScreen.PremiumThemeWealth when AppEdition.IsPremium => new ThemeWealthView(),
-            AppScreen.PremiumThemeHealth when AppEdition.IsPremium => new ThemeHealthView(),
-            AppScreen.PremiumThemeRelationship when AppEdition.IsPremium => new ThemeRelationshipView(),
-            AppScreen.PremiumThemeCareer when AppEdition.IsPremium => new ThemeCareerView(),
-            AppScreen.PremiumThemeMoving when AppEdition.IsPremium => new ThemeMovingView(),
+            AppScreen.ReportStudio when AppEdition.IsPremium => new ReportStudioView(),
+            AppScreen.PerpetualCalendar when AppEdition.IsPremium => new PerpetualCalendarView(),
+            AppScreen.LiveCockpit when AppEdition.IsPremium => new LiveCockpitView(),
+            AppScreen.LibraryViewer when AppEdition.IsPremium => new LibraryViewerView(),
+            AppScreen.MailReadingPack when AppEdition.IsPremium => new MailReadingPackView(),
+            AppScreen.LecturerKit when AppEdition.IsPremium => new LecturerKitView(),
+            AppScreen.FollowUpCenter when AppEdition.IsPremium => new FollowUpCenterView(),
+            AppScreen.SnsStudio when AppEdition.IsPremium => new SnsStudioView(),
+            AppScreen.PresentationMode when AppEdition.IsPremium => new PresentationModeView(),
+            AppScreen.ThemeLifeMap when AppEdition.IsPremium => new ThemeLifeMapView(),
+            AppScreen.ThemeWealth when AppEdition.IsPremium => new ThemeWealthView(),
+            AppScreen.ThemeHealth when AppEdition.IsPremium => new ThemeHealthView(),
+            AppScreen.ThemeRelationship when AppEdition.IsPremium => new ThemeRelationshipView(),
+            AppScreen.ThemeCareer when AppEdition.IsPremium => new ThemeCareerView(),
+            AppScreen.ThemeMoving when AppEdition.IsPremium => new ThemeMovingView(),
             _ => new DashboardView()
         };
 

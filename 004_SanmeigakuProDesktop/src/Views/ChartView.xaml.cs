@@ -1,6 +1,6 @@
 /*
- * Chart screen with six tabs. MainWindow uses one instance of it for the detail screen and for
- * every screen from Timeline to CosmicWheel. The cosmic-wheel tab opens only in the premium
+ * Chart screen with six tabs. MainWindow uses one instance of it for the workbench screen and for
+ * every screen from ChartDetails to CosmicWheel. The cosmic-wheel tab opens only in the premium
  * edition. The wheel mode is set through two radio buttons: setting IsChecked raises Checked, and
  * the handler updates the diagram, the notes and the relation card to match.
  */
@@ -24,14 +24,14 @@ public partial class ChartView : UserControl
     /// <summary>ナビゲーションで開かれた画面に合わせて、資料のチャートタブを選択する。</summary>
     public void SelectTabFor(AppScreen screen)
     {
-        // For example, YearFortune selects tab 2 and unlisted screens select tab 0. CosmicWheel
+        // For example, AdvancedTechniques selects tab 2 and unlisted screens select tab 0. CosmicWheel
         // asks for tab 5, which ResolveIndex turns into 0 outside the premium edition.
         ChartTabs.SelectedIndex = ResolveIndex(screen switch
         {
-            AppScreen.Timeline => 1,
-            AppScreen.YearFortune => 2,
-            AppScreen.VariationExplorer => 3,
-            AppScreen.Lineage => 4,
+            AppScreen.ChartDetails => 1,
+            AppScreen.AdvancedTechniques => 2,
+            AppScreen.LifeReading => 3,
+            AppScreen.DestinyAnalysis => 4,
             AppScreen.CosmicWheel => 5,
             _ => 0
         });

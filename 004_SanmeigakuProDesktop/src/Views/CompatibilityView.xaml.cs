@@ -5,7 +5,6 @@ using System.Windows.Controls;
 
 using Microsoft.Extensions.DependencyInjection;
 
-using SanmeigakuPro.Desktop.ViewModels;
 
 namespace SanmeigakuPro.Desktop.Views;
 

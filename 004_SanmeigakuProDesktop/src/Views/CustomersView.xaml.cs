@@ -2,7 +2,6 @@
  * Loads the customer list screen's layout; everything else lives in XAML bindings.
  */
 using System.Windows.Controls;
-using SanmeigakuPro.Desktop.ViewModels;
 
 namespace SanmeigakuPro.Desktop.Views;
 

@@ -2,7 +2,6 @@
  * Loads the first-run setup screen's layout and adds no behaviour of its own.
  */
 using System.Windows.Controls;
-using SanmeigakuPro.Desktop.ViewModels;
 
 namespace SanmeigakuPro.Desktop.Views;
 

@@ -4,7 +4,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using SanmeigakuPro.Desktop.ViewModels;
 
 namespace SanmeigakuPro.Desktop.Views;
 

@@ -2,7 +2,6 @@
  * Loads the intake form's layout; the code-behind holds no other logic.
  */
 using System.Windows.Controls;
-using SanmeigakuPro.Desktop.ViewModels;
 
 namespace SanmeigakuPro.Desktop.Views;
 

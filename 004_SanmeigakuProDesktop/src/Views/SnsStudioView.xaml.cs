@@ -67,7 +67,7 @@ public partial class SnsStudioView : UserControl
         }
 
         var studio = shell.SnsStudio;
-        var (targetWidth, targetHeight) = studio.SelectedSize == SnsCardSizeKind.StorySlim1080x1920
+        var (targetWidth, targetHeight) = studio.SelectedSize == SnsCardSizeKind.Portrait
             ? (1080d, 1920d)
             : (1080d, 1080d);
         // Both sizes are 1080 wide, so scale is 340/1080, about 0.315: a square shows 340 by 340,
