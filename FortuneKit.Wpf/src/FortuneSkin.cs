@@ -11,7 +11,7 @@ public static class FortuneSkin
 {
     public static bool IsActive { get; private set; }
 
-    public static void Apply(Application application)
+    public static void Apply(System.Windows.Application application)
     {
         if (IsActive) return;
         application.Resources.MergedDictionaries.Add(new ResourceDictionary
