@@ -21,3 +21,12 @@ public sealed record ReadingHistoryRow(
     string RuleSet,
     string ReadingText,
     string ChartSnapshotJson);
+
+/// <summary>目的別択日の候補日の 1 行。IsRecommended は ◎・○ の日。</summary>
+public sealed record TakujitsuCandidateRow(
+    string DateLabel,
+    string Kanji,
+    string Mark,
+    string Headline,
+    string Reasons,
+    bool IsRecommended);
