@@ -39,6 +39,12 @@ public static class MailDraftBuilder
         int UpperBound,
         IReadOnlyList<string> UsedHeadings);
 
+    /// <summary>本文の目標文字数の選択肢</summary>
+    public static readonly IReadOnlyList<int> TargetCharOptions = [600, 800, 1200, 1600, 2000];
+
+    /// <summary>既定の目標文字数（コマンドラインの既定と同じ）</summary>
+    public const int DefaultTargetChars = 1200;
+
     /// <summary>全テーマ共通で、関連章の後ろに拾う見出しキーワード</summary>
     private static readonly string[] CoreFillerKeywords =
     [

@@ -1,5 +1,7 @@
 /*
- * Supplies the shell view model with fixed reference data and two small handlers. The data
+ * Supplies the shell view model with its change hooks (screen, customer, rule set, intake fields,
+ * history, appointment, nav item and follow-up filter), fixed reference data and two small
+ * handlers. The data
  * comprises a help table whose keyword lists are matched in order to pick an answer, a core
  * glossary term list, one fixed calculation profile, a body-region reading table and an
  * ordinal-keyed priority map where a lower number comes first. One handler opens a theme's detail
@@ -8,22 +10,128 @@
  */
 using System.Collections.Specialized;
 using System.Collections.Generic;
-using FortuneKit.Diagnostics;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using FortuneKit.Presentation.Models;
+using System.Globalization;
+using FortuneKit.Application.Practice;
 using FortuneKit.Presentation.ViewModels;
 using SanmeigakuPro.Application.Operations;
 using SanmeigakuPro.Core.Domain;
-using SanmeigakuPro.Presentation.Localization;
 using SanmeigakuPro.Presentation.Models;
 using SanmeigakuPro.Presentation.Navigation;
-using SanmeigakuPro.Presentation.Services;
 
 namespace SanmeigakuPro.Presentation.ViewModels;
 
 public partial class ShellViewModel : FortuneShellViewModelBase
 {
+    /// <summary>
+    /// Assigning SelectedScreen inside its own change handler runs this handler again with the new
+    /// value. The early returns keep the title and nav sync from running twice for one change.
+    /// </summary>
+    partial void OnSelectedScreenChanged(AppScreen value)
+    {
+        // v2 WP-05c: ロック時は鑑定/顧客/履歴などの編集画面を見せない。
+        if (IsLocked && value != AppScreen.ManualActivation)
+        {
+            // While locked, every target except ManualActivation is replaced by ManualActivation.
+            // That value passes this check on re-entry, so the redirect cannot loop.
+            SelectedScreen = AppScreen.ManualActivation;
+            return;
+        }
+
+        if (!AppScreenPolicy.IsAllowed(value))
+        {
+            // Screens the policy rejects send the user to the dashboard instead of the requested
+            // screen.
+            NavigateToDashboard();
+            return;
+        }
+
+        OnPropertyChanged(nameof(CurrentScreenTitle));
+        SyncNavSelection();
+    }
+
+    /// <summary>
+    /// The order matters. The intake form is filled from the client before the chart is recomputed
+    /// from those fields, and the history page is reset to 1 before the history reloads. A null
+    /// client also passes through every step.
+    /// </summary>
+    partial void OnSelectedCustomerChanged(CustomerListItem? value)
+    {
+        OnPropertyChanged(nameof(CanDeleteSelectedCustomer));
+        DeleteSelectedCustomerCommand.NotifyCanExecuteChanged();
+        ApplyCustomerToIntake(value);
+        LoadSelectedCustomerDetails(value);
+        RecomputeChart();
+        ReadingHistoryPage = 1;
+        RefreshReadingHistory();
+    }
+
+    partial void OnSelectedRuleSetIdChanged(string value)
+    {
+        OnPropertyChanged(nameof(SelectedRuleSetName));
+        RecomputeChart();
+    }
+
+    partial void OnIntakeDisplayNameChanged(string value) => RecomputeChart();
+
+    partial void OnIntakeBirthDateTextChanged(string value) => RecomputeChart();
+
+    partial void OnIntakeGenderTextChanged(string value) => RecomputeChart();
+
+    partial void OnSelectedReadingHistoryChanged(ReadingHistoryRow? value)
+    {
+        // Builds a header of time, theme and rule set, then a blank line, then the reading text.
+        // Older rows without a text snapshot show a fixed notice instead. A chart snapshot section
+        // is added only when its JSON is not blank. Clearing the selection empties the detail.
+        ReadingHistoryDetail = value is null
+            ? string.Empty
+            : $"{value.When}／{value.Theme}／{value.RuleSet}\n\n"
+                + (string.IsNullOrWhiteSpace(value.ReadingText)
+                    ? "（旧形式のため鑑定文スナップショットはありません）"
+                    : value.ReadingText)
+                + (string.IsNullOrWhiteSpace(value.ChartSnapshotJson)
+                    ? string.Empty
+                    : "\n\n命式スナップショット\n" + value.ChartSnapshotJson);
+    }
+
+    partial void OnSelectedAppointmentChanged(AppointmentDto? value)
+    {
+        // Deselecting an appointment leaves the form fields as they are rather than clearing them.
+        if (value is null)
+        {
+            return;
+        }
+
+        NewAppointmentName = value.CustomerName;
+        NewAppointmentDate = value.ScheduledAt.LocalDateTime.ToString("yyyy/MM/dd HH:mm");
+        // The invariant culture always writes the fee with a '.' decimal separator, whatever the
+        // machine's locale.
+        NewAppointmentFee = value.Fee.ToString(CultureInfo.InvariantCulture);
+        NewAppointmentTheme = value.Theme;
+        NewAppointmentMemo = value.Memo;
+    }
+
+    partial void OnSelectedNavItemChanged(NavItem? value)
+    {
+        // Changes are ignored while the nav sync flag is set or the item is null, so only a user's
+        // pick in the nav list moves SelectedScreen.
+        if (_isSyncingNav || value is null)
+        {
+            return;
+        }
+
+        SelectedScreen = value.Screen;
+    }
+
+    partial void OnFollowUpKindFilterChanged(string value)
+    {
+        // The follow-up center is refreshed only when it already holds targets or events, so
+        // changing the filter before anything is loaded does no work.
+        if (FollowUpTargets.Count > 0 || FollowUpEvents.Count > 0)
+        {
+            RefreshFollowUpCenter();
+        }
+    }
+
     /// <summary>
     /// The year is applied to the detail view model before SelectedScreen changes, so the detail is
     /// already set to that year when its screen is selected.
@@ -76,17 +184,17 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         ["人体星図", "十大主星", "十二大従星", "天中殺", "元命", "陰占", "陽占", "位相法", "守護神", "大運", "エネルギー"];
 
     /// <summary>
-    /// The profile is built once with a fixed id and name. It uses a Lichun year boundary, months
-    /// stepped by Jie terms from Lichun, Takao layout, a year-pillar Shugojin and universal void
-    /// labels.
+    /// The profile is built once with a fixed id and name. It uses the standard choices: a Lichun
+    /// year boundary, months from the Jie day, Takao layout, the Choko Shugojin and the Tenchusatsu
+    /// label.
     /// </summary>
     private static readonly CalculationProfile AlertCalcProfile = new(
         "TAKAO_STANDARD", "高尾系標準",
-        YearBoundaryMode.LichunBased, MonthBoundaryMode.JiedFromLichun,
-        HiddenStemMode.GenrigenLto, JintaiLayoutMode.TakaoStandard,
-        LuckDirectionMode.YangYinStemBased, LuckStartMode.ZenpoYosan,
-        ShugojinMode.YearPillarBased, IsouScopeMode.Full,
-        EnergyDisplayMode.RawPoints, VoidLabelMode.Universal);
+        YearBoundaryMode.Risshun, MonthBoundaryMode.SetsuDayNew,
+        HiddenStemMode.Nijuhachigen, JintaiLayoutMode.TakaoStandard,
+        LuckDirectionMode.YangMaleForward, LuckStartMode.DaysDiv3Round,
+        ShugojinMode.ChokoReference, IsouScopeMode.NatalOnly,
+        EnergyDisplayMode.Show, VoidLabelMode.Tenchusatsu);
 
     /// <summary>
     /// Each entry holds a body position, its direction and its meaning, in that order. For example,

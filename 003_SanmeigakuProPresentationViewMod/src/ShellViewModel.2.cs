@@ -11,7 +11,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using FortuneKit.Presentation.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
-using FortuneKit.Application.Integration;
+using FortuneKit.Presentation.Services;
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Practice;
 using FortuneKit.Licensing;

@@ -13,20 +13,13 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Licensing;
-using FortuneKit.Presentation.Ai;
-using FortuneKit.Presentation.Mvvm;
-using FortuneKit.Presentation.Redaction;
 using FortuneKit.Presentation.ViewModels;
 using FortuneKit.Application;
-using FortuneKit.Application.AI;
 using FortuneKit.Application.Customers;
 using FortuneKit.Domain;
 using SanmeigakuPro.Core.Domain;
 using SanmeigakuPro.Core.Services;
 using SanmeigakuPro.Application;
-using SanmeigakuPro.Application.Abstractions;
-using SanmeigakuPro.Application.Charting;
-using SanmeigakuPro.Application.Reading;
 using SanmeigakuPro.Presentation.Models;
 using SanmeigakuPro.Presentation.Navigation;
 
@@ -378,7 +371,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // entries scoring 3, 1 and 2 yield the 3 and the 2 entries; ties keep catalog order
         // because OrderByDescending is stable.
         var scored = FaqEntries
-            .Select(e => (e.Answer, Score: e.Keys.Count(k => question.Contains(k, StringComparison.Ordinal))))
+            .Select(e => (e.Answer, Score: e.Keywords.Count(k => question.Contains(k, StringComparison.Ordinal))))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score)
             .Take(2)

@@ -410,16 +410,16 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     }
 
     /// <summary>
-    /// Matching is case-insensitive, and null or unknown kinds map to Monthly. For example,
-    /// "Annual" becomes Detail and "Lifelong" becomes Business.
+    /// Matching is case-insensitive, and null or unknown kinds map to Standard. For example,
+    /// "Annual" becomes AnnualFortune and "Lifelong" becomes Lifetime.
     /// </summary>
     private static ReportExportKind MapPreviewKind(string? kind) => (kind ?? "").ToLowerInvariant() switch
     {
         "summary" => ReportExportKind.Summary,
-        "annual" or "naming" or "detail" => ReportExportKind.Detail,
+        "annual" or "naming" or "detail" => ReportExportKind.AnnualFortune,
         "compatibility" => ReportExportKind.Compatibility,
-        "company" or "business" or "lifetime" or "lifelong" or "一生" => ReportExportKind.Business,
-        _ => ReportExportKind.Monthly,
+        "company" or "business" or "lifetime" or "lifelong" or "一生" => ReportExportKind.Lifetime,
+        _ => ReportExportKind.Standard,
     };
 
     /// <summary>
@@ -573,7 +573,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 var calendarTitle = $"{today.Year}年{today.Month}月の日運カレンダー";
 
                 // Three kind strings all select the lifetime report, and the same three map to the
-                // Business kind below.
+                // Lifetime kind below.
                 var isLifetime = exportKind == "lifetime" || exportKind == "一生" || exportKind == "lifelong";
                 var reportLines = BuildReportLines(LastChart, MonthlyFortunes);
                 if (isLifetime)
@@ -600,9 +600,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     exportKind switch
                     {
                         "summary" => ReportExportKind.Summary,
-                        "annual" => ReportExportKind.Detail,
-                        "lifetime" or "一生" or "lifelong" => ReportExportKind.Business,
-                        _ => ReportExportKind.Monthly,
+                        "annual" => ReportExportKind.AnnualFortune,
+                        "lifetime" or "一生" or "lifelong" => ReportExportKind.Lifetime,
+                        _ => ReportExportKind.Standard,
                     },
                     CurrentProfile(),
                     Presenter is null ? null : ChartSvgBuilder.Build(Presenter),
@@ -623,7 +623,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // The exporter's message and output path are shown together in the PDF status; the
             // main status gets only the message.
             var result = await _exportPdf.ExecuteAsync(request);
-            PdfStatusMessage = result.Message + "\n" + result.OutputPath;
+            PdfStatusMessage = result.Message + "\n" + result.FilePath;
             StatusMessage = result.Message;
         }
         catch (Exception ex)
@@ -665,7 +665,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // "txt", selects plain text.
         var format = SelectedTextExportFormatLabel.StartsWith("rtf", StringComparison.OrdinalIgnoreCase)
             ? TextReportFormat.Rtf
-            : TextReportFormat.Plain;
+            : TextReportFormat.PlainText;
 
         try
         {

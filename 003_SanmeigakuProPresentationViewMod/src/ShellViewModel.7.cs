@@ -42,16 +42,16 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // 点数表示のときだけ点数を併記し、それ以外はステージ名のみ。
         foreach (var js in chart.JuseiEntries)
         {
-            // The point value appears only in Points mode; any other mode shows just the stage
+            // The point value appears only in Show mode; any other mode shows just the stage
             // name.
-            string energyStageValue = chart.Profile.EnergyDisplay == EnergyDisplayMode.Points
+            string energyStageValue = chart.Profile.EnergyDisplay == EnergyDisplayMode.Show
                 ? $"{js.Energy}点・{js.StageName}"
                 : js.StageName;
             lines.Add(new ReadingLineDto("従星", $"{js.Period}（{js.BodyPosition}）", js.Star, energyStageValue));
         }
-        // The total row follows the same Points-mode rule, so it never appears without the
+        // The total row follows the same Show-mode rule, so it never appears without the
         // per-period points above it.
-        if (chart.Profile.EnergyDisplay == EnergyDisplayMode.Points)
+        if (chart.Profile.EnergyDisplay == EnergyDisplayMode.Show)
         {
             lines.Add(new ReadingLineDto("従星", "エネルギー合計", $"{chart.EnergyTotal}点", "三期従星の点数合計"));
         }

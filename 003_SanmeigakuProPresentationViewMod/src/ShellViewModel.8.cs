@@ -7,12 +7,9 @@
  * status property. The mail commands share state: generating a draft stores the bare body in
  * _mailPackBodyOnly, which the mail PDF needs. Polishing only rewrites the framed draft text.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
 using FortuneKit.Domain;
-using FortuneKit.Presentation.Navigation;
 using FortuneKit.Presentation.ViewModels;
 using SanmeigakuPro.Application.Operations;
-using SanmeigakuPro.Application.UseCases;
 using SanmeigakuPro.Presentation.Models;
 using System.Collections.Generic;
 using System.Linq;
@@ -407,9 +404,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private static LecturerKitScope ParseLecturerKitScope(string label) => label switch
     {
-        "陰占のみ" => LecturerKitScope.KanshoOnly,
-        "陽占まで" => LecturerKitScope.YoShoBase,
-        _ => LecturerKitScope.Integrated
+        "陰占のみ" => LecturerKitScope.InsenOnly,
+        "陽占まで" => LecturerKitScope.ThroughYousen,
+        _ => LecturerKitScope.Full
     };
 
     /// <summary>
@@ -518,20 +515,4 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None,
             out date);
-
-    #region Observable Properties
-
-    [ObservableProperty]
-    public partial SanmeigakuPro.Presentation.Navigation.AppScreen SelectedScreen { get; set; } = SanmeigakuPro.Presentation.Navigation.AppScreen.Home;
-    [ObservableProperty]
-    public partial CustomerListItem? SelectedCustomer { get; set; }
-    [ObservableProperty]
-    public partial string CustomerSearchText { get; set; } = "";
-    /// <summary>
-    /// Holds the not-loaded message until customers are read.
-    /// </summary>
-    [ObservableProperty]
-    public partial string CustomerLoadStatus { get; set; } = "データ未読込";
-
-    #endregion
 }

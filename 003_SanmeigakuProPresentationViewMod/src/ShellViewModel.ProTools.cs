@@ -258,15 +258,15 @@ public partial class ShellViewModel
         var request = new SanmeigakuPro.Application.Operations.FollowUpLetterPdfRequest(
             CustomerId: customer.CustomerId,
             CustomerName: customer.DisplayName,
-            StructureLabel: cockpit.ThisMonthPillar.Kanji,
-            ShuseiLabel: cockpit.ThisMonthShusei,
-            JuseiLabel: cockpit.ThisMonthJusei,
-            IsTenchusatsu: cockpit.ThisMonthIsTenchusatsu,
+            ThisMonthPillarKanji: cockpit.ThisMonthPillar.Kanji,
+            ThisMonthShusei: cockpit.ThisMonthShusei,
+            ThisMonthJusei: cockpit.ThisMonthJusei,
+            ThisMonthIsTenchusatsu: cockpit.ThisMonthIsTenchusatsu,
             VoidLabel: chart.Profile.VoidLabel,
-            Events: events,
-            GreetingText: Fill(templates.Greeting),
-            ClosingText: Fill(templates.Closing),
-            DisclaimerText: Fill(templates.Disclaimer),
+            UpcomingEvents: events,
+            Greeting: Fill(templates.Greeting),
+            Closing: Fill(templates.Closing),
+            Disclaimer: Fill(templates.Disclaimer),
             OutputDirectory: outputDirectory,
             Profile: CurrentProfile(),
             IsTrial: IsTrial,
@@ -314,7 +314,7 @@ public partial class ShellViewModel
         var kinds = new List<PremiumBatchKind>();
         if (BatchIncludeTecho) kinds.Add(PremiumBatchKind.Techo);
         if (BatchIncludeDiff) kinds.Add(PremiumBatchKind.Diff);
-        if (BatchIncludeMonthly) kinds.Add(PremiumBatchKind.MonthlyDeep);
+        if (BatchIncludeMonthly) kinds.Add(PremiumBatchKind.Monthly);
         if (kinds.Count == 0)
         {
             BatchExportStatus = "生成物（年間開運手帳／差分レポート／月運深掘りレポート）を1つ以上選んでください。";
@@ -444,8 +444,8 @@ public partial class ShellViewModel
                     dayCalendars.Add(ChartSvgBuilder.DayCalendarSvg(monthDays, targetYear, m, chart.Profile.VoidLabel));
                 }
                 _kaiunTechoPdfExporter.Export(new SanmeigakuPro.Application.Operations.KaiunTechoPdfRequest(
-                    CustomerName: customer.DisplayName, TargetYear: targetYear, Chart: chart, MonthlyRows: monthlyRows,
-                    Annual: annual, DayCalendarSvgs: dayCalendars, OutputDirectory: outputDirectory, Profile: CurrentProfile(),
+                    CustomerName: customer.DisplayName, Year: targetYear, PersonChart: chart, MonthlyFortunes: monthlyRows,
+                    YearFortune: annual, MonthCalendarSvgs: dayCalendars, OutputDirectory: outputDirectory, Profile: CurrentProfile(),
                     IsTrial: IsTrial, DesignThemeId: SelectedDesignThemeId));
                 break;
             }
@@ -464,17 +464,17 @@ public partial class ShellViewModel
                 // share the same boundary day.
                 var futureTimeline = FortuneChangeTimelineBuilder.Build(_engine, _solarTerms, chart, today, today.AddMonths(6));
                 _diffReportPdfExporter.Export(new SanmeigakuPro.Application.Operations.DiffReportPdfRequest(
-                    CustomerName: customer.DisplayName, FromDate: fromDate, ToDate: today, HasBaseline: hasBaseline,
-                    PastTransitions: pastTimeline, UpcomingTransitions: futureTimeline, OutputDirectory: outputDirectory,
+                    CustomerName: customer.DisplayName, FromDate: fromDate, ToDate: today, HasPriorReading: hasBaseline,
+                    SinceLastEvents: pastTimeline, UpcomingEvents: futureTimeline, OutputDirectory: outputDirectory,
                     Profile: CurrentProfile(), IsTrial: IsTrial, DesignThemeId: SelectedDesignThemeId));
                 break;
             }
-            case PremiumBatchKind.MonthlyDeep:
+            case PremiumBatchKind.Monthly:
             {
                 // Uses the same two-year span of rows as the planner.
                 var rows = _engine.BuildMonthlyFortunes(chart, targetYear - 1).Concat(_engine.BuildMonthlyFortunes(chart, targetYear)).ToList();
                 _monthlyDeepReportPdfExporter.Export(new SanmeigakuPro.Application.Operations.MonthlyDeepReportPdfRequest(
-                    CustomerName: customer.DisplayName, TargetYear: targetYear, Chart: chart, MonthlyRows: rows,
+                    CustomerName: customer.DisplayName, Year: targetYear, PersonChart: chart, MonthlyFortunes: rows,
                     OutputDirectory: outputDirectory, Profile: CurrentProfile(), IsTrial: IsTrial, DesignThemeId: SelectedDesignThemeId));
                 break;
             }

@@ -13,16 +13,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
+using FortuneKit.Application.Startup;
+using FortuneKit.Licensing;
 using FortuneKit.Presentation.Services;
 using FortuneKit.Presentation.ViewModels;
+using SanmeigakuPro.Application;
 using SanmeigakuPro.Application.Batch;
-using SanmeigakuPro.Application.DateJudge;
-using SanmeigakuPro.Application.KanjiTool;
 using SanmeigakuPro.Application.Operations;
 using SanmeigakuPro.Application.Readings;
 using SanmeigakuPro.Application.RuleSets;
 using SanmeigakuPro.Core.Domain;
-using SanmeigakuPro.Core.Util;
 using SanmeigakuPro.Core.Services;
 using SanmeigakuPro.Presentation.Models;
 using SanmeigakuPro.Presentation.Navigation;
@@ -113,7 +113,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// The screen opens on the customer list, since this initializer fixes the starting value of
     /// SelectedScreen.
     /// </summary>
-    [ObservableProperty] private AppScreen _selectedScreen = AppScreen.Customers;
+    [ObservableProperty] private AppScreen _selectedScreen = AppScreen.CustomerManagement;
     /// <summary>
     /// Null means no customer row is selected; the same rule holds for the second compatibility
     /// partner and for the other nullable selections below.
@@ -151,7 +151,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// The default rule set is given by its identifier string, which must match an identifier known
     /// to the rule set use cases.
     /// </summary>
-    [ObservableProperty] private string _selectedRuleSetId = "SAN2SEIRYU_JIS2004";
+    [ObservableProperty] private string _selectedRuleSetId = "TAKAO_STANDARD";
     [ObservableProperty] private string _intakeDisplayName = "";
     [ObservableProperty] private string _intakeBirthDateText = "";
     [ObservableProperty] private string _intakeGenderText = "";
@@ -162,7 +162,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _readingTheme = "";
     [ObservableProperty] private string _previewText = "";
     [ObservableProperty] private string _readingEditorText = "";
-    [ObservableProperty] private string _compatibilityPairInsight = "";
+    [ObservableProperty] private string? _compatibilityPairInsight;
     [ObservableProperty] private string _alertSummary = "";
     /// <summary>
     /// The long-term year count is stored as text with a default of "10", so it must be parsed into
@@ -189,11 +189,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _dateJudgeMark = "";   // #236 強調する吉日の印
     [ObservableProperty] private string _dateJudgeResult = "";
     /// <summary>
-    /// The kanji lookup starts with a one-character query and the range key "adultNames", so the
-    /// tool has input ready on first display.
+    /// The sexagenary lookup starts with the pair 甲子 and an empty range (the default span), so
+    /// the tool has input ready on first display.
     /// </summary>
-    [ObservableProperty] private string _kanjiQuery = "朱";
-    [ObservableProperty] private string _kanjiRange = "adultNames";
+    [ObservableProperty] private string _kanjiQuery = "甲子";
+    [ObservableProperty] private string _kanjiRange = "";
     [ObservableProperty] private string _mailDraftText = "";
     [ObservableProperty] private string _jsonExportStatus = "";
 
@@ -223,9 +223,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     // #395 探査済み課題: 仮予約一覧の検索・状態フィルタ・永続ページング。
     [ObservableProperty] private string _appointmentSearchText = "";
     /// <summary>
-    /// The appointment status filter starts as the key "all".
+    /// The appointment status filter starts as "すべて" (no filter).
     /// </summary>
-    [ObservableProperty] private string _appointmentStatusFilter = "all";
+    [ObservableProperty] private string _appointmentStatusFilter = "すべて";
     [ObservableProperty] private string _appointmentLoadStatus = "";
     /// <summary>
     /// Appointment paging follows the same 1-based page and HasNext pattern as the customer list.
@@ -290,8 +290,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private string _previewKind = "";   // "chart" | "kan" | "denryokuban"
 
-    // #216: テキスト鑑定書の出力形式（TXT → Markdown → HTML）。出力ページのドロップダウンで選択。
-    [ObservableProperty] private string _selectedTextExportFormatLabel = TextReportFormat.Txt.Label();
+    // #216: テキスト鑑定書の出力形式（TXT / RTF）。出力ページのドロップダウンで選択。
+    [ObservableProperty] private string _selectedTextExportFormatLabel = TextReportFormat.PlainText.Label();
     [ObservableProperty] private string _textExportStatus = "";
 
     // #255 探査済み課題: 算命学 永年暦を暦表データから PDF 出力（開運カレンダー）。
@@ -330,8 +330,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _takujitsuStatus = "";
 
     // #268 探査済み課題: フォローCenter — 再相談時期の棚卸し + フォロー文面。
-    [ObservableProperty] private string _followUpMonthsText = "2,3,4,5";
-    [ObservableProperty] private string _followUpKindFilter = "";
+    [ObservableProperty] private string _followUpMonthsText = "3";
+    [ObservableProperty] private string _followUpKindFilter = "すべて";
     [ObservableProperty] private string _followUpStatus = "";
     [ObservableProperty] private string _followUpLetterStatus = "";
     /// <summary>
@@ -344,7 +344,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private bool _batchIncludeTecho;
     [ObservableProperty] private bool _batchIncludeDiff;
     [ObservableProperty] private bool _batchIncludeMonthly;
-    [ObservableProperty] private string _batchYearText = "";
+    [ObservableProperty] private string _batchYearText = DateTime.Now.Year.ToString();
     [ObservableProperty] private string _batchExportStatus = "";
     /// <summary>
     /// The batch output directory follows the same nullable, non-observable pattern as the
@@ -353,7 +353,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private string? _batchExportOutputDirectory;
 
     // #272 探査済み課題: 鑑定準備シート。対象日付の指定。
-    [ObservableProperty] private string _prepSheetDateText = "";
+    [ObservableProperty] private string _prepSheetDateText = DateTime.Now.ToString("yyyy-MM-dd");
     [ObservableProperty] private string _prepSheetStatus = "";
 
     // 鑑定本文（プレビュー/テキスト/PDF/メール文面の元）構築に使った対象。顧客編集で命式計算に効く
@@ -367,12 +367,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         "PDF鑑定書・大運/年運・相性鑑定・高度技法・顧客管理は製品版の機能です。";
 
     // ================= #336 メール文面パック =================
-    [ObservableProperty] private string _mailPackCategoryId = "counseling";
+    [ObservableProperty] private string _mailPackCategoryId = "general";
     /// <summary>
-    /// The target length for mail drafts starts at MailTextPack.DefaultTargetChars, so the default
+    /// The target length for mail drafts starts at MailDraftBuilder.DefaultTargetChars, so the default
     /// lives in one place.
     /// </summary>
-    [ObservableProperty] private int _mailPackTargetChars = MailTextPack.DefaultTargetChars;
+    [ObservableProperty] private int _mailPackTargetChars = MailDraftBuilder.DefaultTargetChars;
     [ObservableProperty] private string _mailPackAddressee = "";
     [ObservableProperty] private string _mailPackDraftText = "";
     /// <summary>
@@ -397,4 +397,186 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// The lecturer kit status is the last field and, like the other *Status strings, starts empty.
     /// </summary>
     [ObservableProperty] private string _lecturerKitStatus = "";
+
+    /// <summary>
+    /// Takes every service App.ConfigureServices registers for the shell (DI resolves them by
+    /// type). The order of the body matters: the sub view models, collections and the reading use
+    /// case exist before ApplyTrialRestrictions, because in trial mode it writes the intake birth
+    /// date, whose change hook computes the first chart and pushes it to them. The start route
+    /// navigates last.
+    /// </summary>
+    public ShellViewModel(
+        RunFirstDiagnosticsUseCase runFirstDiagnostics,
+        GetLicenseStatusUseCase getLicenseStatus,
+        ActivateLicenseUseCase activateLicense,
+        CreateManualActivationRequestUseCase createActivationRequest,
+        GetStartupRouteUseCase getStartupRoute,
+        AskAiAssistantUseCase askAiAssistant,
+        GenerateSocialPostUseCase generateSocialPost,
+        IPractitionerProfileStore profileStore,
+        IAppStateStore appState,
+        ISaveLocationPicker saveLocationPicker,
+        GetUserRuleSetUseCase getUserRuleSet,
+        SaveUserRuleSetUseCase saveUserRuleSet,
+        GetRuleSetsUseCase getRuleSets,
+        InitializeCustomerStoreUseCase initializeCustomerStore,
+        SearchCustomersUseCase searchCustomers,
+        CreateCustomerUseCase createCustomer,
+        GetCustomerUseCase getCustomer,
+        UpdateCustomerUseCase updateCustomer,
+        CreateReadingSessionUseCase createReadingSession,
+        ExecuteReadingUseCase executeReading,
+        ICompatibilityReadingTextGenerator compatibilityTextGenerator,
+        ExportPdfReportUseCase exportPdf,
+        IReadingReportPreviewer previewer,
+        DeleteCustomerUseCase deleteCustomer,
+        IConfirmationDialog confirmationDialog,
+        PolishReadingTextUseCase polishText,
+        FortuneKit.Application.Practice.InitializePracticeStoreUseCase initializePractice,
+        FortuneKit.Application.Practice.CreateAppointmentUseCase createAppointment,
+        FortuneKit.Application.Practice.ListAppointmentsUseCase listAppointments,
+        FortuneKit.Application.Practice.UpdateAppointmentUseCase updateAppointment,
+        FortuneKit.Application.Practice.DeleteAppointmentUseCase deleteAppointment,
+        FortuneKit.Application.Practice.GetRevenueSummaryUseCase getRevenue,
+        FortuneKit.Application.Practice.GetMonthlyRevenueUseCase getMonthlyRevenue,
+        ListReadingSessionsUseCase listReadingSessions,
+        BatchReadingUseCase batchReading,
+        ISanmeigakuCalculationEngine engine,
+        IPerpetualCalendarPdfExporter calendarPdfExporter,
+        ITakujitsuReportPdfExporter takujitsuPdfExporter,
+        IKaiunTechoPdfExporter kaiunTechoPdfExporter,
+        IDiffReportPdfExporter diffReportPdfExporter,
+        IFamilyMatrixPdfExporter familyMatrixPdfExporter,
+        IRuleSetComparisonPdfExporter ruleSetComparisonPdfExporter,
+        IMailTemplateStore mailTemplateStore,
+        IMailReadingPdfExporter mailReadingPdfExporter,
+        ILecturerKitPdfExporter lecturerKitPdfExporter,
+        ICockpitNoteStore cockpitNoteStore,
+        IFollowUpLetterPdfExporter followUpLetterPdfExporter,
+        IPrepSheetPdfExporter prepSheetPdfExporter,
+        IMonthlyDeepReportPdfExporter monthlyDeepReportPdfExporter,
+        ITextReportExporter textReportExporter,
+        IIcsExporter icsExporter,
+        IPortableApplicationBackupService portableBackup,
+        IOpenFilePicker openFilePicker,
+        ISolarTermProvider solarTerms,
+        ISnsCardImageExporter snsCardImageExporter,
+        IProfessionalReadingTextGenerator readingTextGenerator,
+        IReportLayoutStore reportLayoutStore,
+        ILifeMapPdfExporter lifeMapPdfExporter,
+        IThemeDetailPdfExporter themeDetailPdfExporter)
+        : base(runFirstDiagnostics, getLicenseStatus, activateLicense, createActivationRequest, getStartupRoute,
+            askAiAssistant, generateSocialPost, profileStore, appState, saveLocationPicker)
+    {
+        _getUserRuleSet = getUserRuleSet;
+        _saveUserRuleSet = saveUserRuleSet;
+        _getRuleSets = getRuleSets;
+        _initializeCustomerStore = initializeCustomerStore;
+        _searchCustomers = searchCustomers;
+        _createCustomer = createCustomer;
+        _getCustomer = getCustomer;
+        _updateCustomer = updateCustomer;
+        _createReadingSession = createReadingSession;
+        _executeReading = executeReading;
+        _compatibilityTextGenerator = compatibilityTextGenerator;
+        _exportPdf = exportPdf;
+        _previewer = previewer;
+        _deleteCustomer = deleteCustomer;
+        _confirmationDialog = confirmationDialog;
+        _polishText = polishText;
+        _initializePractice = initializePractice;
+        _createAppointment = createAppointment;
+        _listAppointments = listAppointments;
+        _updateAppointment = updateAppointment;
+        _deleteAppointment = deleteAppointment;
+        _getRevenue = getRevenue;
+        _getMonthlyRevenue = getMonthlyRevenue;
+        _listReadingSessions = listReadingSessions;
+        _batchReading = batchReading;
+        _engine = engine;
+        _calendarPdfExporter = calendarPdfExporter;
+        _takujitsuPdfExporter = takujitsuPdfExporter;
+        _kaiunTechoPdfExporter = kaiunTechoPdfExporter;
+        _diffReportPdfExporter = diffReportPdfExporter;
+        _familyMatrixPdfExporter = familyMatrixPdfExporter;
+        _ruleSetComparisonPdfExporter = ruleSetComparisonPdfExporter;
+        _mailTemplateStore = mailTemplateStore;
+        _mailReadingPdfExporter = mailReadingPdfExporter;
+        _lecturerKitPdfExporter = lecturerKitPdfExporter;
+        _cockpitNoteStore = cockpitNoteStore;
+        _followUpLetterPdfExporter = followUpLetterPdfExporter;
+        _prepSheetPdfExporter = prepSheetPdfExporter;
+        _monthlyDeepReportPdfExporter = monthlyDeepReportPdfExporter;
+        _textReportExporter = textReportExporter;
+        _icsExporter = icsExporter;
+        _portableBackup = portableBackup;
+        _openFilePicker = openFilePicker;
+        _solarTerms = solarTerms;
+        _snsCardImageExporter = snsCardImageExporter;
+
+        NavItems = new();
+        Customers = new();
+        RuleSets = new();
+        QualityWarnings = new();
+        RuleSetComparisonRows = new();
+        Appointments = new();
+        AuspiciousDays = new();
+        GroupMembers = new();
+        GroupPairs = new();
+        MonthlyRevenue = new();
+        KanjiResults = new();
+        BirthdayAlerts = new();
+        TenchusatsuAlerts = new();
+        LongTermAnnual = new();
+        ReadingHistory = new();
+        BatchResults = new();
+
+        AppointmentStatusFilters = ["すべて", "予約", "完了", "取消"];
+        GenderOptions = ["男", "女", "不明"];
+        MasterRows = MasterCatalog.BuildMasterRows();
+        GlossaryRows = MasterCatalog.Glossary;
+        ReadingThemeOptions = ["総合鑑定", "恋愛", "結婚", "仕事", "転職", "健康", "金運"];
+        UserYearBoundaryOptions = RuleSetAxisLabels.YearBoundary.Labels;
+        UserMonthBoundaryOptions = RuleSetAxisLabels.MonthBoundary.Labels;
+        UserHiddenStemOptions = RuleSetAxisLabels.HiddenStem.Labels;
+        UserJintaiLayoutOptions = RuleSetAxisLabels.JintaiLayout.Labels;
+        UserLuckDirectionOptions = RuleSetAxisLabels.LuckDirection.Labels;
+        UserLuckStartOptions = RuleSetAxisLabels.LuckStart.Labels;
+        UserShugojinOptions = RuleSetAxisLabels.Shugojin.Labels;
+        UserIsouScopeOptions = RuleSetAxisLabels.IsouScope.Labels;
+        UserEnergyDisplayOptions = RuleSetAxisLabels.EnergyDisplay.Labels;
+        UserVoidDisplayOptions = RuleSetAxisLabels.VoidDisplay.Labels;
+        FollowUpMonthsOptions = ["1", "2", "3"];
+        FollowUpKindFilterOptions = ["すべて", .. FollowUpKinds.All];
+
+        Learning = new LearningViewModel();
+        ReadingPractice = new ReadingPracticeViewModel(readingTextGenerator);
+        Flashcards = new FlashcardViewModel();
+        Dashboard = new LearningDashboardViewModel();
+        ReportStudio = new ReportStudioViewModel(reportLayoutStore);
+        PerpetualCalendar = new PerpetualCalendarViewModel(solarTerms);
+        Cockpit = new LiveCockpitViewModel(engine, solarTerms, cockpitNoteStore, confirmationDialog);
+        SnsStudio = new SnsStudioViewModel();
+        Presentation = new PresentationModeViewModel();
+        Library = new LibraryViewerViewModel();
+        ThemeLifeMap = new ThemeLifeMapViewModel(engine, lifeMapPdfExporter, saveLocationPicker, appState);
+        ThemeWealth = new ThemeDetailViewModel(engine, ThemeKind.Wealth, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeHealth = new ThemeDetailViewModel(engine, ThemeKind.Health, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeRelationship = new ThemeDetailViewModel(engine, ThemeKind.Relationship, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeCareer = new ThemeDetailViewModel(engine, ThemeKind.Career, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeMoving = new ThemeDetailViewModel(engine, ThemeKind.Moving, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeLifeMap.NavigateToThemeDetailRequested += ShowThemeDetailForYear;
+
+        EditionNavItems = BuildProNavItems();
+        NavItems.CollectionChanged += OnPdfReportSourceChanged;
+        LoadUserRuleSet();
+        LoadMailTemplates();
+        ApplyTrialRestrictions();
+        LoadCustomers();
+        LoadPractice();
+        ClearAppointmentForm();
+        RefreshCustomerAlerts();
+        ApplyStartupRoute();
+        SyncNavSelection();
+    }
 }
