@@ -34,7 +34,7 @@ public sealed class ChartPresenter
         TenchusatsuLabel = chart.Tenchusatsu.GroupName ?? "";
         // The energy total is shown only when the rule profile asks for numbers; otherwise the
         // label is empty, not hidden.
-        EnergyLabel = chart.Profile.EnergyDisplay == EnergyDisplayMode.ShowNumbers
+        EnergyLabel = chart.Profile.EnergyDisplay == EnergyDisplayMode.Show
             ? $"エネルギー {chart.EnergyTotal} 点"
             : "";
         GenmeiLabel = $"元命 {chart.Genmei}（{chart.GenmeiStem}）";
@@ -118,7 +118,7 @@ public sealed class ChartPresenter
             l.Pillar.Kanji,
             l.Shusei,
             l.Jusei,
-            chart.Profile.EnergyDisplay == EnergyDisplayMode.ShowNumbers ? $"{l.JuseiEnergy}点" : "—",
+            chart.Profile.EnergyDisplay == EnergyDisplayMode.Show ? $"{l.JuseiEnergy}点" : "—",
             l.IsTenchusatsu ? $"{chart.Profile.VoidLabel}（{l.Note}）" : l.Note,
             age >= l.StartAge && age <= l.EndAge)).ToArray();
 
@@ -394,14 +394,10 @@ public sealed record KokusenLineRow(string FromLabel, string ToLabel, string Kin
 /// BarWidth is already in drawing units, scaled in the constructor against the highest score.
 /// </summary>
 public sealed record ElementRow(string Element, double Score, double BarWidth);
-/// <summary>
-/// Normalized is the score divided by the top score, so the strongest element is 1.0.
-/// </summary>
-public sealed record ElementRadarPoint(string Element, double Score, double Normalized);
 public sealed record ElementRoleViewRow(string Period, string Role, string Energy, double BarWidth);
 public sealed record SpecialPatternViewRow(string Name, string Detail);
 public sealed record AbnormalRow(string Position, string Kanji, string Meaning);
-public sealed record ShukumeiChusatsuEntryRow(string Pillar, string Branch, string Theme);
+public sealed record ShukumeiChusatsuEntryRow(string Pillar, string Label, string Theme);
 public sealed record ShinkanViewRow(string Relative, string PrimaryLabel, string Method, string ResolvedLabel, string Location, string Reading);
 /// <summary>
 /// CountLabel is text so a zero count can show as a dash.
@@ -410,11 +406,6 @@ public sealed record HonnouViewRow(string Group, string CountLabel, double BarWi
 public sealed record RokushinViewRow(string Relative, string Position, string Star, string Reading);
 
 public sealed record LuckRow(string Period, string Pillar, string Shusei, string Jusei, string Energy, string Note, bool IsCurrent);
-/// <summary>
-/// One shape serves the luck-cycle, annual and monthly curves; Label holds an age range, a year or
-/// a term name depending on the curve.
-/// </summary>
-public sealed record LuckCurvePoint(string Label, string Jusei, int Energy, bool IsTenchusatsu, bool IsCurrent);
 public sealed record AnnualRow(string Year, string Age, string Pillar, string Shusei, string Jusei, string Note, bool IsCurrent);
 public sealed record MonthlyRow(string Term, string Pillar, string Shusei, string Jusei, string Note);
 public sealed record KounRow(string Year, string Age, string Pillar, string Jusei, string Relations, string Headline, bool IsTenchusatsu, bool IsCurrent);

@@ -38,7 +38,7 @@ public partial class LearningDashboardViewModel : ObservableObject
     /// </summary>
     public Func<DateOnly> NowProvider { get; set; } = () => DateOnly.FromDateTime(DateTime.Now);
 
-    public string ProgressFilePath { get; set; } = LearningViewModel.DefaultProgressFilePath;
+    public string? ProgressFilePath { get; set; } = LearningViewModel.DefaultProgressFilePath;
 
     public void Load()
     {

@@ -10,9 +10,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Domain;
-using SanmeigakuPro.Application.Calculation;
 using SanmeigakuPro.Core.Domain;
-using SanmeigakuPro.Presentation.Services;
 
 namespace SanmeigakuPro.Presentation.ViewModels;
 

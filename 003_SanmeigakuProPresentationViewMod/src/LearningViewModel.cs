@@ -153,14 +153,14 @@ public static class LearningContentBuilder
     /// <summary>
     /// Maps a body position to the stem compared with the day stem. Head uses the year stem, belly
     /// the month stem and chest the 元命 stem. The hands use the selected hidden stems of the year
-    /// and day pillars, exchanged when the layout is anything other than Standard. Any other
+    /// and day pillars, exchanged when the layout is anything other than TakaoStandard. Any other
     /// position falls back to the 元命 stem.
     /// </summary>
     private static string SourceStem(ChartResult chart, string position)
     {
         string yearHidden = chart.YearPillar.SelectedHiddenStem;
         string dayHidden = chart.DayPillar.SelectedHiddenStem;
-        bool swapped = chart.Profile.JintaiLayout != JintaiLayout.Standard;
+        bool swapped = chart.Profile.JintaiLayout != JintaiLayoutMode.TakaoStandard;
         return position switch
         {
             "頭" => chart.YearPillar.Pillar.Stem,
@@ -175,13 +175,16 @@ public static class LearningContentBuilder
     /// <summary>この命式をもとにしたクイズを作る。十大主星・十二大従星・天中殺・元命の読み取り、
     /// 干支の記憶（干合・支合・支冲）、陰陽五行の関係（相生・相剋）を出す。</summary>
     public static IReadOnlyList<QuizItem> BuildQuiz(ChartResult chart, int variant = 0)
+        // 「作り直す」で違う問題が出るようシードを変える。
+        => BuildQuizFromSeed(chart, chart.Input.BirthDate.DayNumber * 31 + variant * 101);
+
+    /// <summary>シードを直接与えて同じ10問を作る（QuestionBank も使う）。</summary>
+    internal static IReadOnlyList<QuizItem> BuildQuizFromSeed(ChartResult chart, int seed)
     {
         // Question text draws on the day stem and the year and month pillars.
         string dayStem = chart.DayStem;
         var year = chart.YearPillar.Pillar;
         var month = chart.MonthPillar.Pillar;
-        // 「作り直す」で違う問題が出るようシードを変える。
-        int seed = chart.Input.BirthDate.DayNumber * 31 + variant * 101;
         var quiz = new List<QuizItem>();
 
         // Fixed keys stored with each question to say which explanation it draws on. 9 and 10
@@ -328,7 +331,7 @@ public static class LearningContentBuilder
     }
 
     /// <summary>正解と、同じカテゴリから選んだ不正解（最大3つ）で選択肢を作り、①〜④の印付き選択肢にして混ぜる。</summary>
-    private static IReadOnlyList<QuizChoice> MakeChoices(string correct, IReadOnlyList<string> pool, int seed)
+    internal static IReadOnlyList<QuizChoice> MakeChoices(string correct, IReadOnlyList<string> pool, int seed)
     {
         // The correct answer is always placed first. Distractors are read cyclically from the
         // pool, starting at a seed-based offset, skipping the answer and repeats, until four
@@ -349,7 +352,7 @@ public static class LearningContentBuilder
         return Shuffle(picks, seed);
     }
 
-    private static IReadOnlyList<QuizChoice> Shuffle(IReadOnlyList<(string Text, bool Correct)> items, int seed)
+    internal static IReadOnlyList<QuizChoice> Shuffle(IReadOnlyList<(string Text, bool Correct)> items, int seed)
     {
         // A Fisher–Yates shuffle using a Random seeded with the caller's seed. Labels are then
         // given by final position, ① first.
@@ -368,7 +371,7 @@ public static class LearningContentBuilder
     /// <summary>
     /// The twelve star names used only as the distractor pool for question 2.
     /// </summary>
-    private static readonly string[] AllJusei =
+    internal static readonly string[] AllJusei =
         { "天報星", "天印星", "天貴星", "天恍星", "天南星", "天禄星", "天将星", "天堂星", "天胡星", "天極星", "天庫星", "天馳星" };
 
     // 干合（5組）。

@@ -43,9 +43,9 @@ public static class LecturerKitContentBuilder
         };
 
         var jintaiFields = new List<LecturerKitField>();
-        // Jintai stars are listed for every scope except Pillars. Beginners see all of them
+        // Jintai stars are listed for every scope except InsenOnly. Beginners see all of them
         // masked; at other levels only the 胸 position is hidden.
-        if (scope != LecturerKitScope.Pillars)
+        if (scope != LecturerKitScope.InsenOnly)
         {
             foreach (var jintai in chart.JintaiStars)
             {

@@ -52,20 +52,20 @@ public sealed partial class SnsStudioViewModel : ObservableObject
 
     public IReadOnlyList<SnsColorThemeOption> ColorThemeOptions { get; } =
     [
-        new SnsColorThemeOption(SnsCardColorThemeKind.Washi, "白地"),
-        new SnsColorThemeOption(SnsCardColorThemeKind.Indigo, "紺地"),
-        new SnsColorThemeOption(SnsCardColorThemeKind.Paper, "生成り"),
+        new SnsColorThemeOption(SnsCardColorThemeKind.White, "白地"),
+        new SnsColorThemeOption(SnsCardColorThemeKind.Navy, "紺地"),
+        new SnsColorThemeOption(SnsCardColorThemeKind.Kinari, "生成り"),
     ];
 
     [ObservableProperty] public partial SnsCardSizeKind SelectedSize { get; set; } = SnsCardSizeKind.Square;
-    [ObservableProperty] public partial SnsCardColorThemeKind SelectedColorTheme { get; set; } = SnsCardColorThemeKind.Washi;
+    [ObservableProperty] public partial SnsCardColorThemeKind SelectedColorTheme { get; set; } = SnsCardColorThemeKind.White;
 
     public SnsStudioViewModel() { }
 
     /// <summary>
     /// Rebuilds the preview at once, using whatever template and date are already selected.
     /// </summary>
-    public void SetChart(ChartResult chart)
+    public void SetChart(ChartResult? chart)
     {
         _chart = chart;
         HasChart = chart != null;

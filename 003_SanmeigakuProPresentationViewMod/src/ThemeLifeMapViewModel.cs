@@ -115,7 +115,7 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     private bool _hasAnyAllNormalRow;
 
     /// <summary>単体命式をセットして再計算する。</summary>
-    public void SetChart(ChartResult chart)
+    public void SetChart(ChartResult? chart)
     {
         // SelectedCell is cleared before Refresh so the explanation falls back to its prompt
         // instead of describing a cell from the previous chart.
