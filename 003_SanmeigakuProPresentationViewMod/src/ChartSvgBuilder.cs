@@ -198,9 +198,9 @@ public static class ChartSvgBuilder
             // The element name sits 20px outside the outer ring, with the numeric score printed
             // 17px below it.
             var (lx, ly) = RadarPoint(i, maxR + 20);
-            sb.Append($"<text x='{lx:0.#}' y='{ly + 5:0.#}' text-anchor='middle' font-size='15' font-weight='bold' fill='{colors[i]}'>{order[i]}</text>");
+            sb.Append(FormattableString.Invariant($"<text x='{lx:0.#}' y='{ly + 5:0.#}' text-anchor='middle' font-size='15' font-weight='bold' fill='{colors[i]}'>{order[i]}</text>"));
             double v = scores.GetValueOrDefault(order[i]);
-            sb.Append($"<text x='{lx:0.#}' y='{ly + 22:0.#}' text-anchor='middle' font-size='10' fill='{Ink}'>{v:0.#}</text>");
+            sb.Append(FormattableString.Invariant($"<text x='{lx:0.#}' y='{ly + 22:0.#}' text-anchor='middle' font-size='10' fill='{Ink}'>{v:0.#}</text>"));
         }
         sb.Append("</svg>");
         return sb.ToString();
@@ -230,7 +230,7 @@ public static class ChartSvgBuilder
         for (int i = 0; i < cycles.Count; i++)
         {
             double x = left + i * slot, y = Y(cycles[i].JuseiEnergy);
-            points.Append(i == 0 ? $"M{x:0.#},{y:0.#}" : $" L{x:0.#},{y:0.#}");
+            points.Append(i == 0 ? FormattableString.Invariant($"M{x:0.#},{y:0.#}") : FormattableString.Invariant($" L{x:0.#},{y:0.#}"));
         }
         sb.Append($"<path d='{points}' fill='none' stroke='{Navy}' stroke-width='2.2'/>");
         for (int i = 0; i < cycles.Count; i++)
@@ -239,12 +239,12 @@ public static class ChartSvgBuilder
             double x = left + i * slot, y = Y(c.JuseiEnergy);
             // Cycles flagged as 天中殺 get an Enji dot; all others get Navy.
             string color = c.IsTenchusatsu ? Enji : Navy;
-            sb.Append($"<circle cx='{x:0.#}' cy='{y:0.#}' r='4' fill='{color}'/>");
-            sb.Append($"<text x='{x:0.#}' y='{y - 10:0.#}' text-anchor='middle' font-size='11' fill='{Ink}'>{c.Pillar.Kanji}</text>");
+            sb.Append(FormattableString.Invariant($"<circle cx='{x:0.#}' cy='{y:0.#}' r='4' fill='{color}'/>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{y - 10:0.#}' text-anchor='middle' font-size='11' fill='{Ink}'>{c.Pillar.Kanji}</text>"));
             // The age range and 従星 rows are fixed at 18 and 34px under the bottom of the plot
             // area, regardless of the point's height.
-            sb.Append($"<text x='{x:0.#}' y='{170 + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{c.StartAge}-{c.EndAge}</text>");
-            sb.Append($"<text x='{x:0.#}' y='{170 + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{c.Jusei}</text>");
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{c.StartAge}-{c.EndAge}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{c.Jusei}</text>"));
         }
         sb.Append("</svg>");
         return sb.ToString();
@@ -382,7 +382,7 @@ public static class ChartSvgBuilder
         for (int i = 0; i < years.Count; i++)
         {
             double x = left + i * slot, y = Y(years[i].JuseiEnergy);
-            points.Append(i == 0 ? $"M{x:0.#},{y:0.#}" : $" L{x:0.#},{y:0.#}");
+            points.Append(i == 0 ? FormattableString.Invariant($"M{x:0.#},{y:0.#}") : FormattableString.Invariant($" L{x:0.#},{y:0.#}"));
         }
         sb.Append($"<path d='{points}' fill='none' stroke='{Navy}' stroke-width='2.2'/>");
         for (int i = 0; i < years.Count; i++)
@@ -391,10 +391,10 @@ public static class ChartSvgBuilder
             double x = left + i * slot, y = Y(f.JuseiEnergy);
             // Yearly 天中殺 rows get Enji dots, matching the coloring of the cycle curve.
             string color = f.IsTenchusatsu ? Enji : Navy;
-            sb.Append($"<circle cx='{x:0.#}' cy='{y:0.#}' r='4' fill='{color}'/>");
-            sb.Append($"<text x='{x:0.#}' y='{y - 10:0.#}' text-anchor='middle' font-size='11' fill='{Ink}'>{f.Pillar.Kanji}</text>");
-            sb.Append($"<text x='{x:0.#}' y='{170 + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{f.Year}</text>");
-            sb.Append($"<text x='{x:0.#}' y='{170 + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{f.Jusei}</text>");
+            sb.Append(FormattableString.Invariant($"<circle cx='{x:0.#}' cy='{y:0.#}' r='4' fill='{color}'/>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{y - 10:0.#}' text-anchor='middle' font-size='11' fill='{Ink}'>{f.Pillar.Kanji}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{f.Year}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{f.Jusei}</text>"));
         }
         sb.Append("</svg>");
         return sb.ToString();

@@ -115,6 +115,9 @@ public partial class FlashcardViewModel : ObservableObject
             return;
         }
         var today = NowProvider();
+        // The file is read again first, so records the quiz and reading screens saved meanwhile
+        // are kept.
+        _progress = (ProgressFilePath is not null ? LearningProgressStore.Load(ProgressFilePath) : null) ?? _progress;
         // On a first answer, fresh state dated today is created before it is advanced.
         var card = _progress.Srs.GetValueOrDefault(CurrentCard.Id) ?? SpacedRepetition.NewCard(today);
         var newCard = SpacedRepetition.Advance(card, correct, today);

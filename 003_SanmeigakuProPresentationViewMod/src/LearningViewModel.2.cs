@@ -3,7 +3,7 @@
  * the local progress record and deals a first quiz. The quiz commands all feed BuildQuestions,
  * which either takes a prepared item list or builds one from the chart and the variation counter.
  * The question view models call back into OnAnswered, which updates per-topic stats and review
- * cards in memory. When every question is answered, scores, totals, level and badges are added and
+ * cards and saves them. When every question is answered, scores, totals, level and badges are added and
  * the record is written to ProgressFilePath, if one is set.
  */
 using System.Collections.ObjectModel;
@@ -65,6 +65,9 @@ public partial class LearningViewModel : ObservableObject
     // ----- 学習の記録（ローカル保存） -----
 
     private LearningProgress _progress = new LearningProgress();
+
+    /// <summary>暗記カードの id（同じ Srs に入るが、クイズの復習には数えない）。</summary>
+    private static readonly HashSet<string> FlashcardIds = FlashcardLibrary.AllIds.ToHashSet();
 
     /// <summary>新しいインスタンスが使う記録ファイルの既定の保存先。</summary>
     public static string? DefaultProgressFilePath { get; set; }
@@ -235,8 +238,9 @@ public partial class LearningViewModel : ObservableObject
     private void RefreshDueReviewCount()
     {
         var today = NowProvider();
-        // Counts every stored review card, not only those for questions in the current quiz.
-        DueReviewCount = _progress.Srs.Count(kv => SpacedRepetition.IsDue(kv.Value, today));
+        // Counts every stored quiz review card, not only those for questions in the current quiz;
+        // flashcard cards are reviewed on the flashcard tab.
+        DueReviewCount = _progress.Srs.Count(kv => SpacedRepetition.IsDue(kv.Value, today) && !FlashcardIds.Contains(kv.Key));
     }
 
     /// <summary>
@@ -317,7 +321,7 @@ public partial class LearningViewModel : ObservableObject
         var today   = NowProvider();
         // Keys go into a set because every generated item is checked against them. Items are
         // matched by QuizItem.Key, so only generated items whose key has a due card are asked.
-        var dueKeys = _progress.Srs.Where(kv => SpacedRepetition.IsDue(kv.Value, today)).Select(kv => kv.Key).ToHashSet();
+        var dueKeys = _progress.Srs.Where(kv => SpacedRepetition.IsDue(kv.Value, today) && !FlashcardIds.Contains(kv.Key)).Select(kv => kv.Key).ToHashSet();
         DueReviewCount = dueKeys.Count;
         // Returning before the re-deal leaves the current quiz untouched, but the count on screen
         // is still refreshed.
@@ -337,10 +341,11 @@ public partial class LearningViewModel : ObservableObject
     /// <summary>問題に解答されたときに呼ばれ、記録と進捗を更新する。</summary>
     internal void OnAnswered(LearningQuizQuestionVm answered)
     {
-        // Topic stats and review cards change on every answer, but they are written to the file
-        // only when the whole quiz is finished. A Load before then rereads the file and drops
-        // them.
+        // Topic stats and review cards change on every answer and are saved at once.
         RecordAnswer(answered.Source, answered.Correct);
+        // Lesson quizzes report here too; only a question dealt in Questions counts toward the
+        // score and the finish.
+        if (!Questions.Contains(answered)) return;
 
         // The counters are recounted from the questions on every call rather than added to, so
         // they always match the questions' own Answered and Correct flags.
@@ -373,6 +378,9 @@ public partial class LearningViewModel : ObservableObject
     {
         // Topic stats are keyed by the enum's name, so renaming a LearningTopic member starts a
         // new, empty entry in saved records.
+        // The file is read again first, so records the flashcard and reading screens saved
+        // meanwhile are kept.
+        ReloadProgress();
         var topic = item.Topic.ToString();
         var stat  = _progress.Topics.GetValueOrDefault(topic);
         var updated = new TopicStat
@@ -391,11 +399,19 @@ public partial class LearningViewModel : ObservableObject
         var srsMap   = new Dictionary<string, SrsCard>(_progress.Srs) { [item.Key] = SpacedRepetition.Advance(previous, correct, today) };
 
         _progress = _progress with { Topics = topicStats, Srs = srsMap };
+        if (ProgressFilePath is not null) LearningProgressStore.Save(ProgressFilePath, _progress);
+    }
+
+    /// <summary>保存先があれば、最新の記録を読み直す。</summary>
+    private void ReloadProgress()
+    {
+        if (ProgressFilePath is not null) _progress = LearningProgressStore.Load(ProgressFilePath) ?? _progress;
     }
 
     /// <summary>全問解答時にベストスコア・累計・レベル・バッジを更新して保存する。</summary>
     private void FinishQuizAndSaveProgress()
     {
+        ReloadProgress();
         int nextBestScore = _progress.BestScore;
         int nextBestTotal = _progress.BestTotal;
         // Raw correct counts are compared, not percentages. A best of 8/10 followed by 9/20 is

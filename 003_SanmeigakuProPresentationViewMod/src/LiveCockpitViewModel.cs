@@ -148,6 +148,7 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
             ThisMonthLine = "";
             TodayLine = "";
             Sections.Clear();
+            UpdateEmptyState();
         }
         else
         {

@@ -39,6 +39,12 @@ public static class MailDraftBuilder
         int UpperBound,
         IReadOnlyList<string> UsedHeadings);
 
+    /// <summary>目標文字数の既定値。</summary>
+    public const int DefaultTargetChars = 1200;
+
+    /// <summary>目標文字数の選択肢。</summary>
+    public static IReadOnlyList<int> TargetCharOptions { get; } = [800, DefaultTargetChars, 1600, 2000];
+
     /// <summary>全テーマ共通で、関連章の後ろに拾う見出しキーワード</summary>
     private static readonly string[] CoreFillerKeywords =
     [

@@ -9,8 +9,8 @@ namespace SanmeigakuPro.Presentation.ViewModels;
 /// <param name="ThemeLabel">日本語ラベル (恋愛/警戒/転職/結婚/子運/病気/金運 …)。</param>
 /// <param name="Year">暦年。</param>
 /// <param name="Age">享年ベース年齢。</param>
-/// <param name="Level">1/2/3 (正)、0 (なし)、-1/-2/-3 (注意)。</param>
-/// <param name="Symbol">●/◆/★ (正)、・/－ (なし)、◇/■ (注意) ※WPF (U+30FB / U+FF0D)／HTML (U+00B7 / U+002D) の規約差分を含む。</param>
+/// <param name="Level">0 (平常)、1/2 (上昇)、3 (調整)。</param>
+/// <param name="Symbol">○/◎ (上昇)、△ (調整)、・ (平常)。</param>
 /// <param name="ReasonText">月次二層 dataTitle 列結合 (数値なし・断定〜かもね)。</param>
 public sealed record ThemeLifeMapCell(
     ThemeKind Theme,
