@@ -1,17 +1,48 @@
 /*
- * The screens the shell navigates between. The chart sub-screens Timeline..CosmicWheel are kept
- * together in this order, because the main window tests a range of them.
+ * The screens of the main window, under the names the shell's menu, titles and policy use. The
+ * chart screens (ChartWorkbench to CosmicWheel) are the tabs of one chart view and stand together.
  */
 namespace SanmeigakuPro.Presentation.Navigation;
 
+/// <summary>メイン画面の画面。</summary>
 public enum AppScreen
 {
-    FirstRunDiagnostics, ManualActivation, Dashboard, CustomerManagement, IntakeExecution,
-    ChartWorkbench, ChartDetails, Learning, AdvancedTechniques, LifeReading, DestinyAnalysis,
-    FortuneCycles, RuleSetComparison, Compatibility, ReadingTextEditor, PdfReport, RuleSetSettings,
-    MasterDataManagement, Practice, AiAssistant, SocialPost, Settings,
-    ReportStudio, PerpetualCalendar, LiveCockpit, LibraryViewer, MailReadingPack, LecturerKit,
-    FollowUpCenter, SnsStudio, PresentationMode, ThemeLifeMap, ThemeWealth, ThemeHealth,
-    ThemeRelationship, ThemeCareer, ThemeMoving,
-    Timeline, YearFortune, VariationExplorer, Lineage, CosmicWheel,
+    FirstRunDiagnostics,
+    ManualActivation,
+    Dashboard,
+    CustomerManagement,
+    IntakeExecution,
+    ChartWorkbench,
+    ChartDetails,
+    AdvancedTechniques,
+    LifeReading,
+    DestinyAnalysis,
+    CosmicWheel,
+    Learning,
+    FortuneCycles,
+    RuleSetComparison,
+    Compatibility,
+    ReadingTextEditor,
+    PdfReport,
+    RuleSetSettings,
+    MasterDataManagement,
+    Practice,
+    AiAssistant,
+    SocialPost,
+    Settings,
+    ReportStudio,
+    PerpetualCalendar,
+    LiveCockpit,
+    LibraryViewer,
+    MailReadingPack,
+    LecturerKit,
+    FollowUpCenter,
+    SnsStudio,
+    PresentationMode,
+    ThemeLifeMap,
+    ThemeWealth,
+    ThemeHealth,
+    ThemeRelationship,
+    ThemeCareer,
+    ThemeMoving,
 }
