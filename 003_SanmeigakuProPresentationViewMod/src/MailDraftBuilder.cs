@@ -39,11 +39,11 @@ public static class MailDraftBuilder
         int UpperBound,
         IReadOnlyList<string> UsedHeadings);
 
-    /// <summary>本文の目標文字数の選択肢</summary>
-    public static readonly IReadOnlyList<int> TargetCharOptions = [600, 800, 1200, 1600, 2000];
-
-    /// <summary>既定の目標文字数（コマンドラインの既定と同じ）</summary>
+    /// <summary>目標文字数の既定値。</summary>
     public const int DefaultTargetChars = 1200;
+
+    /// <summary>目標文字数の選択肢。</summary>
+    public static IReadOnlyList<int> TargetCharOptions { get; } = [800, DefaultTargetChars, 1600, 2000];
 
     /// <summary>全テーマ共通で、関連章の後ろに拾う見出しキーワード</summary>
     private static readonly string[] CoreFillerKeywords =
