@@ -157,6 +157,7 @@ internal sealed class Table : Element
         if (next == _firstRow && next < _rows.Count)
             return null;
         var rest = next < _rows.Count ? new Table { _header = _header, _rows = _rows, _firstRow = next } : null;
+        rest?.Columns.AddRange(Columns);
         return new Placed(y, (g, r) =>
         {
             foreach (var (top, rowHeight, cells) in placed)

@@ -34,6 +34,7 @@ internal abstract class Element
 internal class Slot : Element, IContainer
 {
     public Element? Child { get; set; }
+    /// <summary>The wrapper this slot sits in; chained Border calls find their border through it.</summary>
     public Element? Owner { get; set; }
     public bool Bounded { get; init; }
 

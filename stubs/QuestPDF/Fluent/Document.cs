@@ -49,15 +49,14 @@ public sealed class Document : IDocumentContainer
         return stream.ToArray();
     }
 
-    /// <summary>One PNG per physical page, rendered from the finished PDF.</summary>
+    /// <summary>One PNG per physical page, rendered from the finished PDF (PNG is the only format asked for).</summary>
     public IEnumerable<byte[]> GenerateImages(ImageGenerationSettings settings)
     {
         var pdf = GeneratePdf();
-        var quality = settings.ImageCompressionQuality == ImageCompressionQuality.High ? 90 : 75;
         foreach (var bitmap in PDFtoImage.Conversion.ToImages(pdf, options: new PDFtoImage.RenderOptions(Dpi: settings.RasterDpi)))
         {
             using (bitmap)
-            using (var data = bitmap.Encode(SKEncodedImageFormat.Png, quality))
+            using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
                 yield return data.ToArray();
         }
     }
