@@ -102,8 +102,8 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
             request.IsTrial,
             FontName,
             theme,
-            TrialWatermark: "体験版　SAMPLE",
-            PaywallHeading: "【体験版・SAMPLE】 ");
+            TrialWatermarkText: "体験版　SAMPLE",
+            TrialPrefix: "【体験版・SAMPLE】 ");
 
         var members = request.Members;
         var pairs = BuildPairs(members);

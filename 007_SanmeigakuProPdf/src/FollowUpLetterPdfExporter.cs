@@ -11,7 +11,6 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using SanmeigakuPro.Application.Operations;
-using SanmeigakuPro.Core.Entities;
 using SanmeigakuPro.Core.Services;
 using FortuneKit.Pdf;
 
@@ -54,8 +53,8 @@ public sealed class FollowUpLetterPdfExporter : IFollowUpLetterPdfExporter
         var profile = request.Profile ?? SanmeiBranding.DefaultProfile;
         var themes = SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId);
         var ctx = new PdfReportContext(profile, request.IsTrial, FontName, themes,
-            trialShortLabel: "体験版\u3000SAMPLE",
-            trialWatermarkText: "【体験版・SAMPLE】 ");
+            TrialWatermarkText: "体験版\u3000SAMPLE",
+            TrialPrefix: "【体験版・SAMPLE】 ");
         // Apart from the white header text and the white table rows, every colour below comes from
         // p, so the resolved theme decides the letter's look.
         var p = ctx.Palette;
@@ -166,7 +165,7 @@ public sealed class FollowUpLetterPdfExporter : IFollowUpLetterPdfExporter
     /// Draws a 4-point Enji bar, an 8-point gap and the bold title in one row, with a thin rule
     /// beneath it.
     /// </summary>
-    private static void SectionTitle(IContainer container, PdfReportContext ctx, string title)
+    internal static void SectionTitle(IContainer container, PdfReportContext ctx, string title)
     {
         container.Column(col =>
         {

@@ -63,7 +63,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
 
         // A null Profile falls back to the default branding. The trial flag and the two trial
         // label strings are handed to the context together with the resolved design theme.
-        var ctx = new PdfReportContext(request.Profile ?? SanmeiBranding.DefaultProfile, request.IsTrial, fontFamily: FontName, designTheme: SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId), "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = new PdfReportContext(request.Profile ?? SanmeiBranding.DefaultProfile, request.IsTrial, FontName: FontName, Theme: SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId), "体験版　SAMPLE", "【体験版・SAMPLE】 ");
 
         // 12 ヶ月ぶんの月運（節入り基準）を正規化して参照配列を作る
         var monthRows = Enumerable.Range(1, 12)

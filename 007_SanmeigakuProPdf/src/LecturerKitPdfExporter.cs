@@ -71,20 +71,20 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
             request.IsTrial,
             FontName,
             ReportDesignThemes.Resolve(null),
-            trialWatermarkText: "体験版\u3000SAMPLE",
-            trialFilePrefix: "【体験版・SAMPLE】 ");
+            TrialWatermarkText: "体験版\u3000SAMPLE",
+            TrialPrefix: "【体験版・SAMPLE】 ");
 
         // Any scope other than the two named values falls to the last label, so a new enum member
         // would be printed as the full range.
         var scopeLabel = request.Scope switch
         {
-            LecturerKitScope.InyouOnly => "陰占のみ",
-            LecturerKitScope.Daishu => "陽占まで",
+            LecturerKitScope.InsenOnly => "陰占のみ",
+            LecturerKitScope.ThroughYousen => "陽占まで",
             _ => "全部",
         };
-        // Every level other than Advanced gets the beginner label; the cover page later compares
+        // Every level other than Intermediate gets the beginner label; the cover page later compares
         // against this exact string.
-        var levelLabel = request.Level == LecturerKitLevel.Advanced ? "中級" : "初級";
+        var levelLabel = request.Level == LecturerKitLevel.Intermediate ? "中級" : "初級";
         // Counts masked cells across all sections; a null tenchusatsu field adds 0. Example: 3
         // masked pillar cells, 2 jintai, 0 jusei and a masked tenchusatsu give 6.
         var maskedCount = request.PillarFields.Count(f => f.IsMasked)

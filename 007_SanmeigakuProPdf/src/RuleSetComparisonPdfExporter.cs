@@ -92,7 +92,7 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
             FontName,
             SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId),
             TrialWatermarkText: "体験版　SAMPLE",
-            TrialFooterPrefix: "【体験版・SAMPLE】 ");
+            TrialPrefix: "【体験版・SAMPLE】 ");
         var entries = request.Entries;
         // Every highlight compares against this first entry. Reordering the request's entries
         // changes which cells are marked.

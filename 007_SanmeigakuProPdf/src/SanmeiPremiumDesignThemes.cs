@@ -17,13 +17,13 @@ public static class SanmeiPremiumDesignThemes
         "sumi-modern",
         "墨色モダン（濃墨×白・プレミアム限定）",
         new PdfPalette(
-            PrimaryDark: "#1C1C1C",
-            PrimaryMid: "#4A4A4A",
+            Navy: "#1C1C1C",
+            Enji: "#4A4A4A",
             Gold: "#2E2E2E",
             Line: "#D6D6D2",
-            PanelFill: "#F4F4F2",
-            Text: "#141414",
-            Muted: "#4A4A4A"),
+            Washi: "#F4F4F2",
+            Ink: "#141414",
+            SubInk: "#4A4A4A"),
         "",
         "#FFFFFF",
         RequiresPremium: true);
@@ -32,13 +32,13 @@ public static class SanmeiPremiumDesignThemes
         "sakura-pastel",
         "淡彩さくら（生成り×薄紅×灰・プレミアム限定）",
         new PdfPalette(
-            PrimaryDark: "#5A4048",
-            PrimaryMid: "#C9A0A3",
+            Navy: "#5A4048",
+            Enji: "#C9A0A3",
             Gold: "#B97A82",
             Line: "#E4DFDA",
-            PanelFill: "#FBF4F1",
-            Text: "#3A2E2E",
-            Muted: "#7A6A68"),
+            Washi: "#FBF4F1",
+            Ink: "#3A2E2E",
+            SubInk: "#7A6A68"),
         "",
         "#FBF4F1",
         RequiresPremium: true);
@@ -50,7 +50,7 @@ public static class SanmeiPremiumDesignThemes
     public static IReadOnlyList<ReportDesignTheme> PremiumOnly { get; } =
         [SumiModern, SakuraPastel];
 
-    public static ReportDesignTheme Resolve(string id)
+    public static ReportDesignTheme Resolve(string? id)
     {
         // Ordinal case-insensitive matching means "SUMI-MODERN" finds SumiModern; a null id
         // matches no entry and falls through.

@@ -47,8 +47,8 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
             request.IsTrial,
             FontName,
             SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            SamplePlaceholder: "体験版　SAMPLE",
-            TrialEyebrowPrefix: "【体験版・SAMPLE】 ");
+            TrialWatermarkText: "体験版　SAMPLE",
+            TrialPrefix: "【体験版・SAMPLE】 ");
 
         var chart = request.PersonChart;
         var theme = request.Theme;
@@ -87,10 +87,10 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
             // years, since the detail table must fit on one page.
             return new ThemeDetailPdfResult(
                 OutputPath: "",
-                FileBytes: 0,
+                BytesWritten: 0,
                 PageCount: 0,
-                GeneratedAt: DateTimeOffset.Now,
-                StatusMessage: $"{ThemeScoreCalculator.DisplayName(theme)}PDFの作成に失敗しました（対象期間が{annuals.Count}点あり、表がページに収まらない可能性があります。年数を減らして再度お試しください）。詳細: {ex.Message}");
+                CreatedAt: DateTimeOffset.Now,
+                Message: $"{ThemeScoreCalculator.DisplayName(theme)}PDFの作成に失敗しました（対象期間が{annuals.Count}点あり、表がページに収まらない可能性があります。年数を減らして再度お試しください）。詳細: {ex.Message}");
         }
 
         // The timestamp goes down to the second, so two exports of the same customer and theme get
@@ -113,10 +113,10 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         var sizeInBytes = new FileInfo(path).Length;
         return new ThemeDetailPdfResult(
             OutputPath: path,
-            FileBytes: sizeInBytes,
+            BytesWritten: sizeInBytes,
             PageCount: pageCount,
-            GeneratedAt: DateTimeOffset.Now,
-            StatusMessage: $"{ThemeScoreCalculator.DisplayName(theme)}（{annuals[0].Year}〜{annuals[^1].Year}年）を作成しました。");
+            CreatedAt: DateTimeOffset.Now,
+            Message: $"{ThemeScoreCalculator.DisplayName(theme)}（{annuals[0].Year}〜{annuals[^1].Year}年）を作成しました。");
     }
 
     /// <summary>
@@ -267,8 +267,8 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     private static string ExtraDisclaimerFor(ThemeKind theme) => theme switch
     {
         ThemeKind.Health => "体調を整えたい年・生活で気をつけたい傾向の目安です。病名・体の部位・発症時期を示すものではありません。",
-        ThemeKind.Romance => "関係が動きやすい年の目安です。婚期・出産の時期を断定するものではありません。",
-        ThemeKind.Move => "住まい・移動の動きが出やすい時期の目安です。算命学では方位までは判定しません（方位が出せるのは九星気学です）。",
+        ThemeKind.Relationship => "関係が動きやすい年の目安です。婚期・出産の時期を断定するものではありません。",
+        ThemeKind.Moving => "住まい・移動の動きが出やすい時期の目安です。算命学では方位までは判定しません（方位が出せるのは九星気学です）。",
         _ => ""
     };
 

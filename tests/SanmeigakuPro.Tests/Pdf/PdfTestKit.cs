@@ -1,0 +1,75 @@
+using FortuneKit.Application.Operations;
+using FortuneKit.Domain;
+using SanmeigakuPro.Application.Readings;
+using SanmeigakuPro.Core.Domain;
+using SanmeigakuPro.Core.Services;
+using SanmeigakuPro.Rulesets;
+using SanmeigakuPro.Text;
+using SanmeigakuPro.Text.Library;
+using UglyToad.PdfPig;
+
+namespace SanmeigakuPro.Tests.Pdf;
+
+/// <summary>
+/// Charts and report requests for the PDF tests, built on the real engine and reading use case as
+/// App.ConfigureServices composes them (user rule set in a temp folder).
+/// </summary>
+public sealed class PdfTestKit : IDisposable
+{
+    public const string Customer = "山田 太郎";
+    public readonly string Dir = Directory.CreateTempSubdirectory("sanmei-pdf-").FullName;
+    public readonly SanmeigakuCalculationEngine Engine;
+    public readonly ExecuteReadingUseCase Reading;
+
+    public PdfTestKit()
+    {
+        PremiumReadingLibrary.Enabled = true; // App: AppEdition.IsPremium
+        var store = new JsonUserRuleSetStore(Path.Combine(Dir, "user-ruleset.json"));
+        var masters = Path.Combine(AppContext.BaseDirectory, "resources", "masters");
+        Engine = new SanmeigakuCalculationEngine(CsvSolarTermProvider.LoadOrFallback(
+            Path.Combine(masters, "solar_terms_setsu_jst_1900_2100.csv"), Path.Combine(masters, "winter_solstice_jst_1900_2100.csv")));
+        Reading = new ExecuteReadingUseCase(new DefaultRuleSetCatalog(store), store, Engine, new ProfessionalReadingTextGenerator());
+    }
+
+    public void Dispose() => Directory.Delete(Dir, true);
+
+    public ReadingExecutionResult Read(string name = Customer, int year = 1985, int month = 6, int day = 15, Gender gender = Gender.Male)
+        => Reading.Execute(new BirthProfile(name, new DateOnly(year, month, day), gender), "TAKAO_STANDARD", "総合", 2024);
+
+    /// <summary>The request App's --export-sample-pdf builds, with a few summary lines from the chart.</summary>
+    public ReportExportRequest ReportRequest(ReportExportKind kind, bool isTrial = false)
+    {
+        var reading = Read();
+        var chart = reading.Chart;
+        var lines = new List<ReadingLineDto>
+        {
+            new("陰占", "年柱", chart.YearPillar.Pillar.Kanji, ""),
+            new("陰占", "月柱", chart.MonthPillar.Pillar.Kanji, ""),
+            new("陰占", "日柱", chart.DayPillar.Pillar.Kanji, ""),
+        };
+        lines.AddRange(chart.LuckCycles.Select(l => new ReadingLineDto("大運", $"{l.StartAge}-{l.EndAge}歳", l.Pillar.Kanji, l.Shusei)));
+        if (kind == ReportExportKind.Lifetime)
+            lines.AddRange(chart.LuckCycles.Select(l => new ReadingLineDto("生涯大運干支", $"{l.StartAge}-{l.EndAge}歳", l.Pillar.Kanji, $"{l.StartYear}年")));
+        var name = Customer;
+        var text = reading.Text.DeliveryText;
+        if (kind == ReportExportKind.Compatibility)
+        {
+            var partner = Read("佐藤 花子", 1990, 9, 20, Gender.Female).Chart;
+            var result = CompatibilityAnalyzer.Analyze(chart, partner);
+            name = $"{Customer}・佐藤 花子";
+            text = new CompatibilityReadingTextGenerator().Generate(chart, partner, result) + "\n\n"
+                + PremiumReadingLibrary.BuildCompatibilitySectionText(result.CenterStarA, result.CenterStarB);
+        }
+        return new ReportExportRequest(name, kind == ReportExportKind.Compatibility ? "相性鑑定" : "総合鑑定", "高尾標準", text, lines,
+            Path.Combine(Dir, "out"), kind, null, null, isTrial, null, null, null, null, "1985年6月15日", "男性");
+    }
+
+    /// <summary>The text of each page, whitespace removed.</summary>
+    public static List<string> Pages(string path)
+    {
+        using var doc = PdfDocument.Open(path);
+        return doc.GetPages().Select(p => string.Concat(p.Text.Where(c => !char.IsWhiteSpace(c)))).ToList();
+    }
+
+    public static string Text(string path) => string.Concat(Pages(path));
+}
