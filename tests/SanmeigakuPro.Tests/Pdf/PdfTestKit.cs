@@ -18,6 +18,8 @@ public sealed class PdfTestKit : IDisposable
 {
     public const string Customer = "山田 太郎";
     public readonly string Dir = Directory.CreateTempSubdirectory("sanmei-pdf-").FullName;
+    public readonly ISolarTermProvider Terms;
+    public readonly DefaultRuleSetCatalog Catalog;
     public readonly SanmeigakuCalculationEngine Engine;
     public readonly ExecuteReadingUseCase Reading;
 
@@ -26,9 +28,11 @@ public sealed class PdfTestKit : IDisposable
         PremiumReadingLibrary.Enabled = true; // App: AppEdition.IsPremium
         var store = new JsonUserRuleSetStore(Path.Combine(Dir, "user-ruleset.json"));
         var masters = Path.Combine(AppContext.BaseDirectory, "resources", "masters");
-        Engine = new SanmeigakuCalculationEngine(CsvSolarTermProvider.LoadOrFallback(
-            Path.Combine(masters, "solar_terms_setsu_jst_1900_2100.csv"), Path.Combine(masters, "winter_solstice_jst_1900_2100.csv")));
-        Reading = new ExecuteReadingUseCase(new DefaultRuleSetCatalog(store), store, Engine, new ProfessionalReadingTextGenerator());
+        Terms = CsvSolarTermProvider.LoadOrFallback(
+            Path.Combine(masters, "solar_terms_setsu_jst_1900_2100.csv"), Path.Combine(masters, "winter_solstice_jst_1900_2100.csv"));
+        Catalog = new DefaultRuleSetCatalog(store);
+        Engine = new SanmeigakuCalculationEngine(Terms);
+        Reading = new ExecuteReadingUseCase(Catalog, store, Engine, new ProfessionalReadingTextGenerator());
     }
 
     public void Dispose() => Directory.Delete(Dir, true);
@@ -61,7 +65,7 @@ public sealed class PdfTestKit : IDisposable
                 + PremiumReadingLibrary.BuildCompatibilitySectionText(result.CenterStarA, result.CenterStarB);
         }
         return new ReportExportRequest(name, kind == ReportExportKind.Compatibility ? "相性鑑定" : "総合鑑定", "高尾標準", text, lines,
-            Path.Combine(Dir, "out"), kind, null, null, isTrial, null, null, null, null, "1985年6月15日", "男性");
+            Out, kind, null, null, isTrial, null, null, null, null, "1985年6月15日", "男性");
     }
 
     /// <summary>The text of each page, whitespace removed.</summary>
@@ -72,4 +76,18 @@ public sealed class PdfTestKit : IDisposable
     }
 
     public static string Text(string path) => string.Concat(Pages(path));
+
+    public string Out => Path.Combine(Dir, "out");
+
+    /// <summary>The file the result names exists with the reported size and page count and holds the texts.</summary>
+    public static string AssertPdf(string path, long bytes, int pageCount, params string[] texts)
+    {
+        Assert.Equal(new FileInfo(path).Length, bytes);
+        var pages = Pages(path);
+        Assert.Equal(pages.Count, pageCount);
+        var all = string.Concat(pages);
+        foreach (var text in texts)
+            Assert.Contains(string.Concat(text.Where(c => !char.IsWhiteSpace(c))), all);
+        return all;
+    }
 }
