@@ -259,6 +259,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // These properties are computed from IsTrial or NavItems and would not refresh in the view
         // without these calls.
         OnPropertyChanged(nameof(IsTrialEdition));
+        OnPropertyChanged(nameof(EditionTagline));
         OnPropertyChanged(nameof(ShowBackup));
         OnPropertyChanged(nameof(ShowPdfReport));
         OnPropertyChanged(nameof(TrialNotice));

@@ -233,6 +233,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public IReadOnlyList<int> MailPackTargetCharOptions { get; } = MailDraftBuilder.TargetCharOptions;
     public string SelectedMailPackCategoryLabel => MailDraftBuilder.ResolveCategory(MailPackCategoryId).Label;
 
+    partial void OnMailPackCategoryIdChanged(string value) => OnPropertyChanged(nameof(SelectedMailPackCategoryLabel));
+
     /// <summary>
     /// Copies the stored greeting, closing and disclaimer into the editable properties, overwriting
     /// any unsaved edits.
