@@ -278,4 +278,14 @@ public class ShellJobTests
         locked.NavigateCommand.Execute(AppScreen.CustomerManagement);
         Assert.Equal(AppScreen.ManualActivation, locked.SelectedScreen);
     }
+
+    [Fact]
+    public void PdfDesignChoices_AreThemesThePdfDraws()
+    {
+        using var host = new ShellHost();
+        var ids = host.Shell.PdfDesignThemeOptions.Select(o => o.Id).ToList();
+
+        Assert.Equal(5, ids.Count);
+        Assert.Equal(ids, ids.Select(id => SanmeigakuPro.Pdf.SanmeiPremiumDesignThemes.Resolve(id).Id));
+    }
 }

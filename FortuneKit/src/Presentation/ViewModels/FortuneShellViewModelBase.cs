@@ -262,12 +262,12 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
 
     protected abstract string DocumentsFolderName { get; }
 
-    /// <summary>標準のPDFデザイン。</summary>
+    /// <summary>標準のPDFデザイン（ReportDesignThemes の基本テーマ）。</summary>
     public IReadOnlyList<ReportDesignThemeInfo> DesignThemeOptions { get; } =
     [
-        new("standard", "標準（深緑×金）"),
-        new("classic-navy", "クラシック（紺×金）"),
-        new("simple-mono", "シンプル（白黒印刷向け）"),
+        new("standard", "和紙×紺金（標準）"),
+        new("enji-classic", "臙脂クラシック"),
+        new("monochrome", "モノクロ（印刷向け）"),
     ];
 
     [ObservableProperty] private string? _selectedDesignThemeId;
