@@ -11,7 +11,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using FortuneKit.Presentation.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
-using FortuneKit.Application.Integration;
+using FortuneKit.Presentation.Services;
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Practice;
 using FortuneKit.Licensing;
@@ -259,6 +259,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // These properties are computed from IsTrial or NavItems and would not refresh in the view
         // without these calls.
         OnPropertyChanged(nameof(IsTrialEdition));
+        OnPropertyChanged(nameof(EditionTagline));
         OnPropertyChanged(nameof(ShowBackup));
         OnPropertyChanged(nameof(ShowPdfReport));
         OnPropertyChanged(nameof(TrialNotice));
