@@ -150,6 +150,7 @@ internal sealed class Dialogs : IConfirmationDialog, ISaveLocationPicker, IOpenF
     public bool Answer { get; set; } = true;
     public int Asked { get; private set; }
     public string? PickedFolder { get; set; }
+    public string? PickedFile { get; set; }
 
     public bool Confirm(string title, string message)
     {
@@ -159,7 +160,7 @@ internal sealed class Dialogs : IConfirmationDialog, ISaveLocationPicker, IOpenF
 
     public string? PickFolder(string title, string initialFolder) => PickedFolder;
 
-    public string? PickFile(string title, string filter, string initialDirectory) => null;
+    public string? PickFile(string title, string filter, string initialDirectory) => PickedFile;
 }
 
 /// <summary>The SNS card exporter draws with WPF (004), which does not run here.</summary>
