@@ -159,7 +159,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// ReadingTheme, PreviewText and ReadingEditorText are kept as separate strings, so the
     /// editable reading text can differ from the preview shown beside it.
     /// </summary>
-    [ObservableProperty] private string _readingTheme = "";
+    [ObservableProperty] private string _readingTheme = "総合鑑定";
     [ObservableProperty] private string _previewText = "";
     [ObservableProperty] private string _readingEditorText = "";
     [ObservableProperty] private string? _compatibilityPairInsight;
