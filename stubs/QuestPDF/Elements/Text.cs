@@ -96,7 +96,7 @@ internal sealed class Text : Element
         foreach (var span in Spans)
         {
             var text = span.PageNumber ? PageNumbers.Current.ToString() : span.Text;
-            foreach (var rune in text.EnumerateRunes())
+            foreach (var rune in text.EnumerateRunes().Select(r => Fonts.Drawable(span.Effective, r)))
             {
                 if (rune.Value == '\r')
                     continue;
@@ -217,6 +217,14 @@ internal static class Fonts
             return perEm * (style.Size ?? 12);
         }
     }
+
+    /// <summary>
+    /// A full-width form the face lacks (＿ ｜ in Shippori Mincho) is drawn as its ASCII form rather
+    /// than as a missing-glyph box; there is no second font to fall back to.
+    /// </summary>
+    public static Rune Drawable(TextStyle style, Rune rune)
+        => rune.Value is >= 0xFF01 and <= 0xFF5E && !FontRegistry.Typeface(FontRegistry.Find(style.Family, (int)(style.Weight ?? FontWeight.Normal))).ContainsGlyph(rune.Value)
+            ? new Rune(rune.Value - 0xFEE0) : rune;
 
     /// <summary>Ascent, descent and natural line spacing in points.</summary>
     public static (double Ascent, double Descent, double LineSpacing) Metrics(TextStyle style)

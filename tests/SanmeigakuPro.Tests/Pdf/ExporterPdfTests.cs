@@ -7,6 +7,9 @@ using SanmeigakuPro.Application.Operations;
 using SanmeigakuPro.Core.Domain;
 using SanmeigakuPro.Core.Services;
 using SanmeigakuPro.Pdf;
+using SanmeigakuPro.Presentation.ViewModels;
+using SanmeigakuPro.Text;
+using UglyToad.PdfPig;
 
 namespace SanmeigakuPro.Tests.Pdf;
 
@@ -45,6 +48,19 @@ public sealed class ExporterPdfTests : IDisposable
         var rows = _kit.Engine.BuildMonthlyFortunes(_chart, 2024).Concat(_kit.Engine.BuildMonthlyFortunes(_chart, 2025)).ToList();
         var r = new MonthlyDeepReportPdfExporter().Export(new MonthlyDeepReportPdfRequest(PdfTestKit.Customer, 2025, _chart, rows, _kit.Out));
         PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, "月運深掘りレポート", "年間概観", "2025年1月の深掘り", "2025年12月の深掘り");
+    }
+
+    [Fact]
+    public void KaiunTecho_HasTwelveMonthPagesWithTheirDayCalendars()
+    {
+        var rows = _kit.Engine.BuildMonthlyFortunes(_chart, 2024).Concat(_kit.Engine.BuildMonthlyFortunes(_chart, 2025)).ToList();
+        var svgs = Enumerable.Range(1, 12).Select(m => ChartSvgBuilder.DayCalendarSvg(AuspiciousDayCalculator.ForMonth(_chart, 2025, m), 2025, m, _chart.Profile.VoidLabel)).ToList();
+        var r = new KaiunTechoPdfExporter().Export(new KaiunTechoPdfRequest(PdfTestKit.Customer, 2025, _chart, rows,
+            _kit.Engine.BuildAnnualFortuneRange(_chart, 2025, 1)[0], svgs, _kit.Out));
+
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, "年間開運手帳", PdfTestKit.Customer, "2025年の年間サマリー", "この月の過ごし方のヒント", "巻末メモ");
+        using var doc = PdfDocument.Open(r.OutputPath);
+        Assert.Equal(12, doc.GetPages().Count(p => p.GetImages().Any()));
     }
 
     [Fact]
@@ -119,6 +135,35 @@ public sealed class ExporterPdfTests : IDisposable
         var label = ThemeScoreCalculator.DisplayName(ThemeKind.Health);
         PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, label, "2025〜2034年", "年別の一覧と、この方の型", ThemeScoreCalculator.HealthDisclaimerText[..20]);
         Assert.EndsWith($"_{label}.pdf", r.OutputPath);
+    }
+
+    [Fact]
+    public void MailReading_PrintsTheDraftSections()
+    {
+        var category = MailDraftBuilder.ResolveCategoryFromLoose("仕事");
+        var draft = MailDraftBuilder.Build(new ProfessionalReadingTextGenerator().Generate(_chart, category.ReadingTheme).DeliveryText, category.Id, 1200);
+        var templates = new JsonMailTemplateStore(Path.Combine(_kit.Dir, "mail-templates.json")).Load();
+        string Fill(string t) => t.Replace("{customerName}", PdfTestKit.Customer).Replace("{category}", category.Label);
+
+        var r = new MailReadingPdfExporter().Export(new MailReadingPdfRequest(PdfTestKit.Customer, category.Label, 1200, draft.Text,
+            Fill(templates.Greeting), Fill(templates.Closing), Fill(templates.Disclaimer), _kit.Out));
+        Assert.Equal(draft.Text.Length, r.CharCount);
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, [$"{PdfTestKit.Customer} 様　テーマ：{category.Label}", .. draft.UsedHeadings]);
+    }
+
+    [Fact]
+    public void LecturerKit_StudentHalfBlanksTheMaskedCells_TeacherHalfFillsThem()
+    {
+        var worksheet = LecturerKitContentBuilder.Build(_chart, LecturerKitScope.Full, LecturerKitLevel.Intermediate);
+        var r = new LecturerKitPdfExporter().Export(worksheet.ToPdfRequest("教材用命式", _chart.Input.BirthDate, Gender.Male, LecturerKitScope.Full, LecturerKitLevel.Intermediate, _kit.Out));
+
+        Assert.Equal(worksheet.MaskedCellCount, r.MaskedCellCount);
+        Assert.Contains("_全部_中級_", r.OutputPath);
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, "ワークシート（受講生用）", "解答編（講師用）");
+        var pages = PdfTestKit.Pages(r.OutputPath);
+        var teacher = pages.FindIndex(p => p.Contains("解答編（講師用）"));
+        Assert.Contains("日柱______", string.Concat(pages.Take(teacher))); // ＿ has no glyph in the font: drawn as _
+        Assert.Contains("日柱" + _chart.DayPillar.Pillar.Kanji, string.Concat(pages.Skip(teacher)));
     }
 
     [Fact]

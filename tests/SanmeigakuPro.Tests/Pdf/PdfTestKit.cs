@@ -3,6 +3,7 @@ using FortuneKit.Domain;
 using SanmeigakuPro.Application.Readings;
 using SanmeigakuPro.Core.Domain;
 using SanmeigakuPro.Core.Services;
+using SanmeigakuPro.Presentation.ViewModels;
 using SanmeigakuPro.Rulesets;
 using SanmeigakuPro.Text;
 using SanmeigakuPro.Text.Library;
@@ -40,22 +41,18 @@ public sealed class PdfTestKit : IDisposable
     public ReadingExecutionResult Read(string name = Customer, int year = 1985, int month = 6, int day = 15, Gender gender = Gender.Male)
         => Reading.Execute(new BirthProfile(name, new DateOnly(year, month, day), gender), "TAKAO_STANDARD", "総合", 2024);
 
-    /// <summary>The request App's --export-sample-pdf builds, with a few summary lines from the chart.</summary>
+    /// <summary>The request App's --export-sample-pdf builds (lines, SVGs and day calendar from 003's builders).</summary>
     public ReportExportRequest ReportRequest(ReportExportKind kind, bool isTrial = false)
     {
         var reading = Read();
         var chart = reading.Chart;
-        var lines = new List<ReadingLineDto>
-        {
-            new("陰占", "年柱", chart.YearPillar.Pillar.Kanji, ""),
-            new("陰占", "月柱", chart.MonthPillar.Pillar.Kanji, ""),
-            new("陰占", "日柱", chart.DayPillar.Pillar.Kanji, ""),
-        };
-        lines.AddRange(chart.LuckCycles.Select(l => new ReadingLineDto("大運", $"{l.StartAge}-{l.EndAge}歳", l.Pillar.Kanji, l.Shusei)));
-        if (kind == ReportExportKind.Lifetime)
-            lines.AddRange(chart.LuckCycles.Select(l => new ReadingLineDto("生涯大運干支", $"{l.StartAge}-{l.EndAge}歳", l.Pillar.Kanji, $"{l.StartYear}年")));
+        var lines = ShellViewModel.BuildReportLines(chart, reading.MonthlyFortunes);
+        IReadOnlyList<string>? svgs = ChartSvgBuilder.Build(new ChartPresenter(chart, reading.MonthlyFortunes));
+        string? calendar = ChartSvgBuilder.DayCalendarSvg(AuspiciousDayCalculator.ForMonth(chart, 2024, 6), 2024, 6, chart.Profile.VoidLabel);
         var name = Customer;
         var text = reading.Text.DeliveryText;
+        if (kind == ReportExportKind.Lifetime)
+            lines = lines.Concat(ShellViewModel.BuildLifetimeReportLines(chart, Engine.BuildAnnualFortuneRange(chart, chart.Input.BirthDate.Year, 101))).ToList();
         if (kind == ReportExportKind.Compatibility)
         {
             var partner = Read("佐藤 花子", 1990, 9, 20, Gender.Female).Chart;
@@ -63,9 +60,12 @@ public sealed class PdfTestKit : IDisposable
             name = $"{Customer}・佐藤 花子";
             text = new CompatibilityReadingTextGenerator().Generate(chart, partner, result) + "\n\n"
                 + PremiumReadingLibrary.BuildCompatibilitySectionText(result.CenterStarA, result.CenterStarB);
+            lines = ShellViewModel.BuildCompatibilityReportLines(chart, partner, result);
+            (svgs, calendar) = (null, null);
         }
         return new ReportExportRequest(name, kind == ReportExportKind.Compatibility ? "相性鑑定" : "総合鑑定", "高尾標準", text, lines,
-            Out, kind, null, null, isTrial, null, null, null, null, "1985年6月15日", "男性");
+            Out, kind, null, svgs, isTrial, calendar, calendar is null ? null : "2024年6月の日運カレンダー",
+            JapaneseOldCalendar.ToOldCalendar(chart.Input.BirthDate)?.Format(), null, "1985年6月15日", "男性");
     }
 
     /// <summary>The text of each page, whitespace removed.</summary>

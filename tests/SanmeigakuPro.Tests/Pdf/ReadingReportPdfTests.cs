@@ -20,9 +20,9 @@ public sealed class ReadingReportPdfTests : IDisposable
     public void Dispose() => _kit.Dispose();
 
     [Theory]
-    [InlineData(ReportExportKind.Standard, "標準版鑑定書", "標準版総合鑑定|目次|宿命サマリー|陰占（年月日の干支）|位相法と判定|本質と才能|天中殺の完全ガイド|付録・星の早見表|鑑定を日々に活かす")]
+    [InlineData(ReportExportKind.Standard, "標準版鑑定書", "標準版総合鑑定|目次|宿命サマリー|陰占（年月日の干支）|図解（人体星図・五行・大運曲線）|宇宙盤|本質と才能|天中殺の完全ガイド|2024年6月の日運カレンダー|付録・星の早見表|鑑定を日々に活かす")]
     [InlineData(ReportExportKind.Summary, "要約版鑑定書", "要約版鑑定書|宿命サマリー|陰占と陽占|本質と活かし方|鑑定を日々に活かす")]
-    [InlineData(ReportExportKind.AnnualFortune, "年運レポート", "年運レポート|基本情報と計算条件|大運|年運・月運|運勢の読み解き|鑑定を日々に活かす")]
+    [InlineData(ReportExportKind.AnnualFortune, "年運レポート", "年運レポート|基本情報と計算条件|年運・月運|天中殺と運気の見取り図|運勢の読み解き|2024年6月の日運カレンダー|鑑定を日々に活かす")]
     [InlineData(ReportExportKind.Compatibility, "相性鑑定書", "相性鑑定書|お二人の命式と関係性|相性の読み解き|中心星の相性|佐藤花子")]
     [InlineData(ReportExportKind.Lifetime, "一生鑑定書", "一生鑑定書|目次|大運総覧|看命法・宿命分析|付録・星の早見表|鑑定を日々に活かす")]
     public async Task ExportAsync_WritesTheKindsChapters(ReportExportKind kind, string product, string headings)
