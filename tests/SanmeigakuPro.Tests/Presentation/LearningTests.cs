@@ -3,7 +3,11 @@ using SanmeigakuPro.Text;
 
 namespace SanmeigakuPro.Tests.Presentation;
 
-/// <summary>The learning view models share learning-progress.json through the static default path, as App.xaml.cs sets it.</summary>
+/// <summary>The learning view models share learning-progress.json through the static default path, as App.xaml.cs sets it.
+/// A shell built by another test picks that static path up too, so these run apart from the others.</summary>
+[CollectionDefinition(nameof(LearningTests), DisableParallelization = true)]
+public sealed class LearningTestsCollection;
+
 [Collection(nameof(LearningTests))]
 public sealed class LearningTests : IDisposable
 {
@@ -14,7 +18,11 @@ public sealed class LearningTests : IDisposable
 
     public LearningTests() => LearningViewModel.DefaultProgressFilePath = ProgressPath;
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose()
+    {
+        LearningViewModel.DefaultProgressFilePath = null;
+        Directory.Delete(_dir, true);
+    }
 
     private static LearningViewModel NewLearning() => new() { NowProvider = () => Today };
 
