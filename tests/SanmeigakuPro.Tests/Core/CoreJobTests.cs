@@ -61,6 +61,21 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void BundledMasters_GiveTheRealTermAndSolsticeTimes()
+    {
+        var masters = Path.Combine(AppContext.BaseDirectory, "resources", "masters");
+        var terms = CsvSolarTermProvider.LoadOrFallback(
+            Path.Combine(masters, "solar_terms_setsu_jst_1900_2100.csv"), Path.Combine(masters, "winter_solstice_jst_1900_2100.csv"));
+        Assert.Equal("solar_terms_setsu_jst_1900_2100+winter_solstice_jst_1900_2100", terms.MasterVersion);
+        Assert.Equal(new DateTime(2024, 12, 21, 18, 21, 0), terms.FindWinterSolstice(2024));
+        // 小寒 2026 starts 1/5 17:23, so a birth that day is in the 丑 month; the fallback's 1/6 12:00 says 子.
+        var profile = CoreSetup.Catalog.GetRequired("TAKAO_STANDARD").Profile;
+        var birth = new BirthProfile("山田太郎", new DateOnly(2026, 1, 5), Gender.Male);
+        Assert.Equal("己丑", new SanmeigakuCalculationEngine(terms).Calculate(birth, profile, 2025).MonthPillar.Pillar.Kanji);
+        Assert.Equal("戊子", CoreSetup.Engine.Calculate(birth, profile, 2025).MonthPillar.Pillar.Kanji);
+    }
+
+    [Fact]
     public void MonthlyFortunes_And_AnnualRange()
     {
         var months = CoreSetup.Engine.BuildMonthlyFortunes(Taro, 2025);
