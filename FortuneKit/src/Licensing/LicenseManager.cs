@@ -12,10 +12,6 @@ public sealed record LicenseStatusDto(bool IsActivated, string Detail);
 
 public interface ILicenseManager
 {
-    string PublicKeyPem { get; }
-
-    string MachineHash { get; }
-
     LicenseStatusDto GetStatus();
 
     LicenseStatusDto Activate(string compact);
@@ -31,16 +27,13 @@ public sealed class LicenseManager : ILicenseManager
     public LicenseManager(ILicenseService service, string publicKeyPem, string tokenPath, string? machineLabel = null)
     {
         _service = service;
-        PublicKeyPem = publicKeyPem;
         _tokenPath = tokenPath;
         _publicKey = ECDsa.Create();
         _publicKey.ImportFromPem(publicKeyPem);
         MachineHash = service.ComputeMachineHash(machineLabel ?? Environment.MachineName + "|" + Environment.UserName);
     }
 
-    public string PublicKeyPem { get; }
-
-    public string MachineHash { get; }
+    private string MachineHash { get; }
 
     public LicenseStatusDto GetStatus()
     {
