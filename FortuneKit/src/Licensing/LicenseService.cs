@@ -17,7 +17,7 @@ public sealed record LicensePayload(
     string Reason,
     DateTimeOffset IssuedAt);
 
-public sealed record LicenseToken(LicensePayload Payload, string Compact);
+public sealed record LicenseToken(string Compact);
 
 public interface ILicenseService
 {
@@ -38,7 +38,7 @@ public sealed class LicenseService : ILicenseService
         var payload = new LicensePayload(licenseKey, machineHashes.ToArray(), reason, DateTimeOffset.UtcNow);
         var body = ToBase64Url(JsonSerializer.SerializeToUtf8Bytes(payload, Json));
         var signature = signingKey.SignData(Encoding.ASCII.GetBytes(body), HashAlgorithmName.SHA256);
-        return new LicenseToken(payload, body + "." + ToBase64Url(signature));
+        return new LicenseToken(body + "." + ToBase64Url(signature));
     }
 
     public bool TryVerify(string compact, ECDsa publicKey, out LicensePayload? payload, out string error)
