@@ -60,7 +60,7 @@ public static class ReadingMaster
         if (late > early && late > middle)
             return "晩年に向かってエネルギーが上がる大器晩成の型です。若い頃の苦労や遠回りは、後半に必ず実を結ぶ土台になります。焦らず積み上げてください";
         // The same strict rule applies to early. An early value tied with late (both above middle)
-        // reaches the balanced text at the end.
+        // reaches the two-peak text at the end.
         if (early > middle && early > late)
             return "若い頃にエネルギーが高い早咲きの型です。初年期の勢いを活かして種をまき、中年以降は質と継続で守りに入ると安定します";
         // Middle wins every tie it shares above one of the others. Early and late tied above
