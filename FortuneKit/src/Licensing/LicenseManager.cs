@@ -12,6 +12,8 @@ public sealed record LicenseStatusDto(bool IsActivated, string Detail);
 
 public interface ILicenseManager
 {
+    string PublicKeyPem { get; }
+
     LicenseStatusDto GetStatus();
 
     LicenseStatusDto Activate(string compact);
@@ -27,11 +29,14 @@ public sealed class LicenseManager : ILicenseManager
     public LicenseManager(ILicenseService service, string publicKeyPem, string tokenPath, string? machineLabel = null)
     {
         _service = service;
+        PublicKeyPem = publicKeyPem;
         _tokenPath = tokenPath;
         _publicKey = ECDsa.Create();
         _publicKey.ImportFromPem(publicKeyPem);
         MachineHash = service.ComputeMachineHash(machineLabel ?? Environment.MachineName + "|" + Environment.UserName);
     }
+
+    public string PublicKeyPem { get; }
 
     private string MachineHash { get; }
 
