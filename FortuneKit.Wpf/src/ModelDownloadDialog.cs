@@ -17,8 +17,7 @@ public static class ModelDownloadDialog
     /// <summary>True when the model is in place afterwards.</summary>
     public static bool EnsureModel(LocalAiOptions options, Window? owner)
     {
-        // Same rule as LocalAiOptions: any non-blank value turns the local AI off.
-        if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(options.EnvDisable))) return false;
+        if (options.IsDisabled) return false;
         var downloader = new LocalModelDownloader(options);
         if (downloader.IsModelPresent()) return true;
 

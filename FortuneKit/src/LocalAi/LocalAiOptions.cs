@@ -16,7 +16,7 @@ public sealed record LocalAiOptions(
     long DefaultModelExpectedSize)
 {
     /// <summary>The disable variable counts as set when it holds anything but whitespace.</summary>
-    internal bool IsDisabled => !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(EnvDisable));
+    public bool IsDisabled => !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(EnvDisable));
 
     internal string ResolveModelPath()
     {
