@@ -84,7 +84,7 @@ public static class SnsCardElementBuilder
         }
         stack.Children.Add(Line(body, (template == SnsCardTemplateKind.WeekCalendar ? 52 : 40) * unit, foreground, FontWeights.Normal, 48 * unit));
 
-        var footerText = profile is null ? "" : string.IsNullOrWhiteSpace(profile.SealMark) ? profile.Brand : $"{profile.Brand}　{profile.SealMark}";
+        var footerText = string.IsNullOrWhiteSpace(profile.SealMark) ? profile.Brand : $"{profile.Brand}　{profile.SealMark}";
         var footer = Line(footerText, 32 * unit, accent, FontWeights.SemiBold);
         footer.VerticalAlignment = VerticalAlignment.Bottom;
 
