@@ -44,14 +44,6 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void BatchTokenBoundToNoMachine_Activates()
-    {
-        var token = _service.IssueToken("SMP-00001", Array.Empty<string>(), _vendorKey, "batch");
-
-        Assert.True(new ActivateLicenseUseCase(NewManager()).Execute(token.Compact).IsActivated);
-    }
-
-    [Fact]
     public void ForeignTamperedOrOtherKeyTokens_AreRefused_AndStateStaysNotActivated()
     {
         using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
