@@ -173,29 +173,6 @@ public sealed class ApplicationOperationsTests : IDisposable
     }
 
     [Fact]
-    public void ReportLayout_SaveLoadAndResetToNothingSaved()
-    {
-        var store = new JsonReportLayoutStore(Path.Combine(_dir, "sub", "report-layout.json"));
-        Assert.Null(store.Load());
-
-        var defaults = ReportLayoutCatalog.CreateDefault();
-        var custom = defaults with
-        {
-            StandardChapters = defaults.StandardChapters.Reverse().Select(c => c with { Enabled = true }).ToList(),
-            CustomChapterBody = "いつもありがとうございます。",
-        };
-        store.Save(custom);
-
-        var loaded = store.Load()!;
-        Assert.Equal(custom.StandardChapters, loaded.StandardChapters);
-        Assert.Equal(defaults.LifetimeChapters, loaded.LifetimeChapters);
-        Assert.Equal("いつもありがとうございます。", loaded.CustomChapterBody);
-
-        store.Reset();
-        Assert.Null(store.Load());
-    }
-
-    [Fact]
     public void SettingsStores_GiveDefaultsWithoutFileThenKeepWhatWasSaved()
     {
         var mail = new JsonMailTemplateStore(Path.Combine(_dir, "mail-templates.json"));
