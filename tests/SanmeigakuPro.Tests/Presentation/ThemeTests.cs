@@ -46,6 +46,7 @@ public sealed class ThemeTests : IDisposable
         var pdf = vm.PdfStatusMessage.Split('\n')[^1];
         Assert.StartsWith(Path.Combine(_dir, "exports"), pdf);
         Assert.Equal("%PDF", File.ReadAllText(pdf)[..4]);
+        Assert.Contains("年別の一覧と、この方の型", SanmeigakuPro.Tests.Pdf.PdfTestKit.Text(pdf));
     }
 
     [Fact]

@@ -93,6 +93,7 @@ public sealed class ShellExportTests : IDisposable
             await Shell.ExportTextReportCommand.ExecuteAsync(null);
             var path = Written(Shell.TextExportStatus);
             Assert.Equal(ext, Path.GetExtension(path));
+            Assert.Equal(label == "txt", File.ReadAllBytes(path)[..3].SequenceEqual(new byte[] { 0xEF, 0xBB, 0xBF })); // BOM for txt only
             Assert.Contains(label == "txt" ? "山田 花子" : "\\u23665?\\u30000?", File.ReadAllText(path)); // 山田 as RTF escapes
         }
     }
@@ -123,7 +124,9 @@ public sealed class ShellExportTests : IDisposable
         Assert.Contains($"{Shell.TakujitsuCandidates.Count(r => r.IsRecommended)}日", Shell.TakujitsuStatus);
 
         await Shell.ExportTakujitsuPdfCommand.ExecuteAsync(null);
-        Assert.Contains(Shell.TakujitsuPurposeOptions[0], PdfText(Written(Shell.PdfStatusMessage)));
+        var pdf = PdfText(Written(Shell.PdfStatusMessage));
+        Assert.Contains(Shell.TakujitsuPurposeOptions[0], pdf);
+        Assert.Contains("候補日一覧", pdf);
     }
 
     [Fact]
@@ -135,7 +138,9 @@ public sealed class ShellExportTests : IDisposable
         await Shell.ExportKaiunTechoPdfCommand.ExecuteAsync(null);
         Assert.Contains("2026", PdfText(Written(Shell.PdfStatusMessage)));
         await Shell.ExportMonthlyDeepReportPdfCommand.ExecuteAsync(null);
-        Assert.Contains("山田花子", PdfText(Written(Shell.MonthlyDeepReportStatus)));
+        var monthly = PdfText(Written(Shell.MonthlyDeepReportStatus));
+        Assert.Contains("山田花子", monthly);
+        Assert.Contains("2026年12月の深掘り", monthly);
     }
 
     [Fact]
@@ -167,7 +172,9 @@ public sealed class ShellExportTests : IDisposable
 
         await ReadAsync();
         await Shell.ExportRuleSetComparisonPdfCommand.ExecuteAsync(null);
-        Assert.Contains("山田花子", PdfText(Written(Shell.PdfStatusMessage)));
+        var comparison = PdfText(Written(Shell.PdfStatusMessage));
+        Assert.Contains("山田花子", comparison);
+        Assert.Contains("差の解説", comparison);
     }
 
     [Fact]
@@ -254,7 +261,9 @@ public sealed class ShellExportTests : IDisposable
     {
         Shell.PerpetualCalendarPdfYearText = "2026";
         await Shell.ExportCalendarPdfCommand.ExecuteAsync(null);
-        Assert.Contains("2026", PdfText(Written(Shell.PdfStatusMessage)));
+        var calendar = PdfText(Written(Shell.PdfStatusMessage));
+        Assert.Contains("2026", calendar);
+        Assert.Contains("十二節入り一覧", calendar);
     }
 
     [Fact]
