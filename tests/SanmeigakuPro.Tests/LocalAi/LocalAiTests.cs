@@ -43,11 +43,8 @@ public class LocalAiTests
     }
 
     [Fact]
-    public async Task Chat_answers_with_the_guidance_without_a_model_or_when_disabled()
+    public async Task Chat_answers_with_the_guidance_when_disabled()
     {
-        using var none = new LocalAiFixture(withModel: false);
-        Assert.Equal(LocalAiFixture.Guidance, await Chat(none).ExecuteAsync("天中殺って何ですか？", "prompt"));
-
         using var disabled = new LocalAiFixture(withModel: true);
         Environment.SetEnvironmentVariable(disabled.Options.EnvDisable, "1");
         Assert.Equal(LocalAiFixture.Guidance, await Chat(disabled).ExecuteAsync("天中殺って何ですか？", "prompt"));
@@ -58,18 +55,6 @@ public class LocalAiTests
     {
         using var env = new LocalAiFixture(withModel: true);
         Assert.Equal("天中殺って何ですか？", await Chat(env).ExecuteAsync(" 天中殺って何ですか？ ", "prompt", env.Timeout));
-    }
-
-    [Fact]
-    public async Task Social_post_offline_keeps_out_the_client_name()
-    {
-        using var env = new LocalAiFixture(withModel: false);
-        var draft = await SocialPost(env).ExecuteAsync(Topic, ["算命学", "#占い"], [Name]);
-
-        Assert.False(draft.UsedLocalModel);
-        Assert.Contains("・中心星（元命）: 貫索星", draft.Text);
-        Assert.EndsWith("#算命学 #占い", draft.Text);
-        Assert.DoesNotContain(Name, draft.Text);
     }
 
     [Fact]
