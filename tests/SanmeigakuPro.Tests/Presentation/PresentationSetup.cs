@@ -7,7 +7,7 @@ using SanmeigakuPro.Text;
 
 namespace SanmeigakuPro.Tests.Presentation;
 
-/// <summary>One reading composed as App.ConfigureServices does (user rule set in a temp folder), shared by the view-model tests.</summary>
+/// <summary>One reading composed as App.ConfigureServices does (user rule set at a temp path nothing writes), shared by the view-model tests.</summary>
 internal static class PresentationSetup
 {
     private static readonly string Masters = Path.Combine(AppContext.BaseDirectory, "resources", "masters");
@@ -18,7 +18,7 @@ internal static class PresentationSetup
 
     private static ReadingExecutionResult Execute()
     {
-        var store = new JsonUserRuleSetStore(Path.Combine(Directory.CreateTempSubdirectory("sanmei-vm-").FullName, "user-ruleset.json"));
+        var store = new JsonUserRuleSetStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "user-ruleset.json"));
         var reading = new ExecuteReadingUseCase(new DefaultRuleSetCatalog(store), store, Engine, new ProfessionalReadingTextGenerator());
         return reading.Execute(new BirthProfile("山田 太郎", new DateOnly(1985, 6, 15), Gender.Male), "TAKAO_STANDARD", "総合鑑定", 2026);
     }
