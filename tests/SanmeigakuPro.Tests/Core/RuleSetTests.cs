@@ -30,4 +30,30 @@ public class RuleSetTests
         Assert.Equal((std[3].Star, std[4].Star), (alt[4].Star, alt[3].Star));
         Assert.StartsWith("年支蔵干", std[3].SourceLabel);
     }
+
+    [Fact]
+    public void UserRuleSet_SavedAndLoaded_ReplacesUserDefined()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        try
+        {
+            var store = new JsonUserRuleSetStore(Path.Combine(dir, "user-ruleset.json"));
+            Assert.Null(store.Load());
+            store.Save(new CalculationProfile("X", "x", YearBoundary: YearBoundaryMode.Touji, Shugojin: ShugojinMode.None));
+            var loaded = store.Load();
+            Assert.Equal(new CalculationProfile("USER_DEFINED", "ユーザー定義", YearBoundary: YearBoundaryMode.Touji, Shugojin: ShugojinMode.None), loaded);
+            Assert.Contains("\"touji\"", File.ReadAllText(Path.Combine(dir, "user-ruleset.json")), StringComparison.OrdinalIgnoreCase);
+
+            var user = new DefaultRuleSetCatalog(store).GetRequired("USER_DEFINED");
+            Assert.Equal(loaded, user.Profile);
+            Assert.True(user.Editable);
+            var chart = CoreSetup.Engine.Calculate(new BirthProfile("a", new DateOnly(2000, 12, 25), Gender.Unknown), user.Profile, 2025);
+            Assert.Equal("辛巳", chart.YearPillar.Pillar.Kanji);
+            Assert.Contains(chart.Warnings, w => w.Contains("性別が未指定"));
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
 }

@@ -28,6 +28,29 @@ public sealed class ExporterPdfTests : IDisposable
         => _kit.Engine.Calculate(new BirthProfile(name, new DateOnly(y, m, d), g), _kit.Catalog.GetRequired("TAKAO_STANDARD").Profile, null);
 
     [Fact]
+    public void PerpetualCalendar_HasEveryMonthAndTheSetsuTable()
+    {
+        var r = new PerpetualCalendarPdfExporter(_kit.Terms).Export(new PerpetualCalendarPdfRequest(2025, _kit.Out, _chart));
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, "干支万年暦", "2025年1月", "2025年12月", "十二節入り一覧");
+    }
+
+    [Fact]
+    public void Takujitsu_ListsCandidateDaysForThePurpose()
+    {
+        var r = new TakujitsuReportPdfExporter().Export(new TakujitsuReportPdfRequest(PdfTestKit.Customer, "開業", Today, 30, _chart, _kit.Out));
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, PdfTestKit.Customer, "目的別　択日レポート", "開業にむけた", "候補日一覧");
+        Assert.EndsWith("_択日レポート_開業.pdf", r.OutputPath);
+    }
+
+    [Fact]
+    public void MonthlyDeep_HasAPagePerMonth()
+    {
+        var rows = _kit.Engine.BuildMonthlyFortunes(_chart, 2024).Concat(_kit.Engine.BuildMonthlyFortunes(_chart, 2025)).ToList();
+        var r = new MonthlyDeepReportPdfExporter().Export(new MonthlyDeepReportPdfRequest(PdfTestKit.Customer, 2025, _chart, rows, _kit.Out));
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, "月運深掘りレポート", "年間概観", "2025年1月の深掘り", "2025年12月の深掘り");
+    }
+
+    [Fact]
     public void KaiunTecho_HasTwelveMonthPagesWithTheirDayCalendars()
     {
         var rows = _kit.Engine.BuildMonthlyFortunes(_chart, 2024).Concat(_kit.Engine.BuildMonthlyFortunes(_chart, 2025)).ToList();
@@ -82,6 +105,15 @@ public sealed class ExporterPdfTests : IDisposable
     }
 
     [Fact]
+    public void RuleSetComparison_NamesEverySchool()
+    {
+        var birth = _chart.Input;
+        var entries = _kit.Catalog.GetAll().Select(rs => new RuleSetComparisonEntry(rs.RuleSetId, rs.DisplayName, rs.Category, rs.Description, _kit.Engine.Calculate(birth, rs.Profile, null))).ToList();
+        var r = new RuleSetComparisonPdfExporter().Export(new RuleSetComparisonPdfRequest(PdfTestKit.Customer, entries, _kit.Out));
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, [PdfTestKit.Customer, "流派比較レポート", "差の解説", .. entries.Select(e => e.DisplayName)]);
+    }
+
+    [Fact]
     public void LifeMap_ForTenYears_AndWithACompatibilityPair()
     {
         var years = Enumerable.Range(2025, 10).ToList();
@@ -97,6 +129,29 @@ public sealed class ExporterPdfTests : IDisposable
     }
 
     [Fact]
+    public void ThemeDetail_ForOneTheme()
+    {
+        var r = new ThemeDetailPdfExporter(_kit.Engine).Export(new ThemeDetailPdfRequest(PdfTestKit.Customer, _chart, ThemeKind.Health, Enumerable.Range(2025, 10).ToList(), _kit.Out));
+        var label = ThemeScoreCalculator.DisplayName(ThemeKind.Health);
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, label, "2025〜2034年", "年別の一覧と、この方の型", ThemeScoreCalculator.HealthDisclaimerText[..20]);
+        Assert.EndsWith($"_{label}.pdf", r.OutputPath);
+    }
+
+    [Fact]
+    public void MailReading_PrintsTheDraftSections()
+    {
+        var category = MailDraftBuilder.ResolveCategoryFromLoose("仕事");
+        var draft = MailDraftBuilder.Build(new ProfessionalReadingTextGenerator().Generate(_chart, category.ReadingTheme).DeliveryText, category.Id, 1200);
+        var templates = new JsonMailTemplateStore(Path.Combine(_kit.Dir, "mail-templates.json")).Load();
+        string Fill(string t) => t.Replace("{customerName}", PdfTestKit.Customer).Replace("{category}", category.Label);
+
+        var r = new MailReadingPdfExporter().Export(new MailReadingPdfRequest(PdfTestKit.Customer, category.Label, 1200, draft.Text,
+            Fill(templates.Greeting), Fill(templates.Closing), Fill(templates.Disclaimer), _kit.Out));
+        Assert.Equal(draft.Text.Length, r.CharCount);
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, [$"{PdfTestKit.Customer} 様　テーマ：{category.Label}", .. draft.UsedHeadings]);
+    }
+
+    [Fact]
     public void LecturerKit_StudentHalfBlanksTheMaskedCells_TeacherHalfFillsThem()
     {
         var worksheet = LecturerKitContentBuilder.Build(_chart, LecturerKitScope.Full, LecturerKitLevel.Intermediate);
@@ -109,6 +164,22 @@ public sealed class ExporterPdfTests : IDisposable
         var teacher = pages.FindIndex(p => p.Contains("解答編（講師用）"));
         Assert.Contains("日柱______", string.Concat(pages.Take(teacher))); // ＿ has no glyph in the font: drawn as _
         Assert.Contains("日柱" + _chart.DayPillar.Pillar.Kanji, string.Concat(pages.Skip(teacher)));
+    }
+
+    [Fact]
+    public void FollowUpLetter_HasThisMonthAndTheCustomersTurningPoints()
+    {
+        var birth = _chart.Input;
+        var events = FollowUpDetector.DetectAll(_kit.Engine, _kit.Terms, [("c1", birth.DisplayName, birth.BirthDate, birth.Gender)], Today, 3);
+        var chart = _kit.Engine.Calculate(birth, FollowUpDetector.DefaultProfile, Today.Year);
+        var snapshot = LiveCockpitSnapshotBuilder.Build(_kit.Engine, _kit.Terms, chart, Today);
+        var templates = new JsonMailTemplateStore(Path.Combine(_kit.Dir, "mail-templates.json")).Load();
+        string Fill(string t) => t.Replace("{customerName}", birth.DisplayName).Replace("{category}", "今月のお便り");
+
+        var r = new FollowUpLetterPdfExporter().Export(new FollowUpLetterPdfRequest("c1", birth.DisplayName, snapshot.ThisMonthPillar.Kanji, snapshot.ThisMonthShusei, snapshot.ThisMonthJusei,
+            snapshot.ThisMonthIsTenchusatsu, chart.Profile.VoidLabel, events, Fill(templates.Greeting), Fill(templates.Closing), Fill(templates.Disclaimer), _kit.Out));
+        Assert.NotEmpty(events);
+        PdfTestKit.AssertPdf(r.OutputPath, r.BytesWritten, r.PageCount, [PdfTestKit.Customer, "今月のお便り", snapshot.ThisMonthPillar.Kanji, snapshot.ThisMonthShusei, .. events.Select(e => e.Title)]);
     }
 
     [Fact]
@@ -130,5 +201,43 @@ public sealed class ExporterPdfTests : IDisposable
 
         var empty = exporter.Export(new PrepSheetPdfRequest(Today, [], Path.Combine(_kit.Out, "empty")));
         PdfTestKit.AssertPdf(empty.OutputPath, empty.BytesWritten, 1, "本日の鑑定予定はありません。");
+    }
+
+    [Fact]
+    public void TextReport_WritesTxtWithBom_AndRtfWithout()
+    {
+        var reading = _kit.Read();
+        var exporter = new TextReportExporter();
+        TextReportExportResult Export(TextReportFormat format) => exporter.Export(new TextReportExportRequest(PdfTestKit.Customer, "総合鑑定", "高尾標準",
+            reading.Text.DeliveryText, [new ReadingLineDto("陰占", "日柱", _chart.DayPillar.Pillar.Kanji, "")], Path.Combine(_kit.Out, format.Label()), format, null));
+
+        var txt = Export(TextReportFormat.PlainText);
+        var bytes = File.ReadAllBytes(txt.OutputPath);
+        Assert.Equal(bytes.Length, txt.BytesWritten);
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes[..3]);
+        Assert.Contains(PdfTestKit.Customer, Encoding.UTF8.GetString(bytes));
+        Assert.EndsWith("_鑑定文.txt", txt.OutputPath);
+
+        var rtf = Export(TextReportFormat.Rtf);
+        Assert.StartsWith(@"{\rtf", File.ReadAllText(rtf.OutputPath));
+        Assert.EndsWith("_鑑定文.rtf", rtf.OutputPath);
+    }
+
+    [Fact]
+    public void Ics_WritesTheAppointmentsInsideTheRange()
+    {
+        var at = new DateTimeOffset(Today.ToDateTime(new TimeOnly(10, 0)));
+        var appointments = new[]
+        {
+            new AppointmentDto("a1", PdfTestKit.Customer, at.AddDays(1), 8000, "仕事", "予約", ""),
+            new AppointmentDto("a2", "佐藤 花子", at.AddDays(40), 8000, "恋愛", "予約", ""),
+        };
+        var r = new IcsExporter().Export(new IcsExportRequest(appointments, Today, 30, _kit.Out));
+
+        var bytes = File.ReadAllBytes(r.OutputPath);
+        Assert.Equal(1, r.EventCount);
+        Assert.Equal(bytes.Length, r.BytesWritten);
+        Assert.StartsWith("BEGIN:VCALENDAR", Encoding.UTF8.GetString(bytes));
+        Assert.Contains(PdfTestKit.Customer, Encoding.UTF8.GetString(bytes));
     }
 }
