@@ -30,7 +30,7 @@ public sealed record ReportDesignTheme(
 public static class ReportDesignThemes
 {
     /// <summary>The base themes; the first is the default.</summary>
-    private static readonly ReportDesignTheme[] All =
+    public static IReadOnlyList<ReportDesignTheme> All { get; } =
     [
         new(
             "standard",

@@ -11,6 +11,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Operations;
+using FortuneKit.Pdf;
 using FortuneKit.Application.Startup;
 using FortuneKit.Licensing;
 using FortuneKit.Presentation.Services;
@@ -264,11 +265,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
 
     /// <summary>標準のPDFデザイン（ReportDesignThemes の基本テーマ）。</summary>
     public IReadOnlyList<ReportDesignThemeInfo> DesignThemeOptions { get; } =
-    [
-        new("standard", "和紙×紺金（標準）"),
-        new("enji-classic", "臙脂クラシック"),
-        new("monochrome", "モノクロ（印刷向け）"),
-    ];
+        ReportDesignThemes.All.Select(t => new ReportDesignThemeInfo(t.Id, t.DisplayName)).ToList();
 
     [ObservableProperty] private string? _selectedDesignThemeId;
 
