@@ -8,6 +8,7 @@
  */
 using SanmeigakuPro.Core.Domain;
 using SanmeigakuPro.Core.Services;
+using SanmeigakuPro.Text.Library;
 
 namespace SanmeigakuPro.Presentation.ViewModels;
 
@@ -158,7 +159,7 @@ public static class QuestionBank
     private static readonly Dictionary<string, string> Harms = Pairs("子未", "丑午", "寅巳", "卯辰", "申亥", "酉戌");
     private static readonly Dictionary<string, string> Breaks = Pairs("子酉", "丑辰", "寅亥", "卯午", "巳申", "未戌");
 
-    private static readonly string[] AbnormalKanshi = ["甲午", "丁亥", "戊子", "己亥", "辛巳", "壬午", "癸巳"];
+    private static readonly string[] AbnormalKanshi = SpecialPatternLibrary.AbnormalKanshiList;
 
     private static Dictionary<string, string> Pairs(params string[] pairs)
         => pairs.SelectMany(p => new[] { (p[..1], p[1..]), (p[1..], p[..1]) }).ToDictionary(x => x.Item1, x => x.Item2, StringComparer.Ordinal);
