@@ -184,17 +184,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         ["人体星図", "十大主星", "十二大従星", "天中殺", "元命", "陰占", "陽占", "位相法", "守護神", "大運", "エネルギー"];
 
     /// <summary>
-    /// The profile is built once with a fixed id and name. It uses the standard choices: a Lichun
-    /// year boundary, months from the Jie day, Takao layout, the Choko Shugojin and the Tenchusatsu
-    /// label.
+    /// The alerts use the standard profile (高尾系標準), the same one the follow-up detector uses.
     /// </summary>
-    private static readonly CalculationProfile AlertCalcProfile = new(
-        "TAKAO_STANDARD", "高尾系標準",
-        YearBoundaryMode.Risshun, MonthBoundaryMode.SetsuDayNew,
-        HiddenStemMode.Nijuhachigen, JintaiLayoutMode.TakaoStandard,
-        LuckDirectionMode.YangMaleForward, LuckStartMode.DaysDiv3Round,
-        ShugojinMode.ChokoReference, IsouScopeMode.NatalOnly,
-        EnergyDisplayMode.Show, VoidLabelMode.Tenchusatsu);
+    private static readonly CalculationProfile AlertCalcProfile = SanmeigakuPro.Core.Services.FollowUpDetector.DefaultProfile;
 
     /// <summary>
     /// Each entry holds a body position, its direction and its meaning, in that order. For example,
