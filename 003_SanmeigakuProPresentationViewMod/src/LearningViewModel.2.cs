@@ -411,7 +411,6 @@ public partial class LearningViewModel : ObservableObject
     /// <summary>全問解答時にベストスコア・累計・レベル・バッジを更新して保存する。</summary>
     private void FinishQuizAndSaveProgress()
     {
-        ReloadProgress();
         int nextBestScore = _progress.BestScore;
         int nextBestTotal = _progress.BestTotal;
         // Raw correct counts are compared, not percentages. A best of 8/10 followed by 9/20 is
