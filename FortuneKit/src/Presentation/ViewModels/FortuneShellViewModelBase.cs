@@ -309,7 +309,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     [ObservableProperty] private string _practitionerContact;
 
     /// <summary>保存済みのプロフィール。未保存なら既定。</summary>
-    protected PractitionerProfile CurrentProfile() => _profileStore.Load() ?? DefaultProfile;
+    protected PractitionerProfile CurrentProfile() => _profileStore.Load();
 
     [RelayCommand]
     private void SavePractitionerProfile()
