@@ -801,7 +801,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     private static void AppendTimingLines(StringBuilder sb, ChartResult chart, string guide)
     {
         var ty = string.Join("年・", chart.Tenchusatsu.UpcomingYears.Take(2));
-        sb.AppendLine($"{guide}。直近の{chart.Profile.VoidLabel}は{ty}年です。");
+        sb.AppendLine(chart.Tenchusatsu.UpcomingYears.Count > 0 ? $"{guide}。直近の{chart.Profile.VoidLabel}は{ty}年です。" : $"{guide}。");
     }
 
     /// <summary>
