@@ -284,7 +284,7 @@ public static class ThemeScoreCalculator
         var combined = (aTen ? -1 : a.Level) + (bTen ? -1 : b.Level);
         var overlapLevel = combined switch
         {
-            -1 => LevelRising,
+            -1 => LevelAdjust,
             0 => LevelNormal,
             1 => LevelRising,
             _ => LevelStrong,

@@ -139,6 +139,16 @@ public sealed class ApplicationOperationsTests : IDisposable
                 Assert.Equal(annual.Shusei is "禄存星" or "司禄星", s.ReasonCode.Contains("ANNUAL:" + annual.Shusei));
             }
         }
+
+        // A year void for one partner and without any relationship hit for the other is one to adjust.
+        var partner = Engine.Calculate(new BirthProfile("山田 花子", new DateOnly(1988, 3, 3), Gender.Female), FollowUpDetector.DefaultProfile, 2026);
+        var partnerAnnuals = Engine.BuildAnnualFortuneRange(partner, 2020, 12);
+        var own = ThemeScoreCalculator.Compute(chart, annuals, [ThemeKind.Relationship]);
+        var theirs = ThemeScoreCalculator.Compute(partner, partnerAnnuals, [ThemeKind.Relationship]);
+        var overlap = ThemeScoreCalculator.ComputeCompatibilityOverlap(chart, annuals, "太郎", partner, partnerAnnuals, "花子");
+        var oneSided = overlap.Where((s, i) => (own[i].Level, theirs[i].Level) is (3, 0) or (0, 3)).ToList();
+        Assert.NotEmpty(oneSided);
+        Assert.All(oneSided, s => Assert.Equal(ThemeScoreCalculator.LevelAdjust, s.Level));
     }
 
     [Fact]
