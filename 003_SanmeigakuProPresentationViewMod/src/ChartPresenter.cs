@@ -376,11 +376,11 @@ public sealed record PillarRow(
 {
     /// <summary>
     /// Two consecutive indices share a stem colour and the colours cycle through five, while branch
-    /// colours cycle through ten. Index 13 gives stem colour (13 / 2) % 5 = 1 and branch colour 13
-    /// % 10 = 3.
+    /// colours cycle through the twelve branches. Index 13 gives stem colour (13 / 2) % 5 = 1 and
+    /// branch colour 13 % 12 = 1.
     /// </summary>
     public int StemColorIndex => (Index / 2) % 5;
-    public int BranchColorIndex => Index % 10;
+    public int BranchColorIndex => Index % 12;
 }
 
 /// <summary>
