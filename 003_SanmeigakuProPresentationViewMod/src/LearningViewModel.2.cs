@@ -329,6 +329,7 @@ public partial class LearningViewModel : ObservableObject
 
         _variant++;
         var list = QuestionBank.GenerateAll(_chart, NextSeed()).Where(i => dueKeys.Contains(i.Key)).ToList();
+        if (list.Count == 0) { _variant--; return; }
         BuildQuestions(list);
     }
 

@@ -93,6 +93,13 @@ public sealed class LearningTests : IDisposable
         vm.StartDueReviewCommand.Execute(null);
         Assert.Equal("gai", Assert.Single(vm.Questions).Source.Key);
         Assert.Equal(QuestionBank.GenerateAll(_chart, 1).Select(i => i.Key), QuestionBank.GenerateAll(_chart, 2).Select(i => i.Key));
+
+        // Due cards that no item of this chart matches leave the current quiz as it is.
+        LearningProgressStore.Save(ProgressPath, new LearningProgress { Srs = new Dictionary<string, SrsCard> { ["another-chart-item"] = due } });
+        var other = NewLearning();
+        other.Load(_chart);
+        other.StartDueReviewCommand.Execute(null);
+        Assert.Equal(10, other.Total);
     }
 
     [Fact]
