@@ -436,12 +436,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             customerRepository.InsertCustomer(customer);
 
             StatusMessage = $"顧客を登録しました: {name}";
-            // The marker text is in place for this one search only and is cleared right after, so
-            // the search box ends up empty.
-            const string IncludeArchived = "__archived__";
-            CustomerSearchText = IncludeArchived;
-            SearchCustomers(customer.CustomerId.Value);
+            // The search box is cleared before this search, so the new client is not filtered out.
             CustomerSearchText = string.Empty;
+            SearchCustomers(customer.CustomerId.Value);
 
             // The practice-ops refresh runs in the background while the confirmation modal is
             // shown.
@@ -568,9 +565,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Only the run that still owns the current source clears it and turns IsBusy off. A
             // superseded run leaves the busy state to the newer run. Each run always disposes its
             // own source.
-            _readingPreviewRequest = null;
             if (ReferenceEquals(_readingCancellation, cancellation))
             {
+                _readingPreviewRequest = null;
                 _readingCancellation = null;
                 IsBusy = false;
             }
