@@ -114,9 +114,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             noteDeleteNotice = "顧客は削除しましたが、鑑定メモの削除に失敗しました: " + ex.Message;
         }
 
-        // Removes the entry from the loaded page without reloading, then selects the first
-        // remaining entry, or null when the page is now empty.
-        Customers.Remove(customer);
+        // Reloads the list, stepping back a page when the current page is now empty, then selects
+        // the first entry, or null when the list is empty.
+        LoadCustomers();
+        if (Customers.Count == 0 && CustomerPage > 1)
+        {
+            CustomerPage--;
+            LoadCustomers();
+        }
         SelectedCustomer = Customers.FirstOrDefault();
         // A note-deletion failure message takes precedence over the success message.
         StatusMessage = noteDeleteNotice ?? $"顧客「{customer.DisplayName}」を削除しました。";

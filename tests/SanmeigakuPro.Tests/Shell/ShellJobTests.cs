@@ -145,6 +145,13 @@ public class ShellJobTests
         Assert.Equal(100, shell.Customers.Count);
         shell.NextCustomerPageCommand.Execute(null);
         Assert.Single(shell.Customers);
+        // A deletion reloads the page: the customer from page 2 moves up and no next page is left.
+        shell.PreviousCustomerPageCommand.Execute(null);
+        shell.SelectedCustomer = shell.Customers.First(c => c.DisplayName != "佐藤 一朗");
+        host.Dialogs.Answer = true;
+        shell.DeleteSelectedCustomerCommand.Execute(null);
+        Assert.Equal(100, shell.Customers.Count);
+        Assert.False(shell.HasNextCustomerPage);
         shell.CustomerSearchText = "一朗";
         shell.SearchCustomersCommand.Execute(null);
         shell.SelectedCustomer = Assert.Single(shell.Customers);
@@ -154,7 +161,8 @@ public class ShellJobTests
         Assert.Single(shell.Customers);
         host.Dialogs.Answer = true;
         shell.DeleteSelectedCustomerCommand.Execute(null);
-        Assert.Empty(shell.Customers);
+        // The reloaded search finds no one; a process started with arguments then shows the samples.
+        Assert.True(shell.CustomersAreSampleFallback);
         Assert.Empty(host.Get<SearchCustomersUseCase>().ExecuteAsync(new CustomerSearchQuery("一朗", 10, 0)).Result);
     }
 
