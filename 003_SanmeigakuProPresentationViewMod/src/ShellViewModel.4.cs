@@ -348,6 +348,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     public ObservableCollection<byte[]> PreviewPages { get; } = new();
 
+    private bool _previewRerenderPending;
+
     /// <summary>
     /// Overlapping calls are dropped while IsPreviewBusy is set. A null or blank kind reuses the
     /// last kind, so a design-theme change re-renders the same report.
@@ -394,6 +396,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Always reset, even after an error, so the next refresh is not blocked by the busy
             // guard.
             IsPreviewBusy = false;
+            if (_previewRerenderPending)
+            {
+                _previewRerenderPending = false;
+                _ = RefreshPreviewAsync(_previewKind);
+            }
         }
     }
 
@@ -403,7 +410,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     protected override void OnDesignThemeChanged()
     {
-        if (PreviewPages.Count > 0 || IsPreviewBusy)
+        if (IsPreviewBusy)
+        {
+            _previewRerenderPending = true;
+        }
+        else if (PreviewPages.Count > 0)
         {
             _ = RefreshPreviewAsync(_previewKind);
         }
