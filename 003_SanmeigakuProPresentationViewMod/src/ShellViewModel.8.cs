@@ -233,6 +233,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public IReadOnlyList<int> MailPackTargetCharOptions { get; } = MailDraftBuilder.TargetCharOptions;
     public string SelectedMailPackCategoryLabel => MailDraftBuilder.ResolveCategory(MailPackCategoryId).Label;
 
+    private string _mailPackBodyCategoryLabel = "";
+    private int _mailPackBodyTargetChars;
+
     partial void OnMailPackCategoryIdChanged(string value) => OnPropertyChanged(nameof(SelectedMailPackCategoryLabel));
 
     /// <summary>
@@ -296,6 +299,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // templates around it itself. A later polish or hand edit of the draft text therefore
             // never reaches the PDF.
             _mailPackBodyOnly = draft.Text;
+            _mailPackBodyCategoryLabel = category.Label;
+            _mailPackBodyTargetChars = MailPackTargetChars;
             // A blank addressee falls back to the chart's display name, and a typed one is
             // trimmed.
             var addressee = string.IsNullOrWhiteSpace(MailPackAddressee)
@@ -360,7 +365,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         try
         {
-            var category = MailDraftBuilder.ResolveCategory(MailPackCategoryId);
+            var categoryLabel = _mailPackBodyCategoryLabel;
             // Unlike draft generation, LastChart may be null here. In that case the generic
             // customer title becomes the addressee.
             var addressee = string.IsNullOrWhiteSpace(MailPackAddressee)
@@ -371,12 +376,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // generated one.
             var request = new MailReadingPdfRequest(
                 addressee,
-                category.Label,
-                MailPackTargetChars,
+                categoryLabel,
+                _mailPackBodyTargetChars,
                 _mailPackBodyOnly,
-                FillMailTemplate(MailTemplateGreeting, addressee, category.Label),
-                FillMailTemplate(MailTemplateClosing, addressee, category.Label),
-                FillMailTemplate(MailTemplateDisclaimer, addressee, category.Label),
+                FillMailTemplate(MailTemplateGreeting, addressee, categoryLabel),
+                FillMailTemplate(MailTemplateClosing, addressee, categoryLabel),
+                FillMailTemplate(MailTemplateDisclaimer, addressee, categoryLabel),
                 outputDirectory,
                 CurrentProfile(),
                 IsTrial);
