@@ -109,7 +109,7 @@ namespace SanmeigakuPro.Desktop {
                 Shutdown(status.IsActivated ? 0 : 1);
                 return;
             }
-            if (e.Args.Contains("--download-model")) {
+            if (e.Args.Any(arg => arg.Equals("--download-model", StringComparison.OrdinalIgnoreCase) || arg.StartsWith("--download-model=", StringComparison.OrdinalIgnoreCase))) {
                 string resultPath = TryGetArgValue(e.Args, "--download-model");
                 var downloader = new LocalModelDownloader(SanmeiAppPlatform.LocalAi);
                 var stopwatch = Stopwatch.StartNew();
@@ -551,7 +551,7 @@ namespace SanmeigakuPro.Desktop {
                 if (premiumSection != null) {
                     compatibilityText = compatibilityText + "\n\n" + premiumSection;
                 }
-                customerName = "サンプル 太郎・サンプル 花子";
+                customerName = chart.Input.DisplayName + "・" + partner.Input.DisplayName;
                 readingText = compatibilityText;
                 lines = ShellViewModel.BuildCompatibilityReportLines(chart, partner, compatibility);
                 chartSvgs = null;
