@@ -115,13 +115,13 @@ public sealed class EnergyCurve : Control
             shinu.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Labels are centred on the point but clamped inside the control; a 50-wide label at x
             // = 18 would start at -7 and is moved to 0.
-            Canvas.SetLeft(shinu, Math.Clamp(x - shinu.DesiredSize.Width / 2, 0, width - shinu.DesiredSize.Width));
+            Canvas.SetLeft(shinu, Math.Clamp(x - shinu.DesiredSize.Width / 2, 0, Math.Max(0, width - shinu.DesiredSize.Width)));
             Canvas.SetTop(shinu, y - 22);
             _canvas.Children.Add(shinu);
 
             var age = new TextBlock { Text = point.Ages, FontSize = 10, Foreground = point.IsCurrent ? ChartColors.Ink : ChartColors.Muted, FontWeight = point.IsCurrent ? FontWeights.SemiBold : FontWeights.Normal };
             age.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            Canvas.SetLeft(age, Math.Clamp(x - age.DesiredSize.Width / 2, 0, width - age.DesiredSize.Width));
+            Canvas.SetLeft(age, Math.Clamp(x - age.DesiredSize.Width / 2, 0, Math.Max(0, width - age.DesiredSize.Width)));
             // Ages sit 8 below the plot area, inside the bottom margin.
             Canvas.SetTop(age, height - bottom + 8);
             _canvas.Children.Add(age);
