@@ -145,7 +145,7 @@ internal static class SanmeiPremiumReportLayout
     /// finished strings and lists. The three insight lists come back with exactly 3, 2 and 1
     /// entries, because SelectInsights pads to the requested count.
     /// </summary>
-    public static void AddDestinySummaryPage(QuestPDF.Infrastructure.IDocumentContainer container, ReportExportRequest request, PdfReportContext ctx, string chapter = "02")
+    public static void AddDestinySummaryPage(QuestPDF.Infrastructure.IDocumentContainer container, ReportExportRequest request, PdfReportContext ctx, string chapter = "03")
     {
         var p = ctx.Palette;
         var lines = request.SummaryLines;
