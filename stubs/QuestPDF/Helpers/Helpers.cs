@@ -1,5 +1,5 @@
 // Small replacement for QuestPDF written for this project: only the members SanmeigakuPro calls.
-// This file: the colour and page-size constants 007 names from QuestPDF.Helpers.
+// This file: the colour and page-size constants SanmeigakuPro.Pdf names from QuestPDF.Helpers.
 using QuestPDF.Infrastructure;
 
 namespace QuestPDF.Helpers;

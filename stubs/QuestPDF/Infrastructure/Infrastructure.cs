@@ -1,5 +1,5 @@
 // Small replacement for QuestPDF written for this project: only the members SanmeigakuPro calls.
-// This file: the types 007 names from QuestPDF.Infrastructure.
+// This file: the types SanmeigakuPro.Pdf names from QuestPDF.Infrastructure.
 namespace QuestPDF.Infrastructure;
 
 /// <summary>A slot in the element tree; the extension methods in QuestPDF.Fluent fill it.</summary>

@@ -17,7 +17,7 @@ public class XamlBindingTests
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "SanmeigakuPro.slnx")))
             root = Path.GetDirectoryName(root)!;
-        var files = new[] { "004_SanmeigakuProDesktop/src", "FortuneKit.Wpf/src/Views" }
+        var files = new[] { "SanmeigakuPro.Desktop/src", "FortuneKit.Wpf/src/Views" }
             .Select(d => Path.Combine(root, d))
             .Where(Directory.Exists)
             .SelectMany(d => Directory.GetFiles(d, "*.xaml", SearchOption.AllDirectories));

@@ -41,7 +41,7 @@ public sealed class PdfTestKit : IDisposable
     public ReadingExecutionResult Read(string name = Customer, int year = 1985, int month = 6, int day = 15, Gender gender = Gender.Male)
         => Reading.Execute(new BirthProfile(name, new DateOnly(year, month, day), gender), "TAKAO_STANDARD", "総合", 2024);
 
-    /// <summary>The request App's --export-sample-pdf builds (lines, SVGs and day calendar from 003's builders).</summary>
+    /// <summary>The request App's --export-sample-pdf builds (lines, SVGs and day calendar from the presentation builders).</summary>
     public ReportExportRequest ReportRequest(ReportExportKind kind, bool isTrial = false)
     {
         var reading = Read();

@@ -68,7 +68,7 @@ public sealed class LearningTests : IDisposable
         vm.StartFilteredQuizCommand.Execute(null);
         Assert.Equal(["gogyo-sokoku", "gogyo-sousei"], vm.Questions.Select(q => q.Source.Key).Order());
 
-        // 004 LearningView starts a level quiz on the level's first topic.
+        // The desktop LearningView starts a level quiz on the level's first topic.
         foreach (var level in CurriculumCatalog.Levels)
         {
             var items = QuestionBank.Take(_chart, 10, null, level.Topics[0], 7);

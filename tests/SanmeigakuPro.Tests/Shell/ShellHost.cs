@@ -163,7 +163,7 @@ internal sealed class Dialogs : IConfirmationDialog, ISaveLocationPicker, IOpenF
     public string? PickFile(string title, string filter, string initialDirectory) => PickedFile;
 }
 
-/// <summary>The SNS card exporter draws with WPF (004), which does not run here.</summary>
+/// <summary>The SNS card exporter draws with WPF in the desktop program, which does not run here.</summary>
 internal sealed class WpfOnlySnsCards : ISnsCardImageExporter
 {
     public SnsCardExportResult Export(SnsCardExportRequest request) => throw new PlatformNotSupportedException();
