@@ -253,10 +253,10 @@ public static class ThemeScoreCalculator
         var scoresB = Compute(chartB, annualsB, new[] { ThemeKind.Relationship }).ToDictionary(s => s.Year);
         // Only years present for both people are kept, sorted ascending; a year held by just one
         // person is dropped.
-        var ownYears = annualsA.Select(a => a.Year).Where(scoresB.ContainsKey).OrderBy(y => y).ToList();
+        var sharedYears = annualsA.Select(a => a.Year).Where(scoresB.ContainsKey).OrderBy(y => y).ToList();
 
-        var results = new List<ThemeYearScore>(ownYears.Count);
-        foreach (var year in ownYears)
+        var results = new List<ThemeYearScore>(sharedYears.Count);
+        foreach (var year in sharedYears)
         {
             results.Add(BuildOverlapScore(year, scoresA[year], scoresB[year], labelA, labelB));
         }
@@ -342,7 +342,7 @@ public static class ThemeScoreCalculator
                 .ToList();
             // TypeLabel gets all Jusei entries here, while StarsText gets only the low-vitality
             // hits.
-            var mainStarionText = string.Join("・", chart.JuseiEntries.Select(j => $"{j.Period}（{j.Star}）"));
+            var juseiEntriesText = string.Join("・", chart.JuseiEntries.Select(j => $"{j.Period}（{j.Star}）"));
             var starsText = hits.Count == 0
                 ? "該当なし"
                 : string.Join("・", hits.Select(j => $"{j.Period}（{j.Star}）"));
@@ -352,10 +352,10 @@ public static class ThemeScoreCalculator
                 ? ""
                 : $"このうち{starsText}の時期は、体調を整える意識をやや高めに持つとよいでしょう。";
             var summaryText =
-                $"{DisplayName(theme)}に関わる十二大従星は{mainStarionText}です。{hitsText}あなたの天中殺は{chart.Tenchusatsu.GroupName}です。";
+                $"{DisplayName(theme)}に関わる十二大従星は{juseiEntriesText}です。{hitsText}あなたの天中殺は{chart.Tenchusatsu.GroupName}です。";
 
             return new ThemeProfile(
-                TypeLabel: mainStarionText,
+                TypeLabel: juseiEntriesText,
                 StarsText: starsText,
                 TenchusatsuGroupName: chart.Tenchusatsu.GroupName,
                 SummaryText: summaryText);

@@ -800,8 +800,8 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     /// </summary>
     private static void AppendTimingLines(StringBuilder sb, ChartResult chart, string guide)
     {
-        var ty = string.Join("年・", chart.Tenchusatsu.UpcomingYears.Take(2));
-        sb.AppendLine(chart.Tenchusatsu.UpcomingYears.Count > 0 ? $"{guide}。直近の{chart.Profile.VoidLabel}は{ty}年です。" : $"{guide}。");
+        var upcomingYearsText = string.Join("年・", chart.Tenchusatsu.UpcomingYears.Take(2));
+        sb.AppendLine(chart.Tenchusatsu.UpcomingYears.Count > 0 ? $"{guide}。直近の{chart.Profile.VoidLabel}は{upcomingYearsText}年です。" : $"{guide}。");
     }
 
     /// <summary>
