@@ -300,7 +300,7 @@ public static class ThemeScoreCalculator
             var reasonCode = $"ONE_TEN;A:{a.ReasonCode};B:{b.ReasonCode}";
             // The text depends on whether the other side has any star hit, not on the combined
             // level.
-            var reasonText = advantaged.Level > 0
+            var reasonText = advantaged.Level > LevelNormal
                 ? $"{disadvantagedName}様に整えたい兆しがある一方、{advantagedName}様は恋愛・結婚運に動きが見られ、整えたい面と動きやすい面が同時に出やすい年です（{disadvantagedName}様: {disadvantaged.ReasonText} / {advantagedName}様: {advantaged.ReasonText}）"
                 : $"{disadvantagedName}様の側に負荷が寄りやすい年です（{disadvantagedName}様: {disadvantaged.ReasonText}）。{advantagedName}様はこの年、恋愛・結婚運に目立った巡りが見られません。";
             return new ThemeYearScore(ThemeKind.Relationship, year, overlapLevel, reasonCode, reasonText);
@@ -309,8 +309,8 @@ public static class ThemeScoreCalculator
         // Holds the labels of the people with at least one hit, in A-then-B order, so the text can
         // name one or both.
         var advanced = new List<string>();
-        if (a.Level > 0) advanced.Add($"{labelA}");
-        if (b.Level > 0) advanced.Add($"{labelB}");
+        if (a.Level > LevelNormal) advanced.Add($"{labelA}");
+        if (b.Level > LevelNormal) advanced.Add($"{labelB}");
         var normalReasonCode = $"A:{a.ReasonCode};B:{b.ReasonCode}";
         var normalReasonText = advanced.Count == 0
             ? $"{labelA}様・{labelB}様とも、この年は恋愛・結婚運に目立った巡りが見られず、平常運です。"
