@@ -111,13 +111,13 @@ public sealed class EnergyCurve : Control
             Canvas.SetTop(knob, y - knob.Height / 2);
             _canvas.Children.Add(knob);
 
-            var shinu = new TextBlock { Text = $"{point.Jusei} {point.Energy}", FontSize = 10, Foreground = point.IsCurrent ? ChartColors.Current : ChartColors.Muted, FontWeight = point.IsCurrent ? FontWeights.SemiBold : FontWeights.Normal };
-            shinu.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            var juseiLabel = new TextBlock { Text = $"{point.Jusei} {point.Energy}", FontSize = 10, Foreground = point.IsCurrent ? ChartColors.Current : ChartColors.Muted, FontWeight = point.IsCurrent ? FontWeights.SemiBold : FontWeights.Normal };
+            juseiLabel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Labels are centred on the point but clamped inside the control; a 50-wide label at x
             // = 18 would start at -7 and is moved to 0.
-            Canvas.SetLeft(shinu, Math.Clamp(x - shinu.DesiredSize.Width / 2, 0, Math.Max(0, width - shinu.DesiredSize.Width)));
-            Canvas.SetTop(shinu, y - 22);
-            _canvas.Children.Add(shinu);
+            Canvas.SetLeft(juseiLabel, Math.Clamp(x - juseiLabel.DesiredSize.Width / 2, 0, Math.Max(0, width - juseiLabel.DesiredSize.Width)));
+            Canvas.SetTop(juseiLabel, y - 22);
+            _canvas.Children.Add(juseiLabel);
 
             var age = new TextBlock { Text = point.Ages, FontSize = 10, Foreground = point.IsCurrent ? ChartColors.Ink : ChartColors.Muted, FontWeight = point.IsCurrent ? FontWeights.SemiBold : FontWeights.Normal };
             age.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));

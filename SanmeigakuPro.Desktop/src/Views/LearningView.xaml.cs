@@ -162,10 +162,10 @@ public partial class LearningView : UserControl
         {
             // January 1 of the same year is the reference. A different pillar for the chosen date
             // is reported as having crossed the boundary.
-            string springRoot = _shell.YearPillarKanjiFor(new DateOnly(year, 1, 1));
-            string birthRoot = _shell.YearPillarKanjiFor(date);
-            bool crossed = birthRoot != springRoot;
-            BoundaryResultText.Text = $"{date:yyyy年M月d日}生まれ → 年柱は「{birthRoot}」。"
+            string januaryFirstPillar = _shell.YearPillarKanjiFor(new DateOnly(year, 1, 1));
+            string datePillar = _shell.YearPillarKanjiFor(date);
+            bool crossed = datePillar != januaryFirstPillar;
+            BoundaryResultText.Text = $"{date:yyyy年M月d日}生まれ → 年柱は「{datePillar}」。"
                 + (crossed
                     ? "その年の1/1と年柱が違うため、立春を過ぎて年柱が切り替わっています。"
                     : "その年の1/1と年柱が同じで、まだ立春前のため前年の年柱のままです。");
