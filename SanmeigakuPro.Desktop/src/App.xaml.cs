@@ -833,7 +833,7 @@ namespace SanmeigakuPro.Desktop {
             }
             string outputPath = Path.GetFullPath(outputDirectory);
             Directory.CreateDirectory(outputPath);
-            int targetChars = int.TryParse(charsText, out int parsedChars) ? parsedChars : 1200;
+            int targetChars = int.TryParse(charsText, out int parsedChars) ? parsedChars : MailDraftBuilder.DefaultTargetChars;
             MailDraftBuilder.CategoryOption category = MailDraftBuilder.ResolveCategoryFromLoose(themeText);
             var engine = provider.GetRequiredService<ISanmeigakuCalculationEngine>();
             var catalog = provider.GetRequiredService<IRuleSetCatalog>();

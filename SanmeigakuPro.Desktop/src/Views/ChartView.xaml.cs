@@ -32,7 +32,7 @@ public partial class ChartView : UserControl
             AppScreen.AdvancedTechniques => 2,
             AppScreen.LifeReading => 3,
             AppScreen.DestinyAnalysis => 4,
-            AppScreen.CosmicWheel => 5,
+            AppScreen.CosmicWheel => PremiumCosmicWheelTabIndex,
             _ => 0
         });
     }
