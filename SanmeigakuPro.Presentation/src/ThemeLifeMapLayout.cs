@@ -3,7 +3,7 @@ using SanmeigakuPro.Application.Operations;
 namespace SanmeigakuPro.Presentation.ViewModels;
 
 /// <summary>
-/// 全テーマ × 年 ライフテーママップのセル (設計 §4.13 水平レーン可視化 / ADR-0021-1)。
+/// 全テーマ × 年 ライフテーママップのセル (水平レーン可視化)。
 /// </summary>
 /// <param name="Theme">テーマ種別。</param>
 /// <param name="ThemeLabel">日本語ラベル (恋愛/警戒/転職/結婚/子運/病気/金運 …)。</param>
@@ -22,7 +22,7 @@ public sealed record ThemeLifeMapCell(
     string ReasonText);
 
 /// <summary>
-/// 全テーマ × 年 ライフテーママップの行 (設計 §4.13.1 表示規則)。
+/// 全テーマ × 年 ライフテーママップの行。
 /// </summary>
 public sealed record ThemeLifeMapRow(
     ThemeKind Theme,
