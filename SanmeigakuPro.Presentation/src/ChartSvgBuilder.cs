@@ -653,14 +653,14 @@ public static class ChartSvgBuilder
         };
 
         // Which pillar labels sit on each natal branch.
-        var branchesAtPosition = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+        var pillarsAtBranch = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         // A branch counts as natal when any pillar lands on it. Duplicate branches share one
         // entry.
         foreach ((string label, string branch) in pillarBranches)
         {
-            if (!branchesAtPosition.TryGetValue(branch, out var list))
+            if (!pillarsAtBranch.TryGetValue(branch, out var list))
             {
-                branchesAtPosition[branch] = list = [];
+                pillarsAtBranch[branch] = list = [];
             }
             list.Add(label);
         }
@@ -718,7 +718,7 @@ public static class ChartSvgBuilder
         foreach (string branch in Sexagenary.Branches)
         {
             var (x, y) = BranchPoint(branch);
-            bool isNatal = branchesAtPosition.ContainsKey(branch);
+            bool isNatal = pillarsAtBranch.ContainsKey(branch);
             string fill = isNatal ? "#FBF3DE" : "#FBF7EE";
             string stroke = isNatal ? Gold : Line;
             // Natal branches get a warmer fill and a 2.4px gold ring; the rest get a thin Line

@@ -124,13 +124,13 @@ public partial class FlashcardViewModel : ObservableObject
         // The dictionary is copied, so _progress keeps its old Srs until it is reassigned below.
         var srs = new Dictionary<string, SrsCard>(_progress.Srs) { [CurrentCard.Id] = newCard };
         // 新しい称号を見つけるために、採点前の称号と、採点を反映した進捗で判定した称号を比べる。
-        var earnedBadge = _progress.Badges;
+        var previousBadges = _progress.Badges;
         var next = _progress with { Srs = srs };
-        var achievementHistory = LearningAchievements.DetermineBadges(next, FlashcardLibrary.AllIds);
+        var earnedBadges = LearningAchievements.DetermineBadges(next, FlashcardLibrary.AllIds);
         // Held badges are removed, so if the held list is [first-quiz] and the computed list is
         // [first-quiz, streak-3], only streak-3 is shown as new.
-        NewlyEarnedBadges = achievementHistory.Except(earnedBadge).ToList();
-        _progress = next with { Level = LearningAchievements.DetermineLevel(next), Badges = achievementHistory.ToList() };
+        NewlyEarnedBadges = earnedBadges.Except(previousBadges).ToList();
+        _progress = next with { Level = LearningAchievements.DetermineLevel(next), Badges = earnedBadges.ToList() };
         if (ProgressFilePath is not null)
         {
             LearningProgressStore.Save(ProgressFilePath, _progress);

@@ -470,10 +470,10 @@ public partial class LearningViewModel : ObservableObject
     {
         // The same QuizItem objects are dealt again, so the retry asks exactly the questions that
         // were missed. Their answers are recorded again as new attempts.
-        var worng = Questions.Where(q => q.Answered && !q.Correct).Select(q => q.Source).ToList();
-        if (worng.Count == 0) return;
+        var wrong = Questions.Where(q => q.Answered && !q.Correct).Select(q => q.Source).ToList();
+        if (wrong.Count == 0) return;
         _variant++;
-        BuildQuestions(worng);
+        BuildQuestions(wrong);
     }
 
     /// <summary>性別の表示名を返す。</summary>

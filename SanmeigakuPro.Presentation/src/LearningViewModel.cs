@@ -87,10 +87,10 @@ public static class LearningContentBuilder
             .Select(h => $"{h.Stem}（{h.Kind}{h.Days}日）"));
         // This flag changes only the explanation sentence. The adopted stem that is shown is
         // always chart.GenmeiStem, whatever mode the profile uses.
-        bool bookFirst = chart.Profile.HiddenStem == HiddenStemMode.HonkiOnly;
+        bool honkiOnly = chart.Profile.HiddenStem == HiddenStemMode.HonkiOnly;
         steps.Add(new LearningStep("4", "蔵干（二十八元）を選ぶ",
             $"{m.Pillar.Branch} → {hiddenInfo} → 採用 {chart.GenmeiStem}",
-            bookFirst
+            honkiOnly
                 ? "地支の中には「蔵干」が隠れています。この流派（本気のみ簡明）では、いちばん芯となる本気の蔵干を採ります。月支から採った蔵干が、次の元命につながります。"
                 : "地支の中には「蔵干」が隠れています。節入りからの経過日数で、初気→中気→本気のどれを採るかが決まります。月支から採った蔵干が、次の元命につながります。"));
 
@@ -213,14 +213,14 @@ public static class LearningContentBuilder
             shuseiAnswer, $"{dayStem}から{shuseiTarget}は「{shuseiRel}・{shuseiPol}」の関係なので{shuseiAnswer}です。", LearningTopic.Shusei, QuizDifficulty.Beginner, shuseiExplainSrc));
 
         // 2) 十二大従星 ― 月支に当たる従星
-        string month12 = month.Branch;
-        (string juseiStar, int juseiEnergy, string juseiStage) = JuseiCatalog.Star(dayStem, month12);
+        string monthBranch = month.Branch;
+        (string juseiStar, int juseiEnergy, string juseiStage) = JuseiCatalog.Star(dayStem, monthBranch);
         // Choices are plain star names taken from AllJusei. The stored answer text adds the point
         // value, so the correct choice is identified by its Correct flag.
         quiz.Add(new QuizItem("2",
-            $"日干「{dayStem}」で、地支「{month12}」の十二大従星は？",
+            $"日干「{dayStem}」で、地支「{monthBranch}」の十二大従星は？",
             MakeChoices(juseiStar, AllJusei, seed + 2),
-            $"{juseiStar}（{juseiEnergy}点）", $"日干{dayStem}から見た{month12}の十二運は「{juseiStage}」。これに対応する従星が{juseiStar}（{juseiEnergy}点）です。", LearningTopic.Jusei, QuizDifficulty.Beginner, juseiExplainSrc));
+            $"{juseiStar}（{juseiEnergy}点）", $"日干{dayStem}から見た{monthBranch}の十二運は「{juseiStage}」。これに対応する従星が{juseiStar}（{juseiEnergy}点）です。", LearningTopic.Jusei, QuizDifficulty.Beginner, juseiExplainSrc));
 
         // 3) 天中殺 ― この命式で空いている支
         quiz.Add(new QuizItem("3", "この命式の天中殺（空亡）はどれ？",
@@ -267,14 +267,14 @@ public static class LearningContentBuilder
             shichuAnswer, $"支冲は十二支を円状に並べて正反対（6つ離れた）位置どうしの組。{shichuTarget}の対冲は{shichuAnswer}です。", LearningTopic.Shichu, QuizDifficulty.Intermediate, shichuExplainSrc));
 
         // 9) 相生（学習内容 0-1〜0-2 より）― 木→火→土→金→水→木 と一つ先を生む
-        int soGiStart = Math.Abs(seed + 9) % Sexagenary.Elements.Length;
-        string soGiTarget = Sexagenary.Elements[soGiStart];
+        int souseiStart = Math.Abs(seed + 9) % Sexagenary.Elements.Length;
+        string souseiTarget = Sexagenary.Elements[souseiStart];
         // The produced element is the next one round the five. Example: start 4 gives (4 + 1) % 5
         // = 0, which closes the cycle.
-        string soGiAnswer = Sexagenary.Elements[(soGiStart + 1) % 5];
-        quiz.Add(new QuizItem("9", "五行「" + soGiTarget + "」が生じる（生み出す）五行は？",
-            MakeChoices(soGiAnswer, Sexagenary.Elements, seed + 9),
-            soGiAnswer, $"相生の順は木→火→土→金→水→木。{soGiTarget}が生むのは{soGiAnswer}です。", LearningTopic.Gogyo, QuizDifficulty.Beginner, gogyoSouseiExplainSrc));
+        string souseiAnswer = Sexagenary.Elements[(souseiStart + 1) % 5];
+        quiz.Add(new QuizItem("9", "五行「" + souseiTarget + "」が生じる（生み出す）五行は？",
+            MakeChoices(souseiAnswer, Sexagenary.Elements, seed + 9),
+            souseiAnswer, $"相生の順は木→火→土→金→水→木。{souseiTarget}が生むのは{souseiAnswer}です。", LearningTopic.Gogyo, QuizDifficulty.Beginner, gogyoSouseiExplainSrc));
 
         // 10) 相剋 ― 木剋土・土剋水・水剋火・火剋金・金剋木。相生の2つ先が剋す関係
         int soKokuStart = Math.Abs(seed + 10) % Sexagenary.Elements.Length;

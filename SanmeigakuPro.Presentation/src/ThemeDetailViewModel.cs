@@ -205,12 +205,12 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         var chart = _chart;
         // Each year in the range is turned into one fortune by asking the engine for a one-year
         // range that starts at that year. In lifetime mode the list steps in five-year intervals.
-        var years = ThemeLifeMapViewModel.BuildYearList(chart, SelectedRangeOption.Mode).Select(y => _engine.BuildAnnualFortuneRange(chart, y, 1).First()).ToList();
+        var fortunes = ThemeLifeMapViewModel.BuildYearList(chart, SelectedRangeOption.Mode).Select(y => _engine.BuildAnnualFortuneRange(chart, y, 1).First()).ToList();
         // Scores are keyed by year. Duplicate years would make ToDictionary throw, and a fortune
         // with no score would make the lookup below throw.
-        var score = ThemeScoreCalculator.Compute(chart, years, new[] { Theme }).ToDictionary(s => s.Year);
+        var score = ThemeScoreCalculator.Compute(chart, fortunes, new[] { Theme }).ToDictionary(s => s.Year);
 
-        foreach (var fortune in years)
+        foreach (var fortune in fortunes)
         {
             var s = score[fortune.Year];
             Bars.Add(new ThemeDetailBarPoint(fortune.Year, fortune.Age, s.Level, SymbolFor(s.Level), BarHeightFor(s.Level), s.ReasonText));

@@ -259,21 +259,21 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         var years = BuildYearList(chart, SelectedRangeOption.Mode);
         // For each year the engine is asked for a one-year range and only its first entry is kept.
         // This gives one annual fortune per column, in the same order as years.
-        var annualForFirst = years.Select(y => _engine.BuildAnnualFortuneRange(chart, y, 1).First()).ToList();
+        var annualFortunes = years.Select(y => _engine.BuildAnnualFortuneRange(chart, y, 1).First()).ToList();
 
-        foreach (var a in annualForFirst)
+        foreach (var a in annualFortunes)
         {
             YearHeaders.Add($"{a.Year}年（{a.Age}歳）");
         }
 
         // Scores for every theme and year come back in one flat list. Each cell below finds its
         // pair with First, which throws if a pair is missing.
-        var scores = ThemeScoreCalculator.Compute(chart, annualForFirst, null);
+        var scores = ThemeScoreCalculator.Compute(chart, annualFortunes, null);
 
         foreach (var theme in ThemeScoreCalculator.AllThemes)
         {
             var label = ThemeScoreCalculator.DisplayName(theme);
-            var cells = annualForFirst.Select(a =>
+            var cells = annualFortunes.Select(a =>
             {
                 var score = scores.First(s => s.Theme == theme && s.Year == a.Year);
                 return new ThemeLifeMapCell(theme, label, a.Year, a.Age, score.Level, SymbolFor(score.Level), score.ReasonText);
@@ -309,21 +309,21 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
 
         var chartA = _compatibilityChartA!;
         var chartB = _compatibilityChartB!;
-        var aF = years.Select(y => _engine.BuildAnnualFortuneRange(chartA, y, 1).First()).ToList();
-        var bF = years.Select(y => _engine.BuildAnnualFortuneRange(chartB, y, 1).First()).ToList();
+        var fortunesA = years.Select(y => _engine.BuildAnnualFortuneRange(chartA, y, 1).First()).ToList();
+        var fortunesB = years.Select(y => _engine.BuildAnnualFortuneRange(chartB, y, 1).First()).ToList();
         // A blank display name falls back to the name stored in the compatibility result. nameB
         // also forms the row label, for example 相性（nameB様）.
         var nameA = string.IsNullOrWhiteSpace(chartA.Input.DisplayName) ? _compatibility.NameA : chartA.Input.DisplayName;
         var nameB = string.IsNullOrWhiteSpace(chartB.Input.DisplayName) ? _compatibility.NameB : chartB.Input.DisplayName;
         // Keyed by year so each column can look up its score; ToDictionary throws if the
         // calculator returns the same year twice.
-        var overlap = ThemeScoreCalculator.ComputeCompatibilityOverlap(chartA, aF, nameA, chartB, bF, nameB)
+        var overlap = ThemeScoreCalculator.ComputeCompatibilityOverlap(chartA, fortunesA, nameA, chartB, fortunesB, nameB)
             .ToDictionary(s => s.Year, s => s);
         var label = $"相性（{nameB}様）";
 
         // Years without a score are dropped, so this row can have fewer cells than there are year
         // headers; if no cells remain, the row is hidden.
-        var cells = aF.Where(a => overlap.ContainsKey(a.Year)).Select(a =>
+        var cells = fortunesA.Where(a => overlap.ContainsKey(a.Year)).Select(a =>
         {
             var score = overlap[a.Year];
             return new ThemeLifeMapCell(ThemeKind.Compatibility, label, a.Year, a.Age, score.Level, SymbolFor(score.Level), score.ReasonText);
@@ -356,13 +356,13 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
 
     private static IReadOnlyList<int> BuildLifetimeYears(ChartResult chart)
     {
-        var btY = chart.Input.BirthDate.Year;
+        var birthYear = chart.Input.BirthDate.Year;
         var lifetime = new List<int>();
         // Twenty columns at ages 5, 10 … 100, counted from the birth year alone: birth year B
         // gives B+5 through B+100, whatever the current year is.
         for (int offset = 5; offset <= 100; offset += 5)
         {
-            lifetime.Add(btY + offset);
+            lifetime.Add(birthYear + offset);
         }
         return lifetime;
     }
