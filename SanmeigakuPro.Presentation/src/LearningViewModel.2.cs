@@ -336,7 +336,7 @@ public partial class LearningViewModel : ObservableObject
     /// <summary>出題の乱数シード（命式の生年月日とバリエーション番号から決める）。</summary>
     private int NextSeed()
         => _chart is not null
-            ? (int)(_chart.Input.BirthDate.DayNumber * 31 + _variant * 101)
+            ? _chart.Input.BirthDate.DayNumber * 31 + _variant * 101
             : _variant * 101;
 
     /// <summary>問題に解答されたときに呼ばれ、記録と進捗を更新する。</summary>
