@@ -243,8 +243,8 @@ public static class ChartSvgBuilder
             sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{y - 10:0.#}' text-anchor='middle' font-size='11' fill='{Ink}'>{c.Pillar.Kanji}</text>"));
             // The age range and 従星 rows are fixed at 18 and 34px under the bottom of the plot
             // area, regardless of the point's height.
-            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{c.StartAge}-{c.EndAge}</text>"));
-            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{c.Jusei}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{bottom + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{c.StartAge}-{c.EndAge}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{bottom + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{c.Jusei}</text>"));
         }
         sb.Append("</svg>");
         return sb.ToString();
@@ -393,8 +393,8 @@ public static class ChartSvgBuilder
             string color = f.IsTenchusatsu ? Enji : Navy;
             sb.Append(FormattableString.Invariant($"<circle cx='{x:0.#}' cy='{y:0.#}' r='4' fill='{color}'/>"));
             sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{y - 10:0.#}' text-anchor='middle' font-size='11' fill='{Ink}'>{f.Pillar.Kanji}</text>"));
-            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{f.Year}</text>"));
-            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{170 + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{f.Jusei}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{bottom + 18}' text-anchor='middle' font-size='10' fill='{Ink}'>{f.Year}</text>"));
+            sb.Append(FormattableString.Invariant($"<text x='{x:0.#}' y='{bottom + 34}' text-anchor='middle' font-size='10' fill='{Gold}'>{f.Jusei}</text>"));
         }
         sb.Append("</svg>");
         return sb.ToString();
@@ -566,7 +566,7 @@ public static class ChartSvgBuilder
         // boxMidY is 96+46 = 142, so farBulge = 2*46+16 = 108 and the control point sits at y=34.
         // A quadratic curve peaks halfway toward its control point: 142 - 54 = 88, which is 8px
         // above the box tops at 96.
-        double farBulge = 2 * (baseY - 96) + 16; // 年/日: arcs higher so it clears the 月柱 box
+        double farBulge = 2 * (baseY - boxY) + 16; // 年/日: arcs higher so it clears the 月柱 box
         var hitCount = new Dictionary<(string From, string To), int>();
         for (int id = 0; id < edges.Count; id++)
         {

@@ -150,7 +150,7 @@ public partial class FlashcardViewModel : ObservableObject
             // Never-answered cards count as box 0 and are not tallied; only boxes 1 to 5 are
             // counted.
             var box = _progress.Srs.GetValueOrDefault(card.Id)?.Box ?? 0;
-            if (box is >= 1 and <= 5)
+            if (box is >= SpacedRepetition.MinBox and <= SpacedRepetition.MaxBox)
             {
                 counts[box]++;
             }

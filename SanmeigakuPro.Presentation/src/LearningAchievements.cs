@@ -154,7 +154,7 @@ public static class LearningAchievements
         // A null or empty id list never earns this badge. Any id with no saved state fails the
         // check, so every card must have been answered up to box 5.
         if (allFlashcardIds is { Count: > 0 } && allFlashcardIds.All(id =>
-                progress.Srs.TryGetValue(id, out var card) && card.Box >= 5))
+                progress.Srs.TryGetValue(id, out var card) && card.Box >= SpacedRepetition.MaxBox))
         {
             badges.Add(BadgeFlashcardMaster);
         }

@@ -56,8 +56,8 @@ public sealed partial class PerpetualCalendarViewModel : ObservableObject
         RebuildMonth();
     }
 
-    public int MinYear => 1900;
-    public int MaxYear => 2100;
+    public int MinYear => PerpetualCalendarBuilder.MinYear;
+    public int MaxYear => PerpetualCalendarBuilder.MaxYear;
 
     /// <summary>
     /// Passing null clears the person chart, and the rebuild then drops the void-day marks.
@@ -122,11 +122,11 @@ public sealed partial class PerpetualCalendarViewModel : ObservableObject
             return;
         }
 
-        if (SelectedYear < 1900 ||
-            SelectedYear > 2100)
+        if (SelectedYear < PerpetualCalendarBuilder.MinYear ||
+            SelectedYear > PerpetualCalendarBuilder.MaxYear)
         {
             StatusMessage =
-                $"干支万年暦は{1900}〜{2100}年に対応しています（{SelectedYear}年は範囲外です）。";
+                $"干支万年暦は{PerpetualCalendarBuilder.MinYear}〜{PerpetualCalendarBuilder.MaxYear}年に対応しています（{SelectedYear}年は範囲外です）。";
             YearPillarSummary = "";
             return;
         }

@@ -218,12 +218,12 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
 
         // Levels 1 and 2 both count as rising, so both "slightly rising" and "rising" years appear
         // in this list.
-        foreach (var b in Bars.Where(b => b.Level is 1 or 2))
+        foreach (var b in Bars.Where(b => b.Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong))
         {
             RisingYears.Add(b);
         }
 
-        foreach (var b in Bars.Where(b => b.Level == 3))
+        foreach (var b in Bars.Where(b => b.Level == ThemeScoreCalculator.LevelAdjust))
         {
             AdjustYears.Add(b);
         }
@@ -250,12 +250,12 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
 
         // Looks for the earliest shown year from this year on, so past years in the range are
         // ignored. If the range has no later rising year, the "none in this period" card appears.
-        var nextRising = Bars.Where(b => b.Year >= thisYear && b.Level is 1 or 2).OrderBy(b => b.Year).FirstOrDefault();
+        var nextRising = Bars.Where(b => b.Year >= thisYear && b.Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong).OrderBy(b => b.Year).FirstOrDefault();
         NextRisingCard = nextRising == null
             ? new ThemeHighlightCard("次に強まる年", "この期間にはありません", "表示中の年範囲では、強まる年が見つかりませんでした。年範囲を切り替えてご確認ください。")
             : new ThemeHighlightCard("次に強まる年", $"{nextRising.Year}年（{nextRising.Age}歳）　{LabelFor(nextRising.Level)}", nextRising.ReasonText);
 
-        var nextAdjust = Bars.Where(b => b.Year >= thisYear && b.Level == 3).OrderBy(b => b.Year).FirstOrDefault();
+        var nextAdjust = Bars.Where(b => b.Year >= thisYear && b.Level == ThemeScoreCalculator.LevelAdjust).OrderBy(b => b.Year).FirstOrDefault();
         NextAdjustCard = nextAdjust == null
             ? new ThemeHighlightCard("整えたい年", "この期間にはありません", "表示中の年範囲では、整えたい時期は見つかりませんでした。")
             : new ThemeHighlightCard("整えたい年", $"{nextAdjust.Year}年（{nextAdjust.Age}歳）", nextAdjust.ReasonText);

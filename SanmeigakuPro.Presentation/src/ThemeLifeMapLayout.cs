@@ -30,7 +30,7 @@ public sealed record ThemeLifeMapRow(
     IReadOnlyList<ThemeLifeMapCell> Cells)
 {
     /// <summary>区間内すべてが Level=0 か?</summary>
-    public bool IsAllNormalInRange => Cells.Count > 0 && Cells.All(c => c.Level == 0);
+    public bool IsAllNormalInRange => Cells.Count > 0 && Cells.All(c => c.Level == ThemeScoreCalculator.LevelNormal);
 
     /// <summary>行ラベル ※付与済。区間内オール正常なら「ラベル※」(強み行の印付け)。</summary>
     public string DisplayLabel => IsAllNormalInRange ? $"{ThemeLabel}※" : ThemeLabel;
