@@ -336,7 +336,7 @@ public partial class LearningViewModel : ObservableObject
     /// <summary>出題の乱数シード（命式の生年月日とバリエーション番号から決める）。</summary>
     private int NextSeed()
         => _chart is not null
-            ? (int)(_chart.Input.BirthDate.DayNumber * 31 + _variant * 101)
+            ? _chart.Input.BirthDate.DayNumber * 31 + _variant * 101
             : _variant * 101;
 
     /// <summary>問題に解答されたときに呼ばれ、記録と進捗を更新する。</summary>
@@ -470,10 +470,10 @@ public partial class LearningViewModel : ObservableObject
     {
         // The same QuizItem objects are dealt again, so the retry asks exactly the questions that
         // were missed. Their answers are recorded again as new attempts.
-        var worng = Questions.Where(q => q.Answered && !q.Correct).Select(q => q.Source).ToList();
-        if (worng.Count == 0) return;
+        var wrong = Questions.Where(q => q.Answered && !q.Correct).Select(q => q.Source).ToList();
+        if (wrong.Count == 0) return;
         _variant++;
-        BuildQuestions(worng);
+        BuildQuestions(wrong);
     }
 
     /// <summary>性別の表示名を返す。</summary>

@@ -3,7 +3,7 @@ using SanmeigakuPro.Application.Operations;
 namespace SanmeigakuPro.Presentation.ViewModels;
 
 /// <summary>
-/// 全テーマ × 年 ライフテーママップのセル (設計 §4.13 水平レーン可視化 / ADR-0021-1)。
+/// 全テーマ × 年 ライフテーママップのセル (水平レーン可視化)。
 /// </summary>
 /// <param name="Theme">テーマ種別。</param>
 /// <param name="ThemeLabel">日本語ラベル (恋愛/警戒/転職/結婚/子運/病気/金運 …)。</param>
@@ -22,7 +22,7 @@ public sealed record ThemeLifeMapCell(
     string ReasonText);
 
 /// <summary>
-/// 全テーマ × 年 ライフテーママップの行 (設計 §4.13.1 表示規則)。
+/// 全テーマ × 年 ライフテーママップの行。
 /// </summary>
 public sealed record ThemeLifeMapRow(
     ThemeKind Theme,
@@ -30,7 +30,7 @@ public sealed record ThemeLifeMapRow(
     IReadOnlyList<ThemeLifeMapCell> Cells)
 {
     /// <summary>区間内すべてが Level=0 か?</summary>
-    public bool IsAllNormalInRange => Cells.Count > 0 && Cells.All(c => c.Level == 0);
+    public bool IsAllNormalInRange => Cells.Count > 0 && Cells.All(c => c.Level == ThemeScoreCalculator.LevelNormal);
 
     /// <summary>行ラベル ※付与済。区間内オール正常なら「ラベル※」(強み行の印付け)。</summary>
     public string DisplayLabel => IsAllNormalInRange ? $"{ThemeLabel}※" : ThemeLabel;
