@@ -28,7 +28,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     partial void OnSelectedScreenChanged(AppScreen value)
     {
-        // v2 WP-05c: ロック時は鑑定/顧客/履歴などの編集画面を見せない。
+        // ロック時は鑑定/顧客/履歴などの編集画面を見せない。
         if (IsLocked && value != AppScreen.ManualActivation)
         {
             // While locked, every target except ManualActivation is replaced by ManualActivation.

@@ -42,7 +42,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private static string BuildReadingSnapshotJson(ChartResult chart)
     {
-        // 表層文言を含まない数理要素のみ（DB監査 §13-12 / 表層分離 §13-9.4）
+        // 表層文言を含まない数理要素のみ
         var snapshot = new
         {
             chart.Input.DisplayName,
@@ -223,7 +223,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
     }
 
-    #region メール鑑定パック（DONE_定義 §0.2 #2・Plus→Pro 移設）
+    #region メール鑑定パック
 
     /// <summary>
     /// Category and length choices come straight from MailDraftBuilder for the pickers. The
@@ -397,7 +397,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     #endregion
 
-    #region 講師キットPDF（DONE_定義 §0.2 #3・Plus→Pro 移設）
+    #region 講師キットPDF
 
     /// <summary>
     /// These labels are what the pickers bind to. They must match the strings the two parse methods

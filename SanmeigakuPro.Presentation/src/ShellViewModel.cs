@@ -170,7 +170,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     [ObservableProperty] private string _longTermYears = "10";
     [ObservableProperty] private string _longTermStatus = "";
-    // #261 探査済み課題: 鑑定保存履歴の閲覧（一覧→現行体系での再計算）。
+    // 鑑定保存履歴の閲覧（一覧→現行体系での再計算）。
     [ObservableProperty] private string _readingHistoryStatus = "";
     /// <summary>
     /// The selected history row is nullable, so the detail text has no row to describe until one is
@@ -186,7 +186,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _batchCsvPath = "";
     [ObservableProperty] private string _batchStatus = "";
     [ObservableProperty] private string _dateJudgeText = "";
-    [ObservableProperty] private string _dateJudgeMark = "";   // #236 強調する吉日の印
+    [ObservableProperty] private string _dateJudgeMark = "";   // 強調する吉日の印
     [ObservableProperty] private string _dateJudgeResult = "";
     /// <summary>
     /// The sexagenary lookup starts with the pair 甲子 and an empty range (the default span), so
@@ -197,7 +197,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _mailDraftText = "";
     [ObservableProperty] private string _jsonExportStatus = "";
 
-    // #352 全アプリ環境移行（暗号化ポータブルバックアップ）の入力状態。既定・ログ等には出さない。
+    // 全アプリ環境移行（暗号化ポータブルバックアップ）の入力状態。既定・ログ等には出さない。
     [ObservableProperty] private string _backupRecoveryPassword = "";
     /// <summary>
     /// The restore path and status sit beside the recovery password, and the password's own comment
@@ -206,21 +206,21 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _backupRestorePath = "";
     [ObservableProperty] private string _portableBackupStatus = "";
 
-    // #260 探査済み課題: 家族・相性のグループ比較。流派の現行体系で2名以上を一覧する（相性ページ内）。
+    // 家族・相性のグループ比較。流派の現行体系で2名以上を一覧する（相性ページ内）。
     [ObservableProperty] private string _groupSummary = "";
-    // 流派マトリクス（家族一覧カードの対象氏名。未入力なら対象顧客 → 先頭の順に解決）。#392
+    // 流派マトリクス（家族一覧カードの対象氏名。未入力なら対象顧客 → 先頭の順に解決）。
     [ObservableProperty] private string _familyMatrixName = "";
 
-    // #328 探査済み課題: 週鑑定・仮予約・売上集計（開運カレンダー）。
+    // 週鑑定・仮予約・売上集計（開運カレンダー）。
     [ObservableProperty] private string _revenueSummaryText = "";
     [ObservableProperty] private string _newAppointmentName = "";
     [ObservableProperty] private string _newAppointmentDate = "";
     [ObservableProperty] private string _newAppointmentFee = "";
     [ObservableProperty] private string _newAppointmentTheme = "";
     [ObservableProperty] private string _newAppointmentMemo = "";
-    // #393 探査済み課題: 仮予約の状態更新UI（完了／キャンセルの操作・選択行）。
+    // 仮予約の状態更新UI（完了／キャンセルの操作・選択行）。
     [ObservableProperty] private FortuneKit.Application.Practice.AppointmentDto? _selectedAppointment;
-    // #395 探査済み課題: 仮予約一覧の検索・状態フィルタ・永続ページング。
+    // 仮予約一覧の検索・状態フィルタ・永続ページング。
     [ObservableProperty] private string _appointmentSearchText = "";
     /// <summary>
     /// The appointment status filter starts as "すべて" (no filter).
@@ -247,7 +247,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     [ObservableProperty] private NavItem? _selectedNavItem;
 
-    // 個人設定UI（ルールセットの各設定項目 + #294 旧暦生年月日）。
+    // 個人設定UI（ルールセットの各設定項目 + 旧暦生年月日）。
     [ObservableProperty] private string _userYearBoundary = "年干支起因";
     /// <summary>
     /// Each personal rule-set option starts at a fixed label string, and these labels are the
@@ -263,7 +263,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _userEnergyDisplay = "数値表示";
     [ObservableProperty] private string _userVoidDisplay = "徳星1種類";
     [ObservableProperty] private string _userRuleSetStatus = "";
-    // #294 旧暦生年月日による命式算出。
+    // 旧暦生年月日による命式算出。
     [ObservableProperty] private string _birthOldCalendarText = "自分で年月日入力";
     [ObservableProperty] private string _oldCalInputYear = "";
     [ObservableProperty] private string _oldCalInputMonth = "";
@@ -290,24 +290,24 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private string _previewKind = "";   // "chart" | "kan" | "denryokuban"
 
-    // #216: テキスト鑑定書の出力形式（TXT / RTF）。出力ページのドロップダウンで選択。
+    // テキスト鑑定書の出力形式（TXT / RTF）。出力ページのドロップダウンで選択。
     [ObservableProperty] private string _selectedTextExportFormatLabel = TextReportFormat.PlainText.Label();
     [ObservableProperty] private string _textExportStatus = "";
 
-    // #255 探査済み課題: 算命学 永年暦を暦表データから PDF 出力（開運カレンダー）。
+    // 算命学 永年暦を暦表データから PDF 出力（開運カレンダー）。
     [ObservableProperty] private string _perpetualCalendarPdfYearText = "";
 
-    // #259 探査済み課題: 開運手帳を PDF 出力（開運カレンダー）。
+    // 開運手帳を PDF 出力（開運カレンダー）。
     [ObservableProperty] private string _kaiunTechoYearText = "";
 
-    // #264 SNS 用の出力サイズ別カード画像の書き出し（開運カレンダー）。
+    // SNS 用の出力サイズ別カード画像の書き出し（開運カレンダー）。
     [ObservableProperty] private string _snsStatusMessage = "";
 
-    // #272 月運まで含めた深掘り鑑定PDF。
+    // 月運まで含めた深掘り鑑定PDF。
     [ObservableProperty] private string _monthlyDeepReportYearText = "";
     [ObservableProperty] private string _monthlyDeepReportStatus = "";
 
-    // #279 流派差分レポート: 対象者を固定した差分PDF。
+    // 流派差分レポート: 対象者を固定した差分PDF。
     [ObservableProperty] private DateTime? _diffReportFromDateOverride;
     [ObservableProperty] private string _diffReportBasisLabel = "";
     [ObservableProperty] private string _diffReportStatus = "";
@@ -318,18 +318,18 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private DateOnly _diffReportResolvedFromDate;
     private bool _diffReportResolvedHasPrior;
 
-    // #265 命式情報を ICS ファイルに出力（開運カレンダー）。
+    // 命式情報を ICS ファイルに出力（開運カレンダー）。
     [ObservableProperty] private string _icsFromText = "";
     [ObservableProperty] private string _icsDaysText = "";
     [ObservableProperty] private string _icsExportStatus = "";
 
-    // #277 探査済み課題: 択日（目的タグ + 開始日・日数）。
+    // 択日（目的タグ + 開始日・日数）。
     [ObservableProperty] private string _takujitsuSelectedPurpose = "";
     [ObservableProperty] private string _takujitsuFromText = "";
     [ObservableProperty] private string _takujitsuDaysText = "";
     [ObservableProperty] private string _takujitsuStatus = "";
 
-    // #268 探査済み課題: フォローCenter — 再相談時期の棚卸し + フォロー文面。
+    // フォローCenter — 再相談時期の棚卸し + フォロー文面。
     [ObservableProperty] private string _followUpMonthsText = "3";
     [ObservableProperty] private string _followUpKindFilter = "すべて";
     [ObservableProperty] private string _followUpStatus = "";
@@ -340,7 +340,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private string? _followUpLetterOutputDirectory;
 
-    // #280 探査済み課題: 有料一括処理（バッチ出力）。
+    // 有料一括処理（バッチ出力）。
     [ObservableProperty] private bool _batchIncludeTecho;
     [ObservableProperty] private bool _batchIncludeDiff;
     [ObservableProperty] private bool _batchIncludeMonthly;
@@ -352,7 +352,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private string? _batchExportOutputDirectory;
 
-    // #272 探査済み課題: 鑑定準備シート。対象日付の指定。
+    // 鑑定準備シート。対象日付の指定。
     [ObservableProperty] private string _prepSheetDateText = DateTime.Now.ToString("yyyy-MM-dd");
     [ObservableProperty] private string _prepSheetStatus = "";
 
@@ -366,7 +366,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         "※体験版では、命式と鑑定文の閲覧までをお試しいただけます。" +
         "PDF鑑定書・大運/年運・相性鑑定・高度技法・顧客管理は製品版の機能です。";
 
-    // ================= #336 メール文面パック =================
+    // ================= メール文面パック =================
     [ObservableProperty] private string _mailPackCategoryId = "general";
     /// <summary>
     /// The target length for mail drafts starts at MailDraftBuilder.DefaultTargetChars, so the default
