@@ -104,11 +104,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         // Input that parses is clamped to 1..120, so "200" gives 120 and "0" gives 1. Input that
         // does not parse, such as "abc" or blank text, gives the default of 30.
-        var years = int.TryParse(LongTermYears.Trim(), out var parsed) ? System.Math.Clamp(parsed, 1, 120) : (int?)30;
+        var years = int.TryParse(LongTermYears.Trim(), out var parsed) ? System.Math.Clamp(parsed, 1, 120) : 30;
         // Starts at the current local year. The last constructor argument flags the row whose Year
         // equals that start year.
         var startYear = DateTime.Now.Year;
-        foreach (var row in _engine.BuildAnnualFortuneRange(LastChart, startYear, years!.Value))
+        foreach (var row in _engine.BuildAnnualFortuneRange(LastChart, startYear, years))
         {
             LongTermAnnual.Add(new LongTermAnnualRow(
                 $"{row.Year}年",
