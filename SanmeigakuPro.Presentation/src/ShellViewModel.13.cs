@@ -192,7 +192,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Each entry holds a body position, its direction and its meaning, in that order. For example,
     /// the entry for 頭 maps to 北 and 目上・精神世界.
     /// </summary>
-    private static readonly (string Position, string Reading, string Meaning)[] RegionReadingMap =
+    private static readonly (string Position, string Direction, string Meaning)[] RegionReadingMap =
     [
         ("頭", "北", "目上・精神世界"), ("腹", "南", "部下・現実生活"), ("左手", "東", "社会・仲間"),
         ("右手", "西", "配偶者・家庭"), ("胸", "中央", "本人の本質"),

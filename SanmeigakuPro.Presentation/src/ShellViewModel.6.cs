@@ -413,13 +413,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         KanjiResults.Clear();
         // Splits on a hyphen, a wave dash or an en dash. Text without a separator yields one part;
         // parts beyond the second are ignored.
-        var hi = KanjiRange.Split(new[] { '-', '〜', '–' });
+        var bounds = KanjiRange.Split(new[] { '-', '〜', '–' });
         int from;
         // A missing or unparsable start falls back to ten years before the current year. A missing
         // end becomes start + 30, so "1980" searches 1980 to 2010.
-        from = hi.Length >= 1 && int.TryParse(hi[0].Trim(), out var f) ? f : DateTime.Now.Year - 10;
+        from = bounds.Length >= 1 && int.TryParse(bounds[0].Trim(), out var f) ? f : DateTime.Now.Year - 10;
         int to;
-        to = hi.Length >= 2 && int.TryParse(hi[1].Trim(), out var t) ? t : from + 30;
+        to = bounds.Length >= 2 && int.TryParse(bounds[1].Trim(), out var t) ? t : from + 30;
         // Reversed bounds are swapped, so "2000-1990" searches 1990 to 2000.
         if (to < from) (from, to) = (to, from);
         foreach (var m in SanmeigakuPro.Core.Services.SexagenaryLookup.FindDayPillarDates(KanjiQuery.Trim(), from, to))

@@ -114,8 +114,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             $"身強の星{chart.ShenStrength.StrongCount}・身中の星{chart.ShenStrength.MiddleCount}・身弱の星{chart.ShenStrength.WeakCount}（三従星の合計{chart.ShenStrength.EnergyTotal}）"));
         lines.Add(new ReadingLineDto("宿命分析", "スケール", chart.DestinyScale.ScaleLabel, $"天将星{chart.DestinyScale.TenshoCount}個"));
         lines.Add(new ReadingLineDto("宿命分析", "人生曲線", chart.DestinyScale.CurveType, ""));
-        foreach (var add in chart.SpecialPattern.Hits)
-            lines.Add(new ReadingLineDto("宿命分析", add.Name, "", add.Detail));
+        foreach (var hit in chart.SpecialPattern.Hits)
+            lines.Add(new ReadingLineDto("宿命分析", hit.Name, "", hit.Detail));
         // 天中殺深掘り
         lines.Add(new ReadingLineDto("天中殺深掘り", "ご本人の天中殺グループ", chart.Tenchusatsu.GroupName, TenchusatsuCatalog.DeepGuide(chart.Tenchusatsu.GroupBranches)));
         if (chart.ShukumeiChusatsu.HasNichizaChusatsu)
@@ -176,11 +176,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         lines.Add(new ReadingLineDto("領域リーディング", "総合", "5つの生活領域", "人体星図の5つの位置は、算命学の六親法と同じ方位に対応します。どの生活領域に、生まれ持った本能（十大主星）が強く現れるかを読み解きます。"));
         // Each map entry names a chart position. First throws if JintaiStars has no star at that
         // position, so every mapped position must exist in the chart.
-        foreach (var (position, region, range) in RegionReadingMap)
+        foreach (var (position, direction, meaning) in RegionReadingMap)
         {
             string star = chart.JintaiStars.First(j => j.Position == position).Star;
-            lines.Add(new ReadingLineDto("領域リーディング", $"{region}（{position}）＝{range}", star,
-                ShuseiCatalog.Meaning(star) + "――この本能が、" + range + "の場面に現れやすい傾向があります。"));
+            lines.Add(new ReadingLineDto("領域リーディング", $"{direction}（{position}）＝{meaning}", star,
+                ShuseiCatalog.Meaning(star) + "――この本能が、" + meaning + "の場面に現れやすい傾向があります。"));
         }
         // The pattern match runs this block only when a guardian value is present.
         if (chart.Shugojin is { } shugojin)
