@@ -473,18 +473,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             return null;
         }
         var clientDisplayName = LastChart.Input.DisplayName;
-        var theme = ReadingTheme;
-        var ruleSetName = SelectedRuleSetName;
         var body = ReadingEditorText ?? PreviewText ?? "";
         var reportLines = BuildReportLines(LastChart, MonthlyFortunes);
-        var temp = System.IO.Path.GetTempPath();
         return new ReportExportRequest(
             clientDisplayName,
-            theme,
-            ruleSetName,
+            ReadingTheme,
+            SelectedRuleSetName,
             body,
             reportLines,
-            temp,
+            System.IO.Path.GetTempPath(),
             previewKind,
             CurrentProfile(),
             Presenter is null ? null : ChartSvgBuilder.Build(Presenter),
