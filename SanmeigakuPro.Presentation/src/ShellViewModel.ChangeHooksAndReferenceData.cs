@@ -28,7 +28,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     partial void OnSelectedScreenChanged(AppScreen value)
     {
-        // v2 WP-05c: ロック時は鑑定/顧客/履歴などの編集画面を見せない。
+        // ロック時は鑑定/顧客/履歴などの編集画面を見せない。
         if (IsLocked && value != AppScreen.ManualActivation)
         {
             // While locked, every target except ManualActivation is replaced by ManualActivation.
@@ -192,7 +192,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Each entry holds a body position, its direction and its meaning, in that order. For example,
     /// the entry for 頭 maps to 北 and 目上・精神世界.
     /// </summary>
-    private static readonly (string Position, string Reading, string Meaning)[] RegionReadingMap =
+    private static readonly (string Position, string Direction, string Meaning)[] RegionReadingMap =
     [
         ("頭", "北", "目上・精神世界"), ("腹", "南", "部下・現実生活"), ("左手", "東", "社会・仲間"),
         ("右手", "西", "配偶者・家庭"), ("胸", "中央", "本人の本質"),

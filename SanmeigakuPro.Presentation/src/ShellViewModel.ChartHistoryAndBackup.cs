@@ -104,11 +104,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         // Input that parses is clamped to 1..120, so "200" gives 120 and "0" gives 1. Input that
         // does not parse, such as "abc" or blank text, gives the default of 30.
-        var years = int.TryParse(LongTermYears.Trim(), out var parsed) ? System.Math.Clamp(parsed, 1, 120) : (int?)30;
+        var years = int.TryParse(LongTermYears.Trim(), out var parsed) ? System.Math.Clamp(parsed, 1, 120) : 30;
         // Starts at the current local year. The last constructor argument flags the row whose Year
         // equals that start year.
         var startYear = DateTime.Now.Year;
-        foreach (var row in _engine.BuildAnnualFortuneRange(LastChart, startYear, years!.Value))
+        foreach (var row in _engine.BuildAnnualFortuneRange(LastChart, startYear, years))
         {
             LongTermAnnual.Add(new LongTermAnnualRow(
                 $"{row.Year}年",
@@ -413,13 +413,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         KanjiResults.Clear();
         // Splits on a hyphen, a wave dash or an en dash. Text without a separator yields one part;
         // parts beyond the second are ignored.
-        var hi = KanjiRange.Split(new[] { '-', '〜', '–' });
+        var bounds = KanjiRange.Split(new[] { '-', '〜', '–' });
         int from;
         // A missing or unparsable start falls back to ten years before the current year. A missing
         // end becomes start + 30, so "1980" searches 1980 to 2010.
-        from = hi.Length >= 1 && int.TryParse(hi[0].Trim(), out var f) ? f : DateTime.Now.Year - 10;
+        from = bounds.Length >= 1 && int.TryParse(bounds[0].Trim(), out var f) ? f : DateTime.Now.Year - 10;
         int to;
-        to = hi.Length >= 2 && int.TryParse(hi[1].Trim(), out var t) ? t : from + 30;
+        to = bounds.Length >= 2 && int.TryParse(bounds[1].Trim(), out var t) ? t : from + 30;
         // Reversed bounds are swapped, so "2000-1990" searches 1990 to 2000.
         if (to < from) (from, to) = (to, from);
         foreach (var m in SanmeigakuPro.Core.Services.SexagenaryLookup.FindDayPillarDates(KanjiQuery.Trim(), from, to))
