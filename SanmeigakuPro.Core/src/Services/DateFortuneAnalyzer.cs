@@ -9,7 +9,7 @@ using SanmeigakuPro.Core.Domain;
 
 namespace SanmeigakuPro.Core.Services;
 
-/// <summary>指定日の運勢（P-3-26: 意思決定支援）の結果。</summary>
+/// <summary>指定日の運勢（意思決定支援）の結果。</summary>
 /// <param name="IsNeutral">命式との強い作用も守護神の気もない穏やかな日なら true。</param>
 /// <param name="IsTenchusatsuDay">空亡日（天中殺）に当たる日なら true。</param>
 public sealed record DateFortune(
@@ -23,7 +23,7 @@ public sealed record DateFortune(
     bool IsTenchusatsuDay = false);
 
 /// <summary>
-/// 指定日の運勢（P-3-26）。生年月日だけでは出せない「この日は？」を、
+/// 指定日の運勢。生年月日だけでは出せない「この日は？」を、
 /// その日の干支を絡めて評価する。既存の <see cref="IsouAnalyzer"/> を流用して
 /// 合・冲・刑害破を拾い、命式で色付けして ○◎△ に落とす。
 /// </summary>

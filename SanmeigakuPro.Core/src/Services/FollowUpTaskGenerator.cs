@@ -6,7 +6,7 @@ using SanmeigakuPro.Core.Domain;
 
 namespace SanmeigakuPro.Core.Services;
 
-/// <summary>フォローアップ（P-5-03 顧客サービス）の予定イベント。</summary>
+/// <summary>フォローアップ（顧客サービス）の予定イベント。</summary>
 public sealed record FollowUpEvent(
     string CustomerId,
     string CustomerName,

@@ -6,12 +6,12 @@ using SanmeigakuPro.Core.Domain;
 
 namespace SanmeigakuPro.Core.Services;
 
-/// <summary>グループ相性（P-4-20: 3名以上の組）の結果。</summary>
+/// <summary>グループ相性（3名以上の組）の結果。</summary>
 public sealed record GroupCompatibilityAnalysis(
     IReadOnlyList<GroupPair> Pairs, string Summary);
 
 /// <summary>
-/// グループ相性解析（PRODUCT_BACKLOG #24）。既存 2者相性を全組に適用し、
+/// グループ相性解析。既存 2者相性を全組に適用し、
 /// 平均・全体サマリを算出する。
 /// </summary>
 public static class GroupCompatibilityAnalyzer
