@@ -95,7 +95,7 @@ public static class CompatibilityAnalyzer
         // count as mutually generating. For example, indexes 4 and 0 give (4+1)%5 == 0. Any other
         // unequal pair falls to the controlling branch.
         var iB = Array.IndexOf(Sexagenary.Elements, elB);
-        var shouhGai = false;
+        var isControlling = false;
         if (elA == elB)
         {
             score += 4;
@@ -111,13 +111,13 @@ public static class CompatibilityAnalyzer
             score -= 5;
             // This flag is set only in the controlling case, and it later removes 2 points from
             // the values theme.
-            shouhGai = true;
+            isControlling = true;
             relations.Add(new CompatibilityRelation("相剋", "磨き合い", $"日干 {elA}・{elB}", "緊張感はあるが、互いを磨き合う関係"));
         }
 
         // 日支の合（支合）
-        var sub = BranchUnions.Any(u => (u.A == branchA && u.B == branchB) || (u.A == branchB && u.B == branchA));
-        if (sub)
+        var branchUnion = BranchUnions.Any(u => (u.A == branchA && u.B == branchB) || (u.A == branchB && u.B == branchA));
+        if (branchUnion)
         {
             score += 14;
             relations.Add(new CompatibilityRelation("支合", "噛み合う", $"日支 {branchA}・{branchB}", "結びつき・安定。生活感覚が噛み合いやすい"));
@@ -180,7 +180,7 @@ public static class CompatibilityAnalyzer
         }
 
         // 天中殺（価値観の共通項／学びの相手）
-        string tMark;
+        string tenchusatsuNote;
         // The groups are compared as strings. Only a shared group adds points; the one-sided cases
         // add a relation and a message but no score. Person a's void is checked against b's branch
         // first, so if both directions hold, only that one is reported.
@@ -189,26 +189,26 @@ public static class CompatibilityAnalyzer
             score += 8;
             relations.Add(new CompatibilityRelation("天中殺", "価値観が近い", $"{a.Tenchusatsu.GroupName}（共通）",
                 $"同じ天中殺グループ。宿命的な欠けの感覚を共有し価値観の根が近い"));
-            tMark = $"二人とも{a.Tenchusatsu.GroupName}（{a.Tenchusatsu.GroupBranches}）。" +
+            tenchusatsuNote = $"二人とも{a.Tenchusatsu.GroupName}（{a.Tenchusatsu.GroupBranches}）。" +
                     "宿命的な欠けの感覚を共有でき、価値観の波長が合いやすい組み合わせです。";
         }
         else if (Sexagenary.IsTenchusatsuBranch(a.Tenchusatsu.GroupBranches, branchB))
         {
             relations.Add(new CompatibilityRelation("天中殺", "学びの相手", $"相手日支 {branchB}",
                 $"相手の日支が{a.Input.DisplayName}様の天中殺（{a.Tenchusatsu.GroupBranches}）に当たる"));
-            tMark = $"相手の日支{branchB}が、{a.Input.DisplayName}様の天中殺（{a.Tenchusatsu.GroupBranches}）に当たります。" +
+            tenchusatsuNote = $"相手の日支{branchB}が、{a.Input.DisplayName}様の天中殺（{a.Tenchusatsu.GroupBranches}）に当たります。" +
                     "学びの多い相手ですが、本人が無理をしやすい関係でもあります。";
         }
         else if (Sexagenary.IsTenchusatsuBranch(b.Tenchusatsu.GroupBranches, branchA))
         {
             relations.Add(new CompatibilityRelation("天中殺", "学びの相手", $"本人日支 {branchA}",
                 $"{a.Input.DisplayName}様の日支が相手の天中殺（{b.Tenchusatsu.GroupBranches}）に当たる"));
-            tMark = $"{a.Input.DisplayName}様の日支{branchA}が、相手の天中殺（{b.Tenchusatsu.GroupBranches}）に当たります。" +
+            tenchusatsuNote = $"{a.Input.DisplayName}様の日支{branchA}が、相手の天中殺（{b.Tenchusatsu.GroupBranches}）に当たります。" +
                     "相手にとって学びの多い関係になりやすい組み合わせです。";
         }
         else
         {
-            tMark = $"天中殺グループは異なります（{a.Input.DisplayName}様: {a.Tenchusatsu.GroupBranches} / {b.Input.DisplayName}様: {b.Tenchusatsu.GroupBranches}）。";
+            tenchusatsuNote = $"天中殺グループは異なります（{a.Input.DisplayName}様: {a.Tenchusatsu.GroupBranches} / {b.Input.DisplayName}様: {b.Tenchusatsu.GroupBranches}）。";
         }
 
         // 互いの弱い五行を補完
@@ -216,7 +216,7 @@ public static class CompatibilityAnalyzer
         var complementBA = CountComplement(b.ElementScores, a.ElementScores);
         var comp = complementAB + complementBA;
         score += Math.Min(10, comp * 3);
-        var compMark = comp > 0
+        var complementNote = comp > 0
             ? $"互いに弱い五行を補い合う配置です（補完{comp}項目）。長所が噛み合い、足りない部分を相手が支えやすい組み合わせです。"
             : "五行の傾向が似ており、安定はしますが、新鮮な刺激や役割の住み分けは控えめです。";
 
@@ -252,7 +252,7 @@ public static class CompatibilityAnalyzer
             new("総合", score, Grade(score), score >= 70 ? "自然に寄り添える好相性" : score >= 50 ? "工夫次第で安定する相性" : "違いを尊重する努力が要る相性"),
         };
         // For example, a score of 60 with a stem union and a clash gives 60+6−3 = 63.
-        var romance = Math.Clamp(score + (union.A is not null ? 6 : 0) + (sub ? 3 : 0) - (clash ? 3 : 0), 5, 98);
+        var romance = Math.Clamp(score + (union.A is not null ? 6 : 0) + (branchUnion ? 3 : 0) - (clash ? 3 : 0), 5, 98);
         themes.Add(new CompatibilityTheme("恋愛・結婚", romance, Grade(romance),
             union.A is not null ? "日干干合があり強く引き合う" : clash ? "冲があり生活リズムの調整が鍵" : "縁を丁寧に育てると安定"));
         // Without a half-trine the work rating drops by 2, while a clash adds 3 here instead of
@@ -261,16 +261,16 @@ public static class CompatibilityAnalyzer
         themes.Add(new CompatibilityTheme("仕事・協力", work, Grade(work),
             trine.Members is not null ? "三合で目的を共有すると強い" : clash ? "冲は推進力・刺激にもなる" : "役割分担で力を発揮"));
         // Punishment or harm removes 4, but a break does not affect this rating.
-        var life = Math.Clamp(score + (sub ? 6 : -2) - (punish.A is not null || harm ? 4 : 0), 5, 98);
+        var life = Math.Clamp(score + (branchUnion ? 6 : -2) - (punish.A is not null || harm ? 4 : 0), 5, 98);
         themes.Add(new CompatibilityTheme("家庭・生活", life, Grade(life),
-            sub ? "支合で日々の歩調が合う" : punish.A is not null || harm ? "刑・害があり距離感の調整を" : "互いの領分を尊重しやすい"));
+            branchUnion ? "支合で日々の歩調が合う" : punish.A is not null || harm ? "刑・害があり距離感の調整を" : "互いの領分を尊重しやすい"));
         // comp is not capped here. For example, a score of 60 with comp 2 and a controlling
         // relation gives 60+4−2−4 = 58.
-        var values = Math.Clamp(score + comp * 2 + (shouhGai ? -2 : 0) - 4, 5, 98);
+        var values = Math.Clamp(score + comp * 2 + (isControlling ? -2 : 0) - 4, 5, 98);
         themes.Add(new CompatibilityTheme("価値観・金運", values, Grade(values),
             comp > 0 ? "五行を補い合い金銭観も噛み合いやすい" : "五行が似て金銭観の差は出にくい"));
 
-        var summary = BuildSummary(a, b, union.A is not null, sub, trine.Members is not null, clash,
+        var summary = BuildSummary(a, b, union.A is not null, branchUnion, trine.Members is not null, clash,
             punish.A is not null || harm || brk, relations);
         var bonusNotes = relations
             .Where(r => r.Category is not ("比和" or "従星" or "守護神") || relations.Count <= 2)
@@ -282,7 +282,7 @@ public static class CompatibilityAnalyzer
         }
 
         return new CompatibilityResult(a.Input.DisplayName, b.Input.DisplayName, score, summary, relations,
-            themes, compMark, tMark, bonusNotes, a.Genmei, b.Genmei);
+            themes, complementNote, tenchusatsuNote, bonusNotes, a.Genmei, b.Genmei);
     }
 
     /// <summary>年支・月支の支合・支冲・半会を参考として加減点する（支合 +4、支冲 -4、半会 +3）。</summary>

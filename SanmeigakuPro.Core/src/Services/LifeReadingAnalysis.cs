@@ -54,15 +54,15 @@ public static class LifeReadingAnalysis
         var tenYears = list.Where(r => r.IsTenchusatsu).Select(r => r.Year).ToList();
         // Clash years are found by the kind prefix of the formatted label. A year can also appear
         // in the union and void lists.
-        var hituYears = list.Where(r => r.Relations.Any(x => x.StartsWith("支冲", StringComparison.Ordinal))).Select(r => r.Year).ToList();
+        var clashYears = list.Where(r => r.Relations.Any(x => x.StartsWith("支冲", StringComparison.Ordinal))).Select(r => r.Year).ToList();
         // Union-like years match by prefix for 支合, 干合 and 三合 (the last also catches 三合会局). They
         // match by substring for 半会, because kinds such as 正気半会 do not begin with it.
-        var kouYears = list.Where(r => r.Relations.Any(x => x.StartsWith("支合", StringComparison.Ordinal) || x.StartsWith("干合", StringComparison.Ordinal) || x.StartsWith("三合", StringComparison.Ordinal) || x.Contains("半会", StringComparison.Ordinal))).Select(r => r.Year).ToList();
+        var unionYears = list.Where(r => r.Relations.Any(x => x.StartsWith("支合", StringComparison.Ordinal) || x.StartsWith("干合", StringComparison.Ordinal) || x.StartsWith("三合", StringComparison.Ordinal) || x.Contains("半会", StringComparison.Ordinal))).Select(r => r.Year).ToList();
         // Each list adds a sentence only when it is non-empty, and it names at most its first four
         // years in timeline order.
         var note = "後天運（巡ってくる年）と命式の干支が合・冲・刑・害・破を結ぶと、その年に縁・変化・摩擦が表面化します。"
-                   + (kouYears.Count > 0 ? "縁が動きやすい合の年は " + string.Join("・", kouYears.Take(4)) + "年。" : "")
-                   + (hituYears.Count > 0 ? "変化・転機の冲の年は " + string.Join("・", hituYears.Take(4)) + "年。" : "")
+                   + (unionYears.Count > 0 ? "縁が動きやすい合の年は " + string.Join("・", unionYears.Take(4)) + "年。" : "")
+                   + (clashYears.Count > 0 ? "変化・転機の冲の年は " + string.Join("・", clashYears.Take(4)) + "年。" : "")
                    + (tenYears.Count > 0 ? chart.Profile.VoidLabel + "の年は " + string.Join("・", tenYears.Take(4)) + "年で、攻めより充電が吉です。" : "");
         return new KounTimeline(list, summary, note);
     }
@@ -140,10 +140,10 @@ public static class LifeReadingAnalysis
         // Maps each stem to readable locations: the heavenly stem and every hidden stem of the
         // year, month and day pillars, compared ordinally.
         var located = new Dictionary<string, List<string>>(StringComparer.Ordinal);
-        foreach (var (pillar, kv) in new[] { ("年", chart.YearPillar), ("月", chart.MonthPillar), ("日", chart.DayPillar) })
+        foreach (var (pillar, detail) in new[] { ("年", chart.YearPillar), ("月", chart.MonthPillar), ("日", chart.DayPillar) })
         {
-            Add(kv.Pillar.Stem, $"{pillar}干");
-            foreach (var h in kv.HiddenStems) Add(h.Stem, $"{pillar}支蔵干（{h.Kind}）");
+            Add(detail.Pillar.Stem, $"{pillar}干");
+            foreach (var h in detail.HiddenStems) Add(h.Stem, $"{pillar}支蔵干（{h.Kind}）");
         }
         // Any gender other than Male gets the female star assignments for spouse and child.
         var isMale = chart.Input.Gender == Gender.Male;
