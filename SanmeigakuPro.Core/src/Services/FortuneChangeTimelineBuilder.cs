@@ -25,10 +25,10 @@ public static class SetsuMonthPillarResolver
         var risshun = solarTerms.FindRisshun(term.StartJst.Year);
         // Compares full start times, so a term that starts before that year's risshun uses the
         // previous year: a term on 2025-01-05 takes the 2024 year pillar's stem.
-        var lunarYear = term.StartJst < risshun.StartJst ? term.StartJst.Year - 1 : term.StartJst.Year;
-        var lunar = SanmeigakuCalculationEngine.YearPillarOf(lunarYear);
+        var solarYear = term.StartJst < risshun.StartJst ? term.StartJst.Year - 1 : term.StartJst.Year;
+        var yearPillar = SanmeigakuCalculationEngine.YearPillarOf(solarYear);
         // The month number is passed one-based, hence the +1 on SolarMonthIndex.
-        var monthStem = Sexagenary.MonthStem(lunar.Stem, term.SolarMonthIndex + 1);
+        var monthStem = Sexagenary.MonthStem(yearPillar.Stem, term.SolarMonthIndex + 1);
         return new Pillar(Sexagenary.PillarIndex(monthStem, term.MonthBranch), monthStem, term.MonthBranch);
     }
 
@@ -137,12 +137,12 @@ public static class FortuneChangeTimelineBuilder
 
                 // Double-void status is worked out for both this year and prev, and an event is
                 // emitted only when it flips, giving a start or an end but never a repeat.
-                var budai = DoubleTenchusatsuAnalyzer.IsDoubleYear(chart.LuckCycles, a.Age, a.IsTenchusatsu);
+                var isDoubleYear = DoubleTenchusatsuAnalyzer.IsDoubleYear(chart.LuckCycles, a.Age, a.IsTenchusatsu);
                 if (prev is not null
-                    && DoubleTenchusatsuAnalyzer.IsDoubleYear(chart.LuckCycles, prev.Age, prev.IsTenchusatsu) != budai)
+                    && DoubleTenchusatsuAnalyzer.IsDoubleYear(chart.LuckCycles, prev.Age, prev.IsTenchusatsu) != isDoubleYear)
                     events.Add(new ChangeEvent(date, "天中殺",
-                        budai ? "二重天中殺の始まり" : "二重天中殺の明け",
-                        budai ? "大運の天中殺と年運の天中殺が重なる、特に整える・準備にあてる期間の始まり"
+                        isDoubleYear ? "二重天中殺の始まり" : "二重天中殺の明け",
+                        isDoubleYear ? "大運の天中殺と年運の天中殺が重なる、特に整える・準備にあてる期間の始まり"
                               : "大運と年運の天中殺の重なりが外れ、通常の巡りに戻る節目"));
             }
             // Assigned on every iteration, whether or not the year fell inside the window.
@@ -160,12 +160,12 @@ public static class FortuneChangeTimelineBuilder
             // The month is void when the term's month branch is among the chart's void group
             // branches, and only then does its detail carry the void label that ResolveKind looks
             // for.
-            var tenMonth = Sexagenary.IsTenchusatsuBranch(chart.Tenchusatsu.GroupBranches, term.MonthBranch);
+            var isTenchusatsuMonth = Sexagenary.IsTenchusatsuBranch(chart.Tenchusatsu.GroupBranches, term.MonthBranch);
             var shusei = ShuseiCatalog.Star(chart.DayStem, monthP.Stem);
             var jusei = JuseiCatalog.Star(chart.DayStem, term.MonthBranch).Star;
             events.Add(new ChangeEvent(date, "月運",
                 $"月運が{term.TermName}（{monthP.Kanji}）へ切り替わり",
-                $"{shusei}・{jusei}" + (tenMonth ? $"・{voidLabel}の月" : "")));
+                $"{shusei}・{jusei}" + (isTenchusatsuMonth ? $"・{voidLabel}の月" : "")));
         }
 
         // 日付順、同日は大運→年運→天中殺→律音納音→月運の順

@@ -76,10 +76,10 @@ public static class JapaneseOldCalendar
 
         for (var d = startDate; d <= endDate; d = d.AddDays(1))
         {
-            var d2 = ToOldCalendar(d);
-            if (d2 is null) continue;
+            var oldDate = ToOldCalendar(d);
+            if (oldDate is null) continue;
 
-            if (d2.Year == lunarYear && d2.Month == month && d2.Day == day && d2.IsLeapMonth == isLeapMonth)
+            if (oldDate.Year == lunarYear && oldDate.Month == month && oldDate.Day == day && oldDate.IsLeapMonth == isLeapMonth)
                 return d;
         }
 

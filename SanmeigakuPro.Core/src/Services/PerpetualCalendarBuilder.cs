@@ -72,9 +72,9 @@ public static class PerpetualCalendarBuilder
         var instant = date.ToDateTime(new TimeOnly(12, 0));
         // Noon is compared with Risshun's start. If Risshun begins Feb 4 at 17:00, Feb 4 noon is
         // earlier, so that day still takes the previous year's pillar.
-        var riz = solarTerms.FindRisshun(date.Year);
-        var ageYear = instant < riz.StartJst ? date.Year - 1 : date.Year;
-        var yearPillar = SanmeigakuCalculationEngine.YearPillarOf(ageYear);
+        var risshun = solarTerms.FindRisshun(date.Year);
+        var solarYear = instant < risshun.StartJst ? date.Year - 1 : date.Year;
+        var yearPillar = SanmeigakuCalculationEngine.YearPillarOf(solarYear);
 
         // 月柱（その時刻の有効節気）
         SetsuTerm anchor;
