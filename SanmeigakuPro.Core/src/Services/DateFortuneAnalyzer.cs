@@ -36,9 +36,9 @@ public static class DateFortuneAnalyzer
             chart.YearPillar.Pillar, chart.MonthPillar.Pillar, chart.DayPillar.Pillar, "この日", p);
         var isVoid = Sexagenary.IsTenchusatsuBranch(chart.Tenchusatsu.GroupBranches, p.Branch);
         // Missing guardian data gives an empty element list, so neither highlight flag can be set.
-        var liberatedElements = (chart.Shugojin?.PrimaryStems ?? "").Select(c => Sexagenary.StemElement(c.ToString())).Distinct().ToArray();
-        var highlightsStem = liberatedElements.Contains(Sexagenary.StemElement(p.Stem));
-        var highlightsBranch = liberatedElements.Contains(Sexagenary.BranchElement(p.Branch));
+        var guardianElements = (chart.Shugojin?.PrimaryStems ?? "").Select(c => Sexagenary.StemElement(c.ToString())).Distinct().ToArray();
+        var highlightsStem = guardianElements.Contains(Sexagenary.StemElement(p.Stem));
+        var highlightsBranch = guardianElements.Contains(Sexagenary.BranchElement(p.Branch));
 
         var meaningful = hits.Any(h => h.Kind is "干合" or "支合" or "正気半会" or "雑気半会" or "三合会局");
         var moved = hits.Any(h => h.Kind == "支冲");
@@ -77,8 +77,8 @@ public static class DateFortuneAnalyzer
             : (highlightsStem || highlightsBranch) ? "追い風の日。守護神の気が後押しします"
             : "穏やかな日。平常どおり進められます";
 
-        var core = highlightsStem || highlightsBranch;
-        var isNeutral = !isVoid && !moved && !meaningful && !friction && !core;
+        var hasGuardianElement = highlightsStem || highlightsBranch;
+        var isNeutral = !isVoid && !moved && !meaningful && !friction && !hasGuardianElement;
 
         var note = isVoid
             ? chart.Profile.VoidLabel + "日（新規の決断・契約は控えめに）"
@@ -89,7 +89,7 @@ public static class DateFortuneAnalyzer
                     : friction
                         ? "刑・害・破（摩擦に注意）"
                         : meaningful ? "命式と合（縁が動きやすい）"
-                        : core ? "守護神の気が巡る日"
+                        : hasGuardianElement ? "守護神の気が巡る日"
                         : "";
 
         // Reasons hold only hit names, the guardian line and the void line, so a day with none of

@@ -113,16 +113,16 @@ public static class IsouAnalyzer
         // Hits are appended in check order: stem unions, trines, directional groups, pillar
         // clashes, then union, clash, punishment, harm and break for each branch pair.
         var hits = new List<IsouHit>();
-        (string Tag, string Stem)[] tags = { ("年", year.Stem), ("月", month.Stem), ("日", day.Stem) };
+        (string Tag, string Stem)[] stems = { ("年", year.Stem), ("月", month.Stem), ("日", day.Stem) };
         (string Tag, string Branch)[] branches =
         {
             ("年", year.Branch), ("月", month.Branch), ("日", day.Branch),
         };
 
         // 干合（年・月・日）
-        foreach (var (paTag, pa) in tags)
+        foreach (var (paTag, pa) in stems)
         {
-            foreach (var (pbTag, pb) in tags)
+            foreach (var (pbTag, pb) in stems)
             {
                 // Ordinal comparison of the tags does two things. It skips a tag paired with
                 // itself, and it keeps one orientation of each pair, so three tags give three

@@ -49,14 +49,14 @@ public static class MeishikiStructureAnalysis
         var verdict = strongCount >= 1 ? "身強" : weakCount >= 2 ? "身弱" : "身中";
         // Each row is rendered as period, star and points, and the rows are joined with ・ in entry
         // order.
-        var addrows = string.Join("・", rows.Select(r => $"{r.Period}{r.Star}（{r.Energy}点）"));
+        var rowsText = string.Join("・", rows.Select(r => $"{r.Period}{r.Star}（{r.Energy}点）"));
         var note = verdict switch
         {
-            "身強" => $"三つの従星は{addrows}。身強の星（天将星・天禄星・天南星）を{strongCount}つ持つ身強の宿命です（合計{total}点）。"
+            "身強" => $"三つの従星は{rowsText}。身強の星（天将星・天禄星・天南星）を{strongCount}つ持つ身強の宿命です（合計{total}点）。"
             + "現実を動かすエネルギーが大きく、責任や役割を引き受けて力を外へ出すほど安定します。力を持て余すと空回りしやすいので、大きめの目標と発散の場を持つことが大切です。",
-            "身弱" => $"三つの従星は{addrows}。身強の星を持たず、身弱の星（天胡星・天報星・天極星・天馳星）を{weakCount}つ持つ身弱の宿命です（合計{total}点）。"
+            "身弱" => $"三つの従星は{rowsText}。身強の星を持たず、身弱の星（天胡星・天報星・天極星・天馳星）を{weakCount}つ持つ身弱の宿命です（合計{total}点）。"
             + "現実面の馬力よりも、感性・精神性・瞬発力に恵まれます。力仕事の長期戦より、得意分野を絞り、信頼できる人や組織と組むことで持ち味が活きます。",
-            _ => $"三つの従星は{addrows}。身強の星を持たず、身中の星（天貴星・天堂星・天恍星・天印星・天庫星）が中心の身中の宿命です（合計{total}点）。"
+            _ => $"三つの従星は{rowsText}。身強の星を持たず、身中の星（天貴星・天堂星・天恍星・天印星・天庫星）が中心の身中の宿命です（合計{total}点）。"
             + "現実と精神のバランスが取りやすく、環境に合わせて力を出せます。無理に大きな荷を背負うより、自分の持ち場を丁寧に守ることで安定します。",
         };
 

@@ -139,7 +139,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
 
         // 年支=左肩(初年)／月支=左足(中年)／日支=右足(晩年)
         var jusei = new List<JuseiEntry>();
-        foreach (var (label, wing, branch) in new[]
+        foreach (var (label, bodyPosition, branch) in new[]
                  {
                      ("初年期", "左肩", yearPillar.Branch),
                      ("中年期", "左足", monthPillar.Branch),
@@ -147,9 +147,9 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
                  })
         {
             // Each of the three branches is rated against the day stem, giving a name, an energy
-            // value and a group.
-            var (name, energy, group) = JuseiCatalog.Star(dayStem, branch);
-            jusei.Add(new JuseiEntry(label, wing, name, branch, energy, group));
+            // value and a stage.
+            var (name, energy, stage) = JuseiCatalog.Star(dayStem, branch);
+            jusei.Add(new JuseiEntry(label, bodyPosition, name, branch, energy, stage));
         }
         // The total energy of the three branch stars is stored with the chart.
         var juseiEnergySum = jusei.Sum(j => j.Energy);

@@ -42,8 +42,8 @@ public static class ShugojinAnalyzer
         // Shifts the columns so 寅 (2) is column 0; 子 becomes 10 and 丑 becomes Mod(−1, 12) = 11. An
         // unknown month branch throws from BranchIndex, and an unknown day stem throws
         // KeyNotFoundException on the next line.
-        int curveIndex = Sexagenary.Mod(monthIndex - 2, 12);
-        string pair = ChokoTable[dayStem][curveIndex];
+        int columnIndex = Sexagenary.Mod(monthIndex - 2, 12);
+        string pair = ChokoTable[dayStem][columnIndex];
         // For example, 甲 in 寅 reads 丙癸, so the primary is 丙 and its element is 火.
         string primaryStem = pair[..1];
         string primaryElement = Sexagenary.StemElement(primaryStem);
@@ -51,7 +51,7 @@ public static class ShugojinAnalyzer
         // Takes the highest-scoring element that is not the primary one. Ties keep the
         // dictionary's enumeration order because OrderByDescending is stable. Empty scores, or
         // scores holding only the primary element, fall back to primaryElement.
-        string neededElement = elementScores
+        string unfavorableElement = elementScores
             .OrderByDescending(kv => kv.Value)
             .Select(kv => kv.Key)
             .FirstOrDefault(e => e != primaryElement) ?? primaryElement;
@@ -68,9 +68,9 @@ public static class ShugojinAnalyzer
         // about the chosen non-primary element.
         string detail =
             $"{dayStem}日生まれ・{monthBranch}月の調候守護神は {string.Join("・", pair.ToCharArray())}。"
-            + desc + $"命式内で過剰な{neededElement}の偏りには注意します。"
+            + desc + $"命式内で過剰な{unfavorableElement}の偏りには注意します。"
             + "本ソフトは生日干と生月支から導く調候守護神の方式に基づいています。";
 
-        return new ShugojinResult(pair, primaryElement, neededElement, detail);
+        return new ShugojinResult(pair, primaryElement, unfavorableElement, detail);
     }
 }

@@ -62,7 +62,7 @@ public static class SnsContentBuilder
     public static SnsTodayBornCard BuildTodayBorn(DateOnly date)
     {
         var day = SanmeigakuCalculationEngine.DayPillar(date);
-        var star = JuseiCatalog.Star(day.Stem, day.Branch).Item1;
+        var star = JuseiCatalog.Star(day.Stem, day.Branch).Star;
         return new(
             date,
             day.Kanji,
@@ -92,7 +92,7 @@ public static class SnsContentBuilder
     /// </summary>
     private static AuspiciousDay FindDay(ChartResult chart, DateOnly date)
     {
-        var july = AuspiciousDayCalculator.ForMonth(chart, date.Year, date.Month);
-        return july.First(d => d.Date == date);
+        var monthDays = AuspiciousDayCalculator.ForMonth(chart, date.Year, date.Month);
+        return monthDays.First(d => d.Date == date);
     }
 }
