@@ -295,13 +295,11 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
         {
             // Backward cycles count days from the start date of the term in force to the birth
             // date; forward cycles count days from the birth to the next term's start date.
-            var prev = birth.DayNumber - DateOnly.FromDateTime(previousTerm.StartJst.Date).DayNumber;
-            days = Math.Max(0, prev);
+            days = Math.Max(0, birth.DayNumber - DateOnly.FromDateTime(previousTerm.StartJst.Date).DayNumber);
         }
         else
         {
-            var next = DateOnly.FromDateTime(nextTerm.StartJst.Date).DayNumber - birth.DayNumber;
-            days = Math.Max(0, next);
+            days = Math.Max(0, DateOnly.FromDateTime(nextTerm.StartJst.Date).DayNumber - birth.DayNumber);
         }
 
         // The day count is divided by three, then rounded as set; for example 14 days gives 4.67,
