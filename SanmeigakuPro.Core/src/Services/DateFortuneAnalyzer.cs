@@ -9,7 +9,7 @@ using SanmeigakuPro.Core.Domain;
 
 namespace SanmeigakuPro.Core.Services;
 
-/// <summary>指定日の運勢（P-3-26: 意思決定支援）の結果。</summary>
+/// <summary>指定日の運勢（意思決定支援）の結果。</summary>
 /// <param name="IsNeutral">命式との強い作用も守護神の気もない穏やかな日なら true。</param>
 /// <param name="IsTenchusatsuDay">空亡日（天中殺）に当たる日なら true。</param>
 public sealed record DateFortune(
@@ -23,7 +23,7 @@ public sealed record DateFortune(
     bool IsTenchusatsuDay = false);
 
 /// <summary>
-/// 指定日の運勢（P-3-26）。生年月日だけでは出せない「この日は？」を、
+/// 指定日の運勢。生年月日だけでは出せない「この日は？」を、
 /// その日の干支を絡めて評価する。既存の <see cref="IsouAnalyzer"/> を流用して
 /// 合・冲・刑害破を拾い、命式で色付けして ○◎△ に落とす。
 /// </summary>
@@ -36,9 +36,9 @@ public static class DateFortuneAnalyzer
             chart.YearPillar.Pillar, chart.MonthPillar.Pillar, chart.DayPillar.Pillar, "この日", p);
         var isVoid = Sexagenary.IsTenchusatsuBranch(chart.Tenchusatsu.GroupBranches, p.Branch);
         // Missing guardian data gives an empty element list, so neither highlight flag can be set.
-        var liberatedElements = (chart.Shugojin?.PrimaryStems ?? "").Select(c => Sexagenary.StemElement(c.ToString())).Distinct().ToArray();
-        var highlightsStem = liberatedElements.Contains(Sexagenary.StemElement(p.Stem));
-        var highlightsBranch = liberatedElements.Contains(Sexagenary.BranchElement(p.Branch));
+        var guardianElements = (chart.Shugojin?.PrimaryStems ?? "").Select(c => Sexagenary.StemElement(c.ToString())).Distinct().ToArray();
+        var highlightsStem = guardianElements.Contains(Sexagenary.StemElement(p.Stem));
+        var highlightsBranch = guardianElements.Contains(Sexagenary.BranchElement(p.Branch));
 
         var meaningful = hits.Any(h => h.Kind is "干合" or "支合" or "正気半会" or "雑気半会" or "三合会局");
         var moved = hits.Any(h => h.Kind == "支冲");
@@ -77,8 +77,8 @@ public static class DateFortuneAnalyzer
             : (highlightsStem || highlightsBranch) ? "追い風の日。守護神の気が後押しします"
             : "穏やかな日。平常どおり進められます";
 
-        var core = highlightsStem || highlightsBranch;
-        var isNeutral = !isVoid && !moved && !meaningful && !friction && !core;
+        var hasGuardianElement = highlightsStem || highlightsBranch;
+        var isNeutral = !isVoid && !moved && !meaningful && !friction && !hasGuardianElement;
 
         var note = isVoid
             ? chart.Profile.VoidLabel + "日（新規の決断・契約は控えめに）"
@@ -89,7 +89,7 @@ public static class DateFortuneAnalyzer
                     : friction
                         ? "刑・害・破（摩擦に注意）"
                         : meaningful ? "命式と合（縁が動きやすい）"
-                        : core ? "守護神の気が巡る日"
+                        : hasGuardianElement ? "守護神の気が巡る日"
                         : "";
 
         // Reasons hold only hit names, the guardian line and the void line, so a day with none of

@@ -139,7 +139,7 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
 
         // 年支=左肩(初年)／月支=左足(中年)／日支=右足(晩年)
         var jusei = new List<JuseiEntry>();
-        foreach (var (label, wing, branch) in new[]
+        foreach (var (label, bodyPosition, branch) in new[]
                  {
                      ("初年期", "左肩", yearPillar.Branch),
                      ("中年期", "左足", monthPillar.Branch),
@@ -147,9 +147,9 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
                  })
         {
             // Each of the three branches is rated against the day stem, giving a name, an energy
-            // value and a group.
-            var (name, energy, group) = JuseiCatalog.Star(dayStem, branch);
-            jusei.Add(new JuseiEntry(label, wing, name, branch, energy, group));
+            // value and a stage.
+            var (name, energy, stage) = JuseiCatalog.Star(dayStem, branch);
+            jusei.Add(new JuseiEntry(label, bodyPosition, name, branch, energy, stage));
         }
         // The total energy of the three branch stars is stored with the chart.
         var juseiEnergySum = jusei.Sum(j => j.Energy);
@@ -295,13 +295,11 @@ public sealed class SanmeigakuCalculationEngine : ISanmeigakuCalculationEngine
         {
             // Backward cycles count days from the start date of the term in force to the birth
             // date; forward cycles count days from the birth to the next term's start date.
-            var prev = birth.DayNumber - DateOnly.FromDateTime(previousTerm.StartJst.Date).DayNumber;
-            days = Math.Max(0, prev);
+            days = Math.Max(0, birth.DayNumber - DateOnly.FromDateTime(previousTerm.StartJst.Date).DayNumber);
         }
         else
         {
-            var next = DateOnly.FromDateTime(nextTerm.StartJst.Date).DayNumber - birth.DayNumber;
-            days = Math.Max(0, next);
+            days = Math.Max(0, DateOnly.FromDateTime(nextTerm.StartJst.Date).DayNumber - birth.DayNumber);
         }
 
         // The day count is divided by three, then rounded as set; for example 14 days gives 4.67,
