@@ -16,7 +16,7 @@ using SanmeigakuPro.Application.Operations;
 namespace SanmeigakuPro.Pdf;
 
 /// <summary>
-/// 講師キットPDF出力の QuestPDF 実装（Core#46）。
+/// 講師キットPDF出力の QuestPDF 実装。
 /// 受講生用（答えを伏せた穴埋めシート）と講師用（解答入り）を
 /// それぞれ「表紙・作業シートページ・ヒントページ・練習問題ページ」で構成する。
 /// </summary>

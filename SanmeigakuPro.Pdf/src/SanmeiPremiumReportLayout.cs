@@ -338,7 +338,7 @@ internal static class SanmeiPremiumReportLayout
     }
 
     /// <summary>
-    /// P06/P07/P09など「出所＝名称（意味）」の付録表を描くページ。
+    /// 「出所＝名称（意味）」の付録表を描くページ。
     /// extraSvg を指定すると、表の上に関係線つきの命式図を置く。
     /// </summary>
     public static void AddGroupPage(
