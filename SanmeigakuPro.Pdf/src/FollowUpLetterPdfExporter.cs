@@ -51,8 +51,8 @@ public sealed class FollowUpLetterPdfExporter : IFollowUpLetterPdfExporter
 
         // A null Profile falls back to the default branding.
         var profile = request.Profile ?? SanmeiBranding.DefaultProfile;
-        var themes = SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId);
-        var ctx = new PdfReportContext(profile, request.IsTrial, FontName, themes,
+        var theme = SanmeiPremiumDesignThemes.Resolve(request.DesignThemeId);
+        var ctx = new PdfReportContext(profile, request.IsTrial, FontName, theme,
             TrialWatermarkText: "体験版\u3000SAMPLE",
             TrialPrefix: "【体験版・SAMPLE】 ");
         // Apart from the white header text and the white table rows, every colour below comes from
