@@ -283,15 +283,15 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                 // Odd rows get the washi tint and row 0 stays white, giving alternating stripes.
                 var background = i % 2 == 1 ? p.Washi : "#FFFFFF";
                 table.Cell().Background(background).BorderBottom(0.8f).BorderColor(p.Line).Padding(6).Text(field.Label).FontSize(10).SemiBold();
-                // Despite its name, this flag is true when a masked field is being blanked on the
-                // student half. Unmasked fields show their answer on both halves.
-                var showAnswer = field.IsMasked && !reveal;
+                // This flag is true when a masked field is being blanked on the student half.
+                // Unmasked fields show their answer on both halves.
+                var hideAnswer = field.IsMasked && !reveal;
                 table.Cell()
                     .Background(background)
                     .BorderBottom(0.8f)
                     .BorderColor(p.Line)
                     .Padding(6)
-                    .Text(showAnswer ? "\u3000\u3000＿＿＿＿＿＿\u3000\u3000" : field.Answer)
+                    .Text(hideAnswer ? "\u3000\u3000＿＿＿＿＿＿\u3000\u3000" : field.Answer)
                     .FontSize(10.5f)
                     .SemiBold()
                     .FontColor(field.IsMasked && reveal ? p.Enji : p.Ink);
