@@ -121,8 +121,8 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         var fileSizeBytes = new FileInfo(filePath).Length;
         // This counts months flagged IsTenchusatsu, which is what the message reports next to the
         // VoidLabel. The cover's count is different: it counts months that have techniques.
-        var isouMonths = monthRows.Count(r => r?.IsTenchusatsu == true);
-        return new MonthlyDeepReportPdfResult(filePath, fileSizeBytes, pageCount, DateTimeOffset.Now, $"{request.Year}年の月運深掘りレポートを作成しました（{chart.Profile.VoidLabel}の月 {isouMonths} か月）。");
+        var tenchusatsuMonths = monthRows.Count(r => r?.IsTenchusatsu == true);
+        return new MonthlyDeepReportPdfResult(filePath, fileSizeBytes, pageCount, DateTimeOffset.Now, $"{request.Year}年の月運深掘りレポートを作成しました（{chart.Profile.VoidLabel}の月 {tenchusatsuMonths} か月）。");
     }
 
     /// <summary>
