@@ -724,11 +724,11 @@ internal static class SanmeiPremiumReportLayout
         // JuseiOrder list, so a star missing from that list never appears here.
         var rows = SanmeigakuPro.Core.Services.ShuseiCatalog.AllStars
             .Select(s => (Star: s, Meaning: SanmeigakuPro.Core.Services.ShuseiCatalog.Meaning(s))).ToList();
-        var jouseiRows = JuseiOrder.Select(s => (Star: s, Meaning: SanmeigakuPro.Core.Services.JuseiCatalog.Meaning(s))).ToList();
+        var juseiRows = JuseiOrder.Select(s => (Star: s, Meaning: SanmeigakuPro.Core.Services.JuseiCatalog.Meaning(s))).ToList();
 
         // Two pages are produced, with chapter labels suffixed "-1" and "-2" to the given chapter.
         AddStarGlossaryPage(container, ctx, chapter + "-1", "十大主星（陽占の主星）", "十大主星\u300010星", rows);
-        AddStarGlossaryPage(container, ctx, chapter + "-2", "十二大従星（陽占の従星）", "十二大従星\u300012星", jouseiRows);
+        AddStarGlossaryPage(container, ctx, chapter + "-2", "十二大従星（陽占の従星）", "十二大従星\u300012星", juseiRows);
     }
 
     /// <summary>
