@@ -973,14 +973,14 @@ internal static class SanmeiPremiumReportLayout
         // Bars are scaled against the largest absolute value. For example, values 3, 1 and −2 give
         // a maximum of 3, so the bars are 100, 33.3 and 66.7, and any bar under 8 is raised to 8.
         // Rows without a number get a fixed 45.
-        var maxSigned = parsed.Where(x => x.Value.HasValue).Select(x => Math.Abs(x.Value!.Value)).DefaultIfEmpty(1).Max();
+        var maxAbsolute = parsed.Where(x => x.Value.HasValue).Select(x => Math.Abs(x.Value!.Value)).DefaultIfEmpty(1).Max();
         foreach (var item in parsed)
         {
             rows.Add(new ElementRow(
                 item.Element,
                 item.Color,
                 item.Display,
-                item.Value.HasValue ? Math.Clamp(Math.Abs(item.Value.Value) / maxSigned * 100, 8, 100) : 45));
+                item.Value.HasValue ? Math.Clamp(Math.Abs(item.Value.Value) / maxAbsolute * 100, 8, 100) : 45));
         }
 
         return rows;
