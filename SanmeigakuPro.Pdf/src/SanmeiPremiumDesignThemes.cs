@@ -54,11 +54,11 @@ public static class SanmeiPremiumDesignThemes
     {
         // Ordinal case-insensitive matching means "SUMI-MODERN" finds SumiModern; a null id
         // matches no entry and falls through.
-        ReportDesignTheme? pr = PremiumOnly.FirstOrDefault(t =>
+        ReportDesignTheme? premium = PremiumOnly.FirstOrDefault(t =>
             string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase));
-        if (pr is not null)
+        if (premium is not null)
         {
-            return pr;
+            return premium;
         }
 
         // Reached only when no premium id matched, so any standard theme sharing a premium id is
