@@ -355,7 +355,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
                                 .Text(SymbolFor(score.Level))
                                 .FontSize(10)
                                 .Bold()
-                                .FontColor(score.Level == 3 ? p.Enji : p.Navy);
+                                .FontColor(score.Level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
                         }
                     }
 
@@ -381,7 +381,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
                                 .Text(score is null ? "" : SymbolFor(score.Level))
                                 .FontSize(10)
                                 .Bold()
-                                .FontColor(score is { Level: 3 } ? p.Enji : p.Navy);
+                                .FontColor(score is { Level: ThemeScoreCalculator.LevelAdjust } ? p.Enji : p.Navy);
                         }
                     }
                 });
@@ -413,9 +413,9 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
     /// </summary>
     private static string SymbolFor(int level) => level switch
     {
-        1 => "○",
-        2 => "◎",
-        3 => "△",
+        ThemeScoreCalculator.LevelRising => "○",
+        ThemeScoreCalculator.LevelStrong => "◎",
+        ThemeScoreCalculator.LevelAdjust => "△",
         _ => "・"
     };
 

@@ -131,8 +131,8 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         // Only years from this year on are considered. For example, with this year 2025 and
         // annuals 2024 (level 2), 2026 (level 1) and 2027 (level 3), nextRising is 2026,
         // nextAdjust is 2027, and 2024 is ignored.
-        var nextRising = annuals.Where(a => a.Year >= thisYear && scores[a.Year].Level is 1 or 2).OrderBy(a => a.Year).FirstOrDefault();
-        var nextAdjust = annuals.Where(a => a.Year >= thisYear && scores[a.Year].Level == 3).OrderBy(a => a.Year).FirstOrDefault();
+        var nextRising = annuals.Where(a => a.Year >= thisYear && scores[a.Year].Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong).OrderBy(a => a.Year).FirstOrDefault();
+        var nextAdjust = annuals.Where(a => a.Year >= thisYear && scores[a.Year].Level == ThemeScoreCalculator.LevelAdjust).OrderBy(a => a.Year).FirstOrDefault();
 
         container.Page(page =>
         {
@@ -190,8 +190,8 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     {
         var p = ctx.Palette;
         var thisYear = DateTime.Now.Year;
-        var rising = annuals.Where(a => scores[a.Year].Level is 1 or 2).ToList();
-        var adjust = annuals.Where(a => scores[a.Year].Level == 3).ToList();
+        var rising = annuals.Where(a => scores[a.Year].Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong).ToList();
+        var adjust = annuals.Where(a => scores[a.Year].Level == ThemeScoreCalculator.LevelAdjust).ToList();
         var suffix = HeadingSuffix(yearStep);
 
         container.Page(page =>
@@ -232,7 +232,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
                         var isCurrent = a.Year == thisYear;
                         table.Cell().Background(isCurrent ? "#F2EEDE" : rowColor).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text($"{a.Year}年（{a.Age}歳）").FontSize(8).LineHeight(1.15f);
                         // Level 3 labels use the Enji colour so that years to adjust stand out.
-                        table.Cell().Background(isCurrent ? "#F2EEDE" : rowColor).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(LabelFor(score.Level)).FontSize(8).SemiBold().LineHeight(1.15f).FontColor(score.Level == 3 ? p.Enji : p.Navy);
+                        table.Cell().Background(isCurrent ? "#F2EEDE" : rowColor).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(LabelFor(score.Level)).FontSize(8).SemiBold().LineHeight(1.15f).FontColor(score.Level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
                         table.Cell().Background(isCurrent ? "#F2EEDE" : rowColor).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(1.8f).PaddingHorizontal(3.2f).Text(score.ReasonText).FontSize(7.6f).LineHeight(1.3f);
                     }
                 });
@@ -277,9 +277,9 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     /// </summary>
     private static string LabelFor(int level) => level switch
     {
-        1 => "やや強まる",
-        2 => "強まる",
-        3 => "整えたい時期",
+        ThemeScoreCalculator.LevelRising => "やや強まる",
+        ThemeScoreCalculator.LevelStrong => "強まる",
+        ThemeScoreCalculator.LevelAdjust => "整えたい時期",
         _ => "平常"
     };
 
