@@ -118,9 +118,8 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
     /// <summary>Ordered <c>【title】</c> sections for PDF, skipping sections with an empty body.</summary>
     private static List<(string Heading, string Body)> ReadingTextSectionsForPdf(string draftBody)
     {
-        var pairs = PdfReportComponents.SplitReadingTextOrdered(draftBody);
         // Whitespace-only bodies are dropped, and the order of the remaining sections is kept.
-        return pairs.Where(s => !string.IsNullOrWhiteSpace(s.Body)).ToList();
+        return PdfReportComponents.SplitReadingTextOrdered(draftBody).Where(s => !string.IsNullOrWhiteSpace(s.Body)).ToList();
     }
 
     private static readonly string[] BundledFontFiles =
