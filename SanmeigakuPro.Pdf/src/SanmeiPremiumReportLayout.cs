@@ -338,7 +338,7 @@ internal static class SanmeiPremiumReportLayout
     }
 
     /// <summary>
-    /// P06/P07/P09など「出所＝名称（意味）」の付録表を描くページ。
+    /// 「出所＝名称（意味）」の付録表を描くページ。
     /// extraSvg を指定すると、表の上に関係線つきの命式図を置く。
     /// </summary>
     public static void AddGroupPage(
@@ -724,11 +724,11 @@ internal static class SanmeiPremiumReportLayout
         // JuseiOrder list, so a star missing from that list never appears here.
         var rows = SanmeigakuPro.Core.Services.ShuseiCatalog.AllStars
             .Select(s => (Star: s, Meaning: SanmeigakuPro.Core.Services.ShuseiCatalog.Meaning(s))).ToList();
-        var jouseiRows = JuseiOrder.Select(s => (Star: s, Meaning: SanmeigakuPro.Core.Services.JuseiCatalog.Meaning(s))).ToList();
+        var juseiRows = JuseiOrder.Select(s => (Star: s, Meaning: SanmeigakuPro.Core.Services.JuseiCatalog.Meaning(s))).ToList();
 
         // Two pages are produced, with chapter labels suffixed "-1" and "-2" to the given chapter.
         AddStarGlossaryPage(container, ctx, chapter + "-1", "十大主星（陽占の主星）", "十大主星\u300010星", rows);
-        AddStarGlossaryPage(container, ctx, chapter + "-2", "十二大従星（陽占の従星）", "十二大従星\u300012星", jouseiRows);
+        AddStarGlossaryPage(container, ctx, chapter + "-2", "十二大従星（陽占の従星）", "十二大従星\u300012星", juseiRows);
     }
 
     /// <summary>
@@ -973,14 +973,14 @@ internal static class SanmeiPremiumReportLayout
         // Bars are scaled against the largest absolute value. For example, values 3, 1 and −2 give
         // a maximum of 3, so the bars are 100, 33.3 and 66.7, and any bar under 8 is raised to 8.
         // Rows without a number get a fixed 45.
-        var maxSigned = parsed.Where(x => x.Value.HasValue).Select(x => Math.Abs(x.Value!.Value)).DefaultIfEmpty(1).Max();
+        var maxAbsolute = parsed.Where(x => x.Value.HasValue).Select(x => Math.Abs(x.Value!.Value)).DefaultIfEmpty(1).Max();
         foreach (var item in parsed)
         {
             rows.Add(new ElementRow(
                 item.Element,
                 item.Color,
                 item.Display,
-                item.Value.HasValue ? Math.Clamp(Math.Abs(item.Value.Value) / maxSigned * 100, 8, 100) : 45));
+                item.Value.HasValue ? Math.Clamp(Math.Abs(item.Value.Value) / maxAbsolute * 100, 8, 100) : 45));
         }
 
         return rows;
