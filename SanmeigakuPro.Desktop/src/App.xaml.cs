@@ -109,8 +109,8 @@ namespace SanmeigakuPro.Desktop {
                 Shutdown(status.IsActivated ? 0 : 1);
                 return;
             }
-            if (e.Args.Any(arg => arg.Equals("--download-model", StringComparison.OrdinalIgnoreCase) || arg.StartsWith("--download-model=", StringComparison.OrdinalIgnoreCase))) {
-                string resultPath = TryGetArgValue(e.Args, "--download-model");
+            string resultPath = TryGetArgValue(e.Args, "--download-model");
+            if (resultPath != null || e.Args.Contains("--download-model")) {
                 var downloader = new LocalModelDownloader(SanmeiAppPlatform.LocalAi);
                 var stopwatch = Stopwatch.StartNew();
                 bool downloaded;
