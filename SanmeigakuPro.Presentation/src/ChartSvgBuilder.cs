@@ -48,8 +48,8 @@ public static class ChartSvgBuilder
             IsouRelationSvg(presenter.Chart), CosmicWheelSvg(presenter.Chart), SixtyKanshiWheelSvg(presenter.Chart)];
 
     /// <summary>
-    /// Lays out a 3x3 grid of fixed cells inside a 460x400 viewBox, after first drawing the 告戒線
-    /// lines between cell centers.
+    /// Lays out a 3x3 grid of fixed cells inside a 460x400 viewBox, then draws the 告戒線 lines
+    /// between cell centers.
     /// </summary>
     public static string JintaiSvg(ChartPresenter p)
     {
@@ -68,9 +68,6 @@ public static class ChartSvgBuilder
         }
 
         sb.Append("<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 460 400' font-family='serif'>");
-        // SVG paints in document order, so the cell rectangles appended after this call cover the
-        // parts of each line that run inside a cell.
-        AppendKokusenLines(sb, p.Chart.Kokusen);
         // The top-left corner is an empty frame so the grid stays a full 3x3.
         Cell(0, 0, "", "", "");
         Cell(1, 0, "頭", p.Head.Star, $"{p.Head.SourceLabel}");
@@ -84,6 +81,9 @@ public static class ChartSvgBuilder
         Cell(0, 2, $"{p.LateJusei.Period}（{p.LateJusei.BodyPosition}）", p.LateJusei.Star, $"エネルギー {p.LateJusei.Energy}");
         Cell(1, 2, "腹", p.Belly.Star, $"{p.Belly.SourceLabel}");
         Cell(2, 2, $"{p.MiddleJusei.Period}（{p.MiddleJusei.BodyPosition}）", p.MiddleJusei.Star, $"エネルギー {p.MiddleJusei.Energy}");
+        // SVG paints in document order, so the lines and their midpoint arrowheads go after the
+        // opaque cell rectangles, which would otherwise hide them.
+        AppendKokusenLines(sb, p.Chart.Kokusen);
         sb.Append("</svg>");
         return sb.ToString();
     }

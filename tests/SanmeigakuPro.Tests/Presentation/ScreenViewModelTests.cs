@@ -156,6 +156,9 @@ public sealed class ScreenViewModelTests : IDisposable
         {
             var svgs = ChartSvgBuilder.Build(p);
             Assert.Equal(8, svgs.Count);
+            // The 剋線 arrowheads are painted after the opaque cells, so none is hidden under one.
+            var jintai = XElement.Parse(svgs[0]).Elements().Select(e => e.Name.LocalName).ToList();
+            Assert.True(jintai.LastIndexOf("rect") < jintai.IndexOf("polygon"));
             foreach (var svg in svgs)
             {
                 var root = XElement.Parse(svg);
