@@ -122,6 +122,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var archiveRoot = Path.Combine(TxtEnvironment.AppDataDirectory(), "archives");
             var result = DataSafety.ArchiveSelectedCustomerScoped(Connection, SelectedCustomer.CustomerId, archiveRoot);
             StatusMessage = $"顧客を削除しました。監査保存: {result.ArchiveDirectory}";
+            // The search filters only the in-memory list, so the archived client leaves it first.
+            _allCustomers.Remove(SelectedCustomer);
             // Re-running the search resets to page 1 and reselects the first client on it, because
             // the removed client can no longer be the selection.
             SearchCustomers();
